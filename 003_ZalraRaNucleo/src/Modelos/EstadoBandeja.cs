@@ -1,0 +1,35 @@
+namespace ZalraRa.Nucleo.Modelos;
+
+public enum EstadoBandeja
+{
+    SinConexion,
+    TunelDetenido,
+    TunelActivo,
+    /// <summary>
+    /// Members run from worst to best tunnel state, then the mixed and failed outcomes.
+    /// </summary>
+    PeersEnLinea,
+    /// <summary>Túnel y conectividad OK sin necesidad de MySQL/Postgres/SQL Server.</summary>
+    Alcanzable,
+    /// <summary>Túnel y peer OK, pero algún servicio (p. ej. MySQL) devolvió error; el túnel sigue operativo.</summary>
+    Parcial,
+    Error,
+}
+
+public enum EstadoPrueba
+{
+    /// <summary>
+    /// First member, so new and deserialized models start as untested.
+    /// </summary>
+    SinProbar,
+    Ok,
+    Fallo,
+    Probando,
+}
+
+public enum EstadoServicioPersistente
+{
+    NoInstalado,
+    Detenido,
+    EnEjecucion,
+}
