@@ -20,7 +20,7 @@ internal class Program
             // The exit code returned by setup finalization becomes the process exit code, so the
             // installer can tell whether it succeeded.
             Environment.Exit(GestorInstalacionSeguridad.FinalizarDesdeSetup(
-                ruta, ZalraRa.Nucleo.Modelos.ModoPermisosProgramData.RegistrarUsuarioInstalador, usuarioLogon));
+                ruta, ZalraRa.Nucleo.Modelos.ModoPermisosProgramData.Usuarios, usuarioLogon));
             return;
         }
         // Si se pasa --lanzar-bandeja, lanza la app de bandeja y sale.

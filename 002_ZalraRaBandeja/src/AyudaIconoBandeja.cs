@@ -61,7 +61,7 @@ public static class AyudaIconoBandeja
     private static string Insignia(EstadoBandeja estado, EstadoServicioPersistente servicio)
     {
         if (servicio == EstadoServicioPersistente.NoInstalado
-            || estado == EstadoBandeja.Desconectado
+            || estado == EstadoBandeja.SinConexion
             || estado == EstadoBandeja.Error)
             return "x";
 
@@ -159,8 +159,8 @@ public static class AyudaIconoBandeja
 
         return estado switch
         {
-            EstadoBandeja.ServicioOk => $"ZalraRa — Servicios OK ({okServicio})",
-            EstadoBandeja.Conectado => $"ZalraRa — {reales} peer(s), ping OK",
+            EstadoBandeja.Alcanzable => $"ZalraRa — Servicios OK ({okServicio})",
+            EstadoBandeja.PeersEnLinea => $"ZalraRa — {reales} peer(s), ping OK",
             EstadoBandeja.TunelActivo => "ZalraRa — Túnel activo",
             EstadoBandeja.TunelDetenido => "ZalraRa — Túnel detenido (reconectar)",
             EstadoBandeja.LatidoSinTunel => $"ZalraRa — {soloLatido} latido(s) sin VPN",

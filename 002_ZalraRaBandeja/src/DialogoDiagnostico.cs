@@ -111,7 +111,7 @@ public class DialogoDiagnostico : Form
     }
 
     /// <summary>
-    /// Passes forzarReinicioServicio: true, unlike the standard run, so this path also restarts the
+    /// Passes probarReinicioServicio: true, unlike the standard run, so this path also restarts the
     /// service. All three action buttons stay disabled until the finally block, which prevents a
     /// second run from overlapping this one.
     /// </summary>
@@ -131,7 +131,7 @@ public class DialogoDiagnostico : Form
         {
             // The key delegate is called fresh on every run, so each run gets the current value
             // rather than one captured when the dialog opened.
-            _ultimosResultados = await _diagnostico.EjecutarTodasPruebasAsync(_obtenerClaveCoordinador(), forzarReinicioServicio: true);
+            _ultimosResultados = await _diagnostico.EjecutarTodasPruebasAsync(_obtenerClaveCoordinador(), probarReinicioServicio: true);
 
             foreach (var r in _ultimosResultados)
             {
@@ -222,7 +222,7 @@ public class DialogoDiagnostico : Form
             // value, so what runs matches what the user approved.
             var revision = await _diagnostico.AplicarReparacionesAsync(
                 aplicar: false,
-                forzarAjenos: forzarAjenos,
+                forzarTunelesAjenos: forzarAjenos,
                 claveCoordinador: _obtenerClaveCoordinador());
 
             var detalle = string.Join(Environment.NewLine, revision.Acciones.Select(a => $"• {a}"));
@@ -243,7 +243,7 @@ public class DialogoDiagnostico : Form
 
             var resultado = await _diagnostico.AplicarReparacionesAsync(
                 aplicar: true,
-                forzarAjenos: forzarAjenos,
+                forzarTunelesAjenos: forzarAjenos,
                 claveCoordinador: _obtenerClaveCoordinador());
 
             lblResumen.Text = resultado.Aplicado

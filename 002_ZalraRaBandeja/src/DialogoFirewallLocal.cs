@@ -34,12 +34,12 @@ public partial class DialogoFirewallLocal : Form
         EstiloVisual.AplicarBotonSecundario(btnCerrar);
         ConfigurarColumnasGrid();
         dgvReglas.DataSource = _filas;
-        AyudaLogVentanaUi.AgregarBotonVerLogEnPie(panelPie, btnCerrar, VentanaLogUi.Firewall);
+        AyudaLogVentanaUi.AgregarBotonVerLogEnPie(panelPie, btnCerrar, VentanaLogUi.FirewallLocal);
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        RegistroLogVentana.Sesion(VentanaLogUi.Firewall, "Ventana cerrada");
+        RegistroLogVentana.Sesion(VentanaLogUi.FirewallLocal, "Ventana cerrada");
         base.OnFormClosed(e);
     }
 
@@ -110,9 +110,9 @@ public partial class DialogoFirewallLocal : Form
     /// </summary>
     private async void DialogoFirewallLocal_Load(object? sender, EventArgs e)
     {
-        RegistroLogVentana.Sesion(VentanaLogUi.Firewall, "Ventana abierta");
-        RegistroLogVentana.Info(VentanaLogUi.Firewall, $"Log: {RegistroLogVentana.RutaArchivo(VentanaLogUi.Firewall)}");
-        RegistroLogVentana.Info(VentanaLogUi.Firewall,
+        RegistroLogVentana.Sesion(VentanaLogUi.FirewallLocal, "Ventana abierta");
+        RegistroLogVentana.Info(VentanaLogUi.FirewallLocal, $"Log: {RegistroLogVentana.RutaArchivo(VentanaLogUi.FirewallLocal)}");
+        RegistroLogVentana.Info(VentanaLogUi.FirewallLocal,
             $"servicio={GestorServicioWindows.EstaEnEjecucion()} elevado={GestorTunelElevado.ProcesoTieneTokenElevado()}");
         await RefrescarGridAsync();
     }
@@ -122,12 +122,12 @@ public partial class DialogoFirewallLocal : Form
 
     private async void btnAgregarIcmp_Click(object? sender, EventArgs e) =>
         await EjecutarAccionAsync(
-            () => GestorReglasFirewallLocal.AsegurarReglaIcmp(manejarSielElevado: true),
+            () => GestorReglasFirewallLocal.AsegurarReglaIcmp(permitirElevacionUac: true),
             "regla de ping VPN");
 
     private async void btnMySql3306_Click(object? sender, EventArgs e) =>
         await EjecutarAccionAsync(
-            () => GestorReglasFirewallLocal.AsegurarReglaMySql3306(manejarSielElevado: true),
+            () => GestorReglasFirewallLocal.AsegurarReglaMySql3306(permitirElevacionUac: true),
             "regla MySQL 3306");
 
     private async void btnAgregarPuerto_Click(object? sender, EventArgs e)
@@ -136,7 +136,7 @@ public partial class DialogoFirewallLocal : Form
         // to int cannot overflow or truncate.
         var puerto = (int)nudPuerto.Value;
         await EjecutarAccionAsync(
-            () => GestorReglasFirewallLocal.AsegurarReglaTcpPuerto(puerto, true, manejarSielElevado: true),
+            () => GestorReglasFirewallLocal.AsegurarReglaTcpPuerto(puerto, true),
             $"regla TCP {puerto}");
     }
 
@@ -177,7 +177,7 @@ public partial class DialogoFirewallLocal : Form
 
         // The hidden internal name identifies the rule, not the display name shown in the grid.
         await EjecutarAccionAsync(
-            () => GestorReglasFirewallLocal.EliminarRegla(fila.NombreInterno, manejarSielElevado: true),
+            () => GestorReglasFirewallLocal.EliminarRegla(fila.NombreInterno, permitirElevacionUac: true),
             "eliminar regla");
     }
 
@@ -187,7 +187,7 @@ public partial class DialogoFirewallLocal : Form
     {
         EstablecerUiOcupada(true);
         lblResumen.Text = "Cargando reglas…";
-        RegistroLogVentana.Info(VentanaLogUi.Firewall, "Refrescando lista de reglas…");
+        RegistroLogVentana.Info(VentanaLogUi.FirewallLocal, "Refrescando lista de reglas…");
         try
         {
             // The rule query runs on a worker thread so the dialog stays responsive; only the list
@@ -209,13 +209,13 @@ public partial class DialogoFirewallLocal : Form
                 ? "Sin reglas registradas. Use los botones para agregar ping ICMP o puertos TCP."
                 : $"{activas} activa(s), {eliminadas} eliminada(s) en historial — {lista.Count} total";
             lblResumen.ForeColor = EstiloVisual.Texto;
-            RegistroLogVentana.Info(VentanaLogUi.Firewall, $"Lista cargada: {lista.Count} regla(s), {activas} activa(s)");
+            RegistroLogVentana.Info(VentanaLogUi.FirewallLocal, $"Lista cargada: {lista.Count} regla(s), {activas} activa(s)");
         }
         catch (Exception ex)
         {
             lblResumen.Text = "Error al cargar: " + ex.Message;
             lblResumen.ForeColor = EstiloVisual.Error;
-            RegistroLogVentana.Excepcion(VentanaLogUi.Firewall, ex, "Refrescar lista");
+            RegistroLogVentana.Excepcion(VentanaLogUi.FirewallLocal, ex, "Refrescar lista");
         }
         finally
         {
@@ -235,7 +235,7 @@ public partial class DialogoFirewallLocal : Form
         // dialog closes so it does not stay open over the restarting process.
         if (!AyudaAdministradorWindows.ConfirmarPermisos(this, $"Firewall: {descripcionAccion}"))
         {
-            RegistroLogVentana.Info(VentanaLogUi.Firewall, $"Acción no iniciada (permisos): {descripcionAccion}");
+            RegistroLogVentana.Info(VentanaLogUi.FirewallLocal, $"Acción no iniciada (permisos): {descripcionAccion}");
             if (AyudaAdministradorWindows.ReinicioEnCurso)
                 Close();
             return;
@@ -243,13 +243,13 @@ public partial class DialogoFirewallLocal : Form
 
         EstablecerUiOcupada(true);
         lblResumen.Text = $"Procesando {descripcionAccion}…";
-        RegistroLogVentana.Info(VentanaLogUi.Firewall, $"Inicio acción: {descripcionAccion}");
+        RegistroLogVentana.Info(VentanaLogUi.FirewallLocal, $"Inicio acción: {descripcionAccion}");
         try
         {
             // The action runs off the UI thread; any exception it throws is caught below and shown
             // in the footer instead of a dialog.
             var resultado = await Task.Run(accion);
-            RegistroLogVentana.ResultadoFirewall(VentanaLogUi.Firewall, descripcionAccion, resultado);
+            RegistroLogVentana.ResultadoFirewall(VentanaLogUi.FirewallLocal, descripcionAccion, resultado);
             MostrarResultadoAccion(resultado, descripcionAccion);
             // The refresh also sets the UI busy and then not busy in its own finally, so the
             // buttons may be enabled briefly before this method's finally runs.
@@ -259,7 +259,7 @@ public partial class DialogoFirewallLocal : Form
         {
             lblResumen.Text = "Error: " + ex.Message;
             lblResumen.ForeColor = EstiloVisual.Error;
-            RegistroLogVentana.Excepcion(VentanaLogUi.Firewall, ex, descripcionAccion);
+            RegistroLogVentana.Excepcion(VentanaLogUi.FirewallLocal, ex, descripcionAccion);
         }
         finally
         {
@@ -277,11 +277,11 @@ public partial class DialogoFirewallLocal : Form
                 lblResumen.Text = $"{char.ToUpper(descripcionAccion[0])}{descripcionAccion[1..]} aplicada.";
                 lblResumen.ForeColor = EstiloVisual.Ok;
                 break;
-            case GestorFirewallVpn.ResultadoReglaFirewall.YaExiste:
+            case GestorFirewallVpn.ResultadoReglaFirewall.YaExistia:
                 lblResumen.Text = "La regla ya estaba activa.";
                 lblResumen.ForeColor = EstiloVisual.Ok;
                 break;
-            case GestorFirewallVpn.ResultadoReglaFirewall.AplicadoRevisarAntivirus:
+            case GestorFirewallVpn.ResultadoReglaFirewall.AntivirusPosible:
                 MessageBox.Show(
                     "Operación aplicada en Windows.\n\n" +
                     "Si usa antivirus con firewall propio (Kaspersky, ESET, Avast…), añada excepción ICMP para wireguard.exe, interfaz RH_Hub o subred 10.50.1.0/24; " +
@@ -292,7 +292,7 @@ public partial class DialogoFirewallLocal : Form
                 lblResumen.Text = "Regla aplicada (revise antivirus si no funciona).";
                 lblResumen.ForeColor = EstiloVisual.Aviso;
                 break;
-            case GestorFirewallVpn.ResultadoReglaFirewall.SinPermisos:
+            case GestorFirewallVpn.ResultadoReglaFirewall.RequiereAdmin:
                 MessageBox.Show(
                     "Se requieren permisos de administrador.\n\nAcepte el UAC o ejecute ZalraRa como administrador.",
                     "ZalraRa",

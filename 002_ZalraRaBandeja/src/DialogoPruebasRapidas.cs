@@ -113,10 +113,10 @@ namespace ZalraRa.Bandeja
                     RegistroLogVentana.ResultadoPrueba(VentanaLogUi.PruebasRapidas, r.Nombre, r.Estado, r.Mensaje, r.Accion);
                 }
 
-                // A result that is neither Error nor Advertencia counts as neither, and an empty
+                // A result that is neither Error nor Aviso counts as neither, and an empty
                 // result list shows "Conectividad correcta".
                 var errores = resultados.Count(i => i.Estado == EstadoDiagnostico.Error);
-                var avisos = resultados.Count(i => i.Estado == EstadoDiagnostico.Advertencia);
+                var avisos = resultados.Count(i => i.Estado == EstadoDiagnostico.Aviso);
                 lblResumen.Text = errores > 0
                     ? $"{errores} error(es), {avisos} aviso(s)"
                     : avisos > 0
@@ -145,7 +145,7 @@ namespace ZalraRa.Bandeja
             estado switch
             {
                 EstadoDiagnostico.Ok => "OK",
-                EstadoDiagnostico.Advertencia => "Aviso",
+                EstadoDiagnostico.Aviso => "Aviso",
                 _ => "Error",
             };
     }

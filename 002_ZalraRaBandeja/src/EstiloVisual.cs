@@ -97,8 +97,8 @@ public static class EstiloVisual
         return estado switch
         {
             EstadoPrueba.Ok => "✓",
-            EstadoPrueba.Error => "✗",
-            EstadoPrueba.Pendiente => "…",
+            EstadoPrueba.Fallo => "✗",
+            EstadoPrueba.Probando => "…",
             _ => "—"
         };
     }
@@ -107,13 +107,13 @@ public static class EstiloVisual
     public static string TextoCeldaPing(PeerMonitoreo peer)
     {
         var icono = IconoPrueba(peer.Ping);
-        // Only the Ok case shows LatenciaMs; for Error and Pendiente the latency value is ignored,
+        // Only the Ok case shows LatenciaMs; for Fallo and Probando the latency value is ignored,
         // so a stale number from an earlier probe never appears.
         return peer.Ping switch
         {
             EstadoPrueba.Ok => $"{icono} {peer.LatenciaMs} ms",
-            EstadoPrueba.Error => $"{icono} Sin respuesta",
-            EstadoPrueba.Pendiente => $"{icono} …",
+            EstadoPrueba.Fallo => $"{icono} Sin respuesta",
+            EstadoPrueba.Probando => $"{icono} …",
             _ => icono
         };
     }
@@ -150,8 +150,8 @@ public static class EstiloVisual
             var estado = s.Estado switch
             {
                 EstadoPrueba.Ok => "OK",
-                EstadoPrueba.Error => string.IsNullOrWhiteSpace(s.DetalleError) ? "Fallo" : s.DetalleError,
-                EstadoPrueba.Pendiente => "Probando…",
+                EstadoPrueba.Fallo => string.IsNullOrWhiteSpace(s.DetalleError) ? "Fallo" : s.DetalleError,
+                EstadoPrueba.Probando => "Probando…",
                 _ => "Sin probar"
             };
             return $"{s.Etiqueta} ({s.Puerto}): {estado}";

@@ -12,33 +12,51 @@ namespace ZalraRa.Bandeja;
 
 public partial class FormPrincipal
 {
-    private void AbrirLogEnBlocDeNotas(string ruta)
+    private void MostrarVisorLog(string ruta)
     {
         // The path is checked against the log catalogue before opening, so only files that
         // catalogue accepts are ever passed to Notepad; a log deleted since the list was built
         // gives a short notice instead of an exception.
         if (!CatalogoLogsZalraRa.EsRutaPermitida(ruta) || !File.Exists(ruta))
         {
-            MostrarMensajeEstado("El log ya no existe.", TipoMensajeEstado.Aviso, false, persistir: false);
+            MostrarMensajeEstado("El log ya no existe.", TipoMensajeEstado.Aviso, false);
             return;
         }
 
         // Notepad is resolved from the system directory and the path goes through ArgumentList
         // with shell execution off, so spaces or quotes in the path reach the process as a single
         // argument and no file association is consulted.
-        Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "notepad.exe"))
+        try
         {
-            ArgumentList = { ruta },
-            UseShellExecute = false
-        });
+            Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "notepad.exe"))
+            {
+                ArgumentList = { ruta },
+                UseShellExecute = false
+            });
+        }
+        catch (Exception ex)
+        {
+            RegistroLogZalraRa.Aviso("Bandeja", "No se pudo abrir log: " + ex.Message);
+            MostrarMensajeEstado("No se pudo abrir el log.", TipoMensajeEstado.Error);
+        }
     }
 
-    private void AbrirCarpetaLogs() =>
-        Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"))
+    private void AbrirCarpetaLogs()
+    {
+        try
         {
-            ArgumentList = { CatalogoLogsZalraRa.Carpeta() },
-            UseShellExecute = false
-        });
+            Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"))
+            {
+                ArgumentList = { CatalogoLogsZalraRa.Carpeta() },
+                UseShellExecute = false
+            });
+        }
+        catch (Exception ex)
+        {
+            RegistroLogZalraRa.Aviso("Bandeja", "No se pudo abrir carpeta de logs: " + ex.Message);
+            MostrarMensajeEstado("No se pudo abrir la carpeta de logs.", TipoMensajeEstado.Error);
+        }
+    }
 
     private async void chkIniciarConWindows_CheckedChanged(object? sender, EventArgs e) =>
         await AlCambiarPreferenciasInicioAsync();
@@ -66,8 +84,7 @@ public partial class FormPrincipal
                 ? "Actualización automática de WireGuard activada."
                 : "Actualización automática de WireGuard desactivada.",
             TipoMensajeEstado.Info,
-            false,
-            persistir: false);
+            false);
     }
 
     private async void btnAplicarPermisos_Click(object? sender, EventArgs e) =>
@@ -282,7 +299,7 @@ public partial class FormPrincipal
         btnReinstalarWireGuard.Enabled = _sesionAdmin.EstaActiva && !listo;
         btnReinstalarWireGuard.Text = listo
             ? "WireGuard listo"
-            : items.Any(i => i.Nombre.StartsWith("WireGuard for") && i.Estado == EstadoDiagnostico.Problema)
+            : items.Any(i => i.Nombre.StartsWith("WireGuard for") && i.Estado == EstadoDiagnostico.Error)
                 ? "Reparar WireGuard (web oficial)…"
                 : "Instalar WireGuard (web oficial)…";
     }
@@ -308,14 +325,14 @@ public partial class FormPrincipal
         btnReinstalarWireGuard.Enabled = false;
         try
         {
-            var resultado = await GestorInstalacionWireGuard.ReinstalarWireGuardAsync(abrirPaginaOficial: true);
+            var resultado = await GestorInstalacionWireGuard.ReinstalarWireGuardAsync(permitirUac: true);
             // Restart confirmation runs again after reinstalling so the status refresh below sees
             // any pending restart.
             GestorInstalacionWireGuard.ConfirmarReinicioWireGuardSiAplica();
             ActualizarEstadoWireGuardEnUi();
             switch (resultado)
             {
-                case ResultadoInstalacionWireGuard.YaListo:
+                case ResultadoInstalacionWireGuard.YaInstalado:
                 case ResultadoInstalacionWireGuard.Instalado:
                     MessageBox.Show(
                         GestorTunelWireGuard.WintunDisponible()
@@ -323,7 +340,7 @@ public partial class FormPrincipal
                             : "WireGuard detectado. Reinicie Windows si la VPN aún no conecta (carga Wintun).",
                         "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     break;
-                case ResultadoInstalacionWireGuard.RequiereReinicio:
+                case ResultadoInstalacionWireGuard.ReinicioRequerido:
                     MessageBox.Show(
                         "WireGuard instalado.\n\nReinicie Windows para activar Wintun y luego conecte la red.",
                         "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -367,11 +384,10 @@ public partial class FormPrincipal
             GestorTunelWireGuard.AsegurarServicioWireGuard();
             GestorInstalacionWireGuard.ConfigurarGuiWireGuardSiInstalado();
             if (silencioso)
-                GestorInstalacionWireGuard.DespertarGuiEnBandeja(mostrarVentana: false);
+                GestorInstalacionWireGuard.DespertarGuiEnBandeja(permitirUac: false);
             else if (!GestorInstalacionWireGuard.WireGuardGuiEnEjecucion())
                 GestorInstalacionWireGuard.DespertarGuiWireGuardComoAdmin(
-                    mostrarVentana: true,
-                    respetarSaltoInstalador: false);
+                    permitirUac: true);
             return;
         }
 
@@ -379,11 +395,10 @@ public partial class FormPrincipal
         {
             // CLI presente pero Wintun pendiente: despertar en bandeja.
             if (silencioso)
-                GestorInstalacionWireGuard.DespertarGuiEnBandeja(mostrarVentana: false);
+                GestorInstalacionWireGuard.DespertarGuiEnBandeja(permitirUac: false);
             else
                 GestorInstalacionWireGuard.AsegurarWireGuardDespierto(
-                    mostrarVentana: true,
-                    respetarSaltoInstalador: false);
+                    permitirUac: true);
             return;
         }
 
@@ -427,19 +442,19 @@ public partial class FormPrincipal
         try
         {
             var resultado = await GestorInstalacionWireGuard.AsegurarInstaladoAsync(
-                mostrarMensajes: false);
+                permitirUac: true);
             switch (resultado)
             {
-                case ResultadoInstalacionWireGuard.YaListo:
+                case ResultadoInstalacionWireGuard.YaInstalado:
                 case ResultadoInstalacionWireGuard.Instalado:
                     GestorTunelWireGuard.AsegurarServicioWireGuard();
                     break;
-                case ResultadoInstalacionWireGuard.RequiereReinicio:
+                case ResultadoInstalacionWireGuard.ReinicioRequerido:
                     MessageBox.Show(
                         "WireGuard se instaló correctamente. Reinicia Windows para que la red virtual funcione.",
                         "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     break;
-                case ResultadoInstalacionWireGuard.NecesitaElevacion:
+                case ResultadoInstalacionWireGuard.CanceladoUac:
                     MessageBox.Show(
                         "Se necesita WireGuard for Windows (Wintun). Acepta el permiso de administrador o descárgalo desde:\r\n"
                             + "https://actualizaciones.example/ZalraRa/",
@@ -483,20 +498,20 @@ public partial class FormPrincipal
 
     /// <summary>
     /// Must stay the inverse of ModoPermisosDesdeCombo; any unknown mode or index maps to position
-    /// 0, which is Estricto.
+    /// 0, which is Predeterminado.
     /// </summary>
     private static int IndiceComboModoPermisos(ModoPermisosProgramData modo) => modo switch
     {
-        ModoPermisosProgramData.CompatibleServicioLocal => 1,
-        ModoPermisosProgramData.AmpliadoStandard => 2,
+        ModoPermisosProgramData.Usuarios => 1,
+        ModoPermisosProgramData.Everyone => 2,
         _ => 0,
     };
 
     private static ModoPermisosProgramData ModoPermisosDesdeCombo(int indice) => indice switch
     {
-        1 => ModoPermisosProgramData.CompatibleServicioLocal,
-        2 => ModoPermisosProgramData.AmpliadoStandard,
-        _ => ModoPermisosProgramData.Estricto,
+        1 => ModoPermisosProgramData.Usuarios,
+        2 => ModoPermisosProgramData.Everyone,
+        _ => ModoPermisosProgramData.Predeterminado,
     };
 
     private void AlCambiarModoPermisosEnUi()
@@ -525,9 +540,9 @@ public partial class FormPrincipal
             var rutaBandeja = Application.ExecutablePath;
             var okPermisos = await Task.Run(() =>
             {
-                // Strict mode only checks write access to ProgramData and does not change any
+                // Predeterminado only checks write access to ProgramData and does not change any
                 // ACLs; the other modes apply permissions on the tray executable's folder.
-                if (modo == ModoPermisosProgramData.Estricto)
+                if (modo == ModoPermisosProgramData.Predeterminado)
                     return GestorPermisosProgramData.VerificarEscrituraProgramData();
                 var dirBandeja = Path.GetDirectoryName(rutaBandeja);
                 return GestorAprovisionamientoServicio.AplicarPermisos(modo, dirBandeja);
@@ -585,12 +600,12 @@ public partial class FormPrincipal
 
         _gestor.GuardarPreferenciasInicio(
             chkIniciarConWindows.Checked,
-            persistenciaInicioElegidaPorUsuario: true,
+            _gestor.Configuracion.IniciarMinimizado,
             chkServicioPersistente.Checked,
-            servicioPersistenteElegidoPorUsuario: true);
-        // Minimized start is tied to the inverse of the checkbox: launching with Windows starts
-        // minimized, and when launch is off the minimized flag is cleared.
-        _gestor.GuardarInicioWindows(chkIniciarConWindows.Checked, iniciarMinimizado: !chkIniciarConWindows.Checked);
+            _gestor.Configuracion.ReconexionAutomatica);
+        // Unticking the box records that the user turned launch with Windows off, so the
+        // automatic default does not switch it back on.
+        _gestor.GuardarInicioWindows(chkIniciarConWindows.Checked, desactivadoPorUsuario: !chkIniciarConWindows.Checked);
         await AplicarPersistenciaSistemaAsync(silencioso: false);
     }
 
@@ -633,10 +648,10 @@ public partial class FormPrincipal
 
         if (cfg.ServicioPersistente)
         {
-            // Installation is synchronous, and failure is reported, only on an interactive call
-            // before installation security has been completed.
+            // UAC is allowed, and failure is reported, only on an interactive call before
+            // installation security has been completed.
             if (!GestorServicioWindows.AsegurarSiHabilitado(
-                    true, ejecutable, instalarSincrono: !silencioso && !cfg.SeguridadInstalacionCompleta,
+                    true, ejecutable, permitirUac: !silencioso && !cfg.SeguridadInstalacionCompleta,
                     cfg.ModoPermisos)
                 && !silencioso && !cfg.SeguridadInstalacionCompleta)
             {

@@ -179,12 +179,12 @@ public partial class FormPrincipal : Form
         {
             // Start is hidden while running and disabled, not hidden, when the service is not
             // installed, so the Install item becomes the one to use.
-            _itemServicioArrancar.Visible = estado != EstadoServicioPersistente.Ejecutando;
+            _itemServicioArrancar.Visible = estado != EstadoServicioPersistente.EnEjecucion;
             _itemServicioArrancar.Enabled = estado != EstadoServicioPersistente.NoInstalado;
         }
 
         if (_itemServicioDetener != null)
-            _itemServicioDetener.Visible = estado == EstadoServicioPersistente.Ejecutando;
+            _itemServicioDetener.Visible = estado == EstadoServicioPersistente.EnEjecucion;
 
         if (_itemServicioInstalar != null)
         {
@@ -245,7 +245,7 @@ public partial class FormPrincipal : Form
     private async Task ArrancarServicioDesdeBandejaAsync()
     {
         MostrarGloboBandeja("ZalraRa", "Arrancando ZalraRaServicio…");
-        var ok = await Task.Run(() => GestorServicioWindows.Iniciar(elevarSiHaceFalta: true));
+        var ok = await Task.Run(() => GestorServicioWindows.Iniciar(permitirUac: true));
         ActualizarSemaforoServicioBandeja();
         if (ok)
         {
@@ -270,7 +270,7 @@ public partial class FormPrincipal : Form
             return;
 
         MostrarGloboBandeja("ZalraRa", "Deteniendo ZalraRaServicio…");
-        var ok = await Task.Run(() => GestorServicioWindows.Parar(elevarSiHaceFalta: true));
+        var ok = await Task.Run(() => GestorServicioWindows.Parar(permitirUac: true));
         ActualizarSemaforoServicioBandeja();
         MostrarGloboBandeja("ZalraRa", ok ? "ZalraRaServicio detenido." : "No se pudo detener (¿admin?).");
     }
@@ -333,7 +333,7 @@ public partial class FormPrincipal : Form
         // A false result covers both a cancelled UAC prompt and a failed install; the balloon
         // cannot tell the two apart.
         var ok = await Task.Run(() => GestorServicioWindows.InstalarDesdeBandeja(
-            rutaBandejaEjecutable: Application.ExecutablePath,
+            Application.ExecutablePath,
             modoPermisos: _gestor.Configuracion.ModoPermisos));
         ActualizarSemaforoServicioBandeja();
         if (ok)
@@ -523,7 +523,7 @@ public partial class FormPrincipal : Form
         try
         {
             await RefrescarListaEquiposTrasCambioAsync();
-            MostrarMensajeEstado("Estación creada.", TipoMensajeEstado.Ok, enMonitoreo: false);
+            MostrarMensajeEstado("Estación creada.", TipoMensajeEstado.Ok);
         }
         catch (Exception ex) when (EsErrorNoAutorizado(ex))
         {
@@ -535,7 +535,7 @@ public partial class FormPrincipal : Form
     {
         if (dgvRedes.SelectedRows.Count == 0)
         {
-            MostrarMensajeEstado("Selecciona una estación de la lista.", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("Selecciona una estación de la lista.", TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -547,8 +547,7 @@ public partial class FormPrincipal : Form
         {
             MostrarMensajeEstado(
                 "Selecciona una estación del inventario hub.",
-                TipoMensajeEstado.Aviso,
-                enMonitoreo: false);
+                TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -561,7 +560,7 @@ public partial class FormPrincipal : Form
     {
         if (dgvRedes.SelectedRows.Count == 0)
         {
-            MostrarMensajeEstado("Selecciona una estación de la lista.", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("Selecciona una estación de la lista.", TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -569,7 +568,7 @@ public partial class FormPrincipal : Form
         var peer = _monitor.Peers.FirstOrDefault(p => p.Id == estacionId);
         if (string.IsNullOrEmpty(estacionId) || peer is not { EsInventarioHub: true })
         {
-            MostrarMensajeEstado("Selecciona una estación del inventario hub.", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("Selecciona una estación del inventario hub.", TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -583,7 +582,7 @@ public partial class FormPrincipal : Form
         // Checked again after the dialog closes, before any call to the hub.
         if (!UtilidadesNombrePeer.EsAliasValido(alias))
         {
-            MostrarMensajeEstado("Alias inválido: evita paréntesis y barras (máx. 40 caracteres).", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("Alias inválido: evita paréntesis y barras (máx. 40 caracteres).", TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -594,7 +593,7 @@ public partial class FormPrincipal : Form
             if (peer.EsPropio)
                 _gestor.GuardarAliasEquipo(alias);
             await RefrescarListaEquiposTrasCambioAsync();
-            MostrarMensajeEstado("Alias actualizado.", TipoMensajeEstado.Ok, enMonitoreo: false);
+            MostrarMensajeEstado("Alias actualizado.", TipoMensajeEstado.Ok);
         }
         catch (Exception ex) when (EsErrorNoAutorizado(ex))
         {
@@ -602,7 +601,7 @@ public partial class FormPrincipal : Form
         }
         catch (Exception ex)
         {
-            MostrarMensajeEstado("Error al guardar alias: " + ex.Message, TipoMensajeEstado.Error, enMonitoreo: false);
+            MostrarMensajeEstado("Error al guardar alias: " + ex.Message, TipoMensajeEstado.Error);
         }
     }
 
@@ -610,7 +609,7 @@ public partial class FormPrincipal : Form
     {
         if (dgvRedes.SelectedRows.Count == 0)
         {
-            MostrarMensajeEstado("Selecciona una estación de la lista.", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("Selecciona una estación de la lista.", TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -618,14 +617,14 @@ public partial class FormPrincipal : Form
         var peer = _monitor.Peers.FirstOrDefault(p => p.Id == estacionId);
         if (string.IsNullOrEmpty(estacionId) || peer is not { EsInventarioHub: true })
         {
-            MostrarMensajeEstado("Selecciona una estación del inventario hub.", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("Selecciona una estación del inventario hub.", TipoMensajeEstado.Aviso);
             return;
         }
 
         // This PC's own station can never be deleted from the panel.
         if (peer.EsPropio)
         {
-            MostrarMensajeEstado("No puedes eliminar esta estación (es tu propio PC).", TipoMensajeEstado.Aviso, enMonitoreo: false);
+            MostrarMensajeEstado("No puedes eliminar esta estación (es tu propio PC).", TipoMensajeEstado.Aviso);
             return;
         }
 
@@ -645,7 +644,7 @@ public partial class FormPrincipal : Form
             AlmacenConfEstacionesHub.Eliminar(estacionId);
             RegistroLogZalraRa.Info("Hub", "Estación eliminada " + peer.Nombre);
             await RefrescarListaEquiposTrasCambioAsync();
-            MostrarMensajeEstado("Estación eliminada.", TipoMensajeEstado.Ok, enMonitoreo: false);
+            MostrarMensajeEstado("Estación eliminada.", TipoMensajeEstado.Ok);
         }
         catch (Exception ex) when (EsErrorNoAutorizado(ex))
         {
@@ -653,7 +652,7 @@ public partial class FormPrincipal : Form
         }
         catch (Exception ex)
         {
-            MostrarMensajeEstado("Error al eliminar: " + ex.Message, TipoMensajeEstado.Error, enMonitoreo: false);
+            MostrarMensajeEstado("Error al eliminar: " + ex.Message, TipoMensajeEstado.Error);
         }
     }
 

@@ -1,9 +1,6 @@
 using System.ComponentModel;
-using ZalraRa.Bandeja.Servicios;
-using ZalraRa.Nucleo.Enumeraciones;
 using ZalraRa.Nucleo.Modelos;
 using ZalraRa.Nucleo.Servicios;
-using ZalraRa.Nucleo.WinApi;
 
 namespace ZalraRa.Bandeja;
 
@@ -175,16 +172,16 @@ public partial class FormPrincipal : Form
                 // there is none.
                 mensaje = estado switch
                 {
-                    EstadoActualizacion.InstalandoActivo => "Instalando actualización. La aplicación se reiniciará…",
+                    EstadoActualizacion.ActualizacionAplicada => "Instalando actualización. La aplicación se reiniciará…",
                     EstadoActualizacion.InstalacionPendiente => "Instalación en curso. El servicio aplicará la actualización.",
-                    EstadoActualizacion.ReintentoPospuesto => "Reintento automático pospuesto tras varios fallos. Use «Actualizar…».",
-                    EstadoActualizacion.FallidoActivo => GestorActualizaciones.ObtenerUltimoErrorActualizacion()
+                    EstadoActualizacion.BackoffPospuesto => "Reintento automático pospuesto tras varios fallos. Use «Actualizar…».",
+                    EstadoActualizacion.Error => GestorActualizaciones.ObtenerUltimoErrorActualizacion()
                                                          ?? "No se pudo descargar o iniciar el instalador.",
                     _ => ""
                 };
             }
 
-            if (estado == EstadoActualizacion.InstalandoActivo)
+            if (estado == EstadoActualizacion.ActualizacionAplicada)
             {
                 ActualizarEtiquetaActualizaciones("instalando…");
                 ActualizarTooltipActualizacion($"Instalando v{manifiesto.Version}…");
@@ -197,8 +194,8 @@ public partial class FormPrincipal : Form
             var textoEstado = estado switch
             {
                 EstadoActualizacion.InstalacionPendiente => "instalación en curso…",
-                EstadoActualizacion.ReintentoPospuesto => "reintento automático pospuesto",
-                EstadoActualizacion.FallidoActivo => "error al instalar",
+                EstadoActualizacion.BackoffPospuesto => "reintento automático pospuesto",
+                EstadoActualizacion.Error => "error al instalar",
                 _ => $"disponible v{manifiesto.Version}"
             };
 
@@ -211,11 +208,11 @@ public partial class FormPrincipal : Form
                 ActualizarTooltipActualizacion($"Instalación v{manifiesto.Version} en curso…");
                 RegistroLogZalraRa.Marca("Actualizacion", "Instalación pendiente — bandeja continúa sin cerrar");
             }
-            else if (estado == EstadoActualizacion.FallidoActivo && !string.IsNullOrWhiteSpace(mensaje))
+            else if (estado == EstadoActualizacion.Error && !string.IsNullOrWhiteSpace(mensaje))
             {
                 ActualizarTooltipActualizacion(mensaje);
             }
-            else if (estado == EstadoActualizacion.ReintentoPospuesto)
+            else if (estado == EstadoActualizacion.BackoffPospuesto)
             {
                 ActualizarTooltipActualizacion("Reintento automático pospuesto");
             }
@@ -609,9 +606,9 @@ public partial class FormPrincipal : Form
 
     private void NotificarSesionCoordinadorExpirada()
     {
-        // Only the coordinator token is dropped (cerrarSesionUsuario: false). The admin unlock
+        // Only the coordinator token is dropped; stored credentials are kept. The admin unlock
         // remains, so the user can sign in again from Equipos.
-        _gestor.LimpiarSesion(cerrarSesionUsuario: false);
+        _gestor.LimpiarSesion();
         ActualizarCredencialesCoordinadorEnUi();
         ActualizarUiSesionCoordinador();
         AplicarBloqueoPestanasPorSesionCoordinador();
@@ -626,7 +623,7 @@ public partial class FormPrincipal : Form
     {
         // False means a refresh was already in progress. The data is saved and the list updates
         // when that refresh ends.
-        if (await _monitor.RefrescarAhoraAsync(forzarConexion: false))
+        if (await _monitor.RefrescarAhoraAsync())
         {
             return;
         }
@@ -857,7 +854,7 @@ public partial class FormPrincipal : Form
 
     private void CerrarSesionCoordinador()
     {
-        _gestor.LimpiarSesion(cerrarSesionUsuario: false);
+        _gestor.LimpiarSesion();
         _monitor.Detener();
         dgvRedes.Rows.Clear();
         txtClave.Text = "";

@@ -168,7 +168,7 @@ public partial class FormPrincipal : Form
             }
             else
             {
-                await _gestor.ConectarHubAsync(solicitarElevacion: true);
+                await _gestor.ConectarHubAsync(permitirElevacionUac: true);
                 ActualizarListaLocal();
                 await IniciarMonitorSiAplicaAsync();
                 MostrarMensajeEstado("Hub VPN conectado.", TipoMensajeEstado.Ok, globo: true);
@@ -565,10 +565,10 @@ public partial class FormPrincipal : Form
         var svc = servicio ?? GestorServicioWindows.ConsultarEstado();
         var estadoTunel = red switch
         {
-            EstadoBandeja.Operativa => "Red VPN activa — servicios OK",
-            EstadoBandeja.ActivaSinPeers => "Red VPN activa — peers en línea",
-            EstadoBandeja.TunnelActivo => "Túnel VPN activo",
-            EstadoBandeja.TunnelCaido => "Túnel detenido — reconectar",
+            EstadoBandeja.Alcanzable => "Red VPN activa — servicios OK",
+            EstadoBandeja.PeersEnLinea => "Red VPN activa — peers en línea",
+            EstadoBandeja.TunelActivo => "Túnel VPN activo",
+            EstadoBandeja.TunelDetenido => "Túnel detenido — reconectar",
             EstadoBandeja.TunnelSanoInvisible => "Latidos sin VPN completa",
             EstadoBandeja.Error => "Error de conexión",
             _ => "Sin conexión VPN"
@@ -581,7 +581,7 @@ public partial class FormPrincipal : Form
     {
         // TunnelSanoInvisible still counts as connected for the badge, even though the header
         // reports it as heartbeats without a full VPN.
-        var activo = estado is EstadoBandeja.TunnelActivo or EstadoBandeja.Operativa or EstadoBandeja.ActivaSinPeers or EstadoBandeja.TunnelSanoInvisible;
+        var activo = estado is EstadoBandeja.TunelActivo or EstadoBandeja.Alcanzable or EstadoBandeja.PeersEnLinea or EstadoBandeja.TunnelSanoInvisible;
         lblBadgeConexion.Text = activo ? "Conectado" : "Desconectado";
         lblBadgeConexion.BackColor = activo ? EstiloVisual.Ok : EstiloVisual.Error;
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using ZalraRa.Nucleo.Configuracion;
 using ZalraRa.Nucleo.Modelos;
 using ZalraRa.Nucleo.Servicios;
 

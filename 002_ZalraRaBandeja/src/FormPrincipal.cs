@@ -33,7 +33,7 @@ public partial class FormPrincipal : Form
     private ToolStripMenuItem? _itemServicioDetener;
     private ToolStripMenuItem? _itemServicioInstalar;
     private ToolStripMenuItem? _itemRepararInicioWindows;
-    private EstadoBandeja? _ultimoEstadoBandeja;
+    private EstadoBandeja _ultimoEstadoBandeja;
     private Label? _lblEstadoActualizacion;
     private Button? _btnActualizar;
     private DateTime? _ultimoIntentoArranqueServicioUtc;
@@ -41,7 +41,7 @@ public partial class FormPrincipal : Form
     private bool _actualizacionEnCurso;
     private string? _textoTooltipActualizacionOverride;
     private int _generacionRefrescoMenuBandeja;
-    private EstadoServicioPersistente? _cacheEstadoServicioMenu;
+    private EstadoServicioPersistente _cacheEstadoServicioMenu;
     private bool _cacheInicioWindowsCompleto;
     private readonly List<string> _lineasMarcaConsola = new();
     private const int MaxLineasMarcaConsola = 40;
@@ -502,7 +502,7 @@ public partial class FormPrincipal : Form
                 actualizado
                     ? $"WireGuard actualizado de {partes[1]} a {partes[2]}."
                     : "No se pudo actualizar WireGuard (sigue " + partes[2] + "). Ver log.",
-                actualizado ? TipoMensajeEstado.Exito : TipoMensajeEstado.Error,
+                actualizado ? TipoMensajeEstado.Ok : TipoMensajeEstado.Error,
                 true,
                 false);
         }
@@ -715,14 +715,7 @@ public partial class FormPrincipal : Form
             menu.Items.Add(item);
         }
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Abrir carpeta de logs", null, (_, _) =>
-        {
-            string carpeta = RegistroLogZalraRa.CarpetaLogs();
-            // The folder is created first so the shell opens it even before any log has been
-            // written.
-            _ = Directory.CreateDirectory(carpeta);
-            _ = Process.Start(new ProcessStartInfo { FileName = carpeta, UseShellExecute = true });
-        });
+        menu.Items.Add("Abrir carpeta de logs", null, (_, _) => AbrirCarpetaLogs());
         menu.Show(btnLogs, new Point(0, btnLogs.Height));
     }
 }

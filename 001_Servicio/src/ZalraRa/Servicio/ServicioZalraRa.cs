@@ -62,7 +62,7 @@ public class ServicioZalraRa : BackgroundService
         GestorInicioWindows.EliminarTareaVigilanciaTunelHubLegacy();
         try
         {
-            await GestorInstalacionWireGuard.AsegurarInstaladoAsync(verbose: false, stoppingToken);
+            await GestorInstalacionWireGuard.AsegurarInstaladoAsync(permitirUac: false, stoppingToken);
         }
         catch (Exception ex)
         {
@@ -83,7 +83,7 @@ public class ServicioZalraRa : BackgroundService
         {
             await _gestor.ReconectarElegiblesAsync();
             // Autoreparación al arranque: corre la escalera completa en modo silencioso.
-            await GestorAutoreparacionTunel.EjecutarAsync(_gestor, ModoAutoreparacion.Completo, silencioso: true, intentarElevar: !GestorTunelElevado.EjecutandoComoServicioWindows());
+            await GestorAutoreparacionTunel.EjecutarAsync(_gestor, ModoAutoreparacion.Automatico, permitirUacUsuario: !GestorTunelElevado.EjecutandoComoServicioWindows());
             // Set only after the startup ladder finishes, so a failed startup repair leaves the
             // field at MinValue and the first cycle runs the ladder again.
             _ultimaAutoreparacionUtc = DateTime.UtcNow;
@@ -301,8 +301,8 @@ public class ServicioZalraRa : BackgroundService
         {
             RegistroLogZalraRa.Info("Autoreparacion",
                 $"Escalera programada (tiempo={porTiempo} fallos={GestorAutoreparacionTunel.FallosReconexionConsecutivos})");
-            await GestorAutoreparacionTunel.EjecutarAsync(_gestor, ModoAutoreparacion.Completo, silencioso: true,
-                intentarElevar: !GestorTunelElevado.EjecutandoComoServicioWindows());
+            await GestorAutoreparacionTunel.EjecutarAsync(_gestor, ModoAutoreparacion.Automatico,
+                permitirUacUsuario: !GestorTunelElevado.EjecutandoComoServicioWindows());
             // The start time of this run is recorded, not the end time, so a long ladder brings
             // the next scheduled run closer. After a failure the field is not updated, so the
             // ladder is retried on the next cycle.
