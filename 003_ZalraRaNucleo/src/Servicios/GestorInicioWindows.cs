@@ -131,9 +131,9 @@ public static class GestorInicioWindows
     public static bool Configurar(
         bool habilitar,
         string rutaBandeja,
-        bool ejecutarAhora = false,
+        bool? minimizado = null,
         string? usuarioLogon = null,
-        bool? minimizado = null)
+        bool ejecutarAhora = false)
     {
         bool min = false;
         try

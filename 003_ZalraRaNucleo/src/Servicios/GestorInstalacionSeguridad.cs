@@ -50,7 +50,7 @@ public static class GestorInstalacionSeguridad
         GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(publicarEvento: false);
 
         MarcarConfigPostInstalacion(modo, rutaBandeja);
-        GestorInicioWindows.Configurar(true, rutaBandeja, ejecutarAhora: true, usuarioLogon);
+        GestorInicioWindows.Configurar(true, rutaBandeja, ejecutarAhora: true, usuarioLogon: usuarioLogon);
         GestorInstalacionElevada.AsegurarTareaActualizador(Path.Combine(rutaApp, "actualizar-silencioso.cmd"));
         GestorInstalacionElevada.LimpiarColaTrasSetupExitoso();
         RegistroLogZalraRa.Info("Instalacion", $"Inicio Windows configurado para {usuarioLogon ?? "sesión activa"}");
