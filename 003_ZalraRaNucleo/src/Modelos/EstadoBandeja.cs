@@ -14,6 +14,8 @@ public enum EstadoBandeja
     /// <summary>Túnel y peer OK, pero algún servicio (p. ej. MySQL) devolvió error; el túnel sigue operativo.</summary>
     Parcial,
     Error,
+    /// <summary>Peers vistos solo por el latido del coordinador, sin ping por el túnel (último para no mover los valores).</summary>
+    LatidoSinTunel,
 }
 
 public enum EstadoPrueba

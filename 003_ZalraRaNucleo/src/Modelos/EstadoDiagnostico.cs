@@ -15,6 +15,8 @@ public enum ModoPermisosProgramData
     Predeterminado,
     Usuarios,
     Everyone,
+    /// <summary>Sin cambio de ACL: la reparación de permisos se omite (último, porque config.json guarda el número).</summary>
+    Ninguno,
 }
 
 public enum TipoServicioEstacion

@@ -127,7 +127,7 @@ namespace ZalraRa.Nucleo.Modelos
         public string SshVpsUsuario { get; set; } = "";
         /// <summary>
         /// Controla el acceso a funciones de administración dentro del programa.
-        /// <see cref="ModoPermisosProgramData.SoloAdministrador"/> mantiene el comportamiento actual y
+        /// <see cref="ModoPermisosProgramData.Predeterminado"/> mantiene el comportamiento actual y
         /// <see cref="ModoPermisosProgramData.Usuarios"/> permite tareas normales para usuarios estándar.
         /// </summary>
         [JsonPropertyName("modoPermisos")]

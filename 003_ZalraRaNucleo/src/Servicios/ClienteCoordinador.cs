@@ -57,8 +57,8 @@ public class ClienteCoordinador : IDisposable
             new SolicitudOtpSolicitar { Email = email.Trim() });
 
         // A 429 response gets a readable message before the generic status check runs.
-        if (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
-            throw new HttpRequestException("Espere un minuto antes de solicitar otro código.", null,
+        if (resp.StatusCode == (System.Net.HttpStatusCode)429)
+            throw new ExcepcionHttpCoordinador("Espere un minuto antes de solicitar otro código.", null,
                 resp.StatusCode);
 
         if (!resp.IsSuccessStatusCode && resp.StatusCode != System.Net.HttpStatusCode.Accepted)
@@ -82,8 +82,8 @@ public class ClienteCoordinador : IDisposable
         if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             return "";
 
-        if (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
-            throw new HttpRequestException("Demasiados intentos; solicite un código nuevo.", null,
+        if (resp.StatusCode == (System.Net.HttpStatusCode)429)
+            throw new ExcepcionHttpCoordinador("Demasiados intentos; solicite un código nuevo.", null,
                 resp.StatusCode);
 
         if (!resp.IsSuccessStatusCode)
@@ -125,7 +125,7 @@ public class ClienteCoordinador : IDisposable
         {
             string err = await resp.Content.ReadAsStringAsync();
             RegistroLogZalraRa.Error("Coordinador", $"POST hub/estaciones → {(int)resp.StatusCode} {err}");
-            resp.EnsureSuccessStatusCode();
+            VerificarExitoHttp(resp);
         }
 
         return await resp.Content.ReadFromJsonAsync<RespuestaAltaEstacionHub>(_json);
@@ -145,7 +145,7 @@ public class ClienteCoordinador : IDisposable
     public async Task<RespuestaRegistrarVpsHub?> RegistrarEstacionEnVpsAsync(string id)
     {
         var resp = await _http.PostAsync($"api/v1/hub/estaciones/{id}/registrar-vps", null);
-        resp.EnsureSuccessStatusCode();
+        VerificarExitoHttp(resp);
         return await resp.Content.ReadFromJsonAsync<RespuestaRegistrarVpsHub>(_json);
     }
 
@@ -153,7 +153,7 @@ public class ClienteCoordinador : IDisposable
     {
         var resp = await _http.PatchAsJsonAsync($"api/v1/hub/estaciones/{id}",
             new SolicitudActualizarAliasEstacionHub { Alias = alias });
-        resp.EnsureSuccessStatusCode();
+        VerificarExitoHttp(resp);
         return await resp.Content.ReadFromJsonAsync<EstacionHub>(_json);
     }
 
@@ -164,8 +164,10 @@ public class ClienteCoordinador : IDisposable
         var query = incluirCredenciales
             ? $"api/v1/hub/estaciones/{estacionId}/servicios?incluir_credenciales=1"
             : $"api/v1/hub/estaciones/{estacionId}/servicios";
-        // GetFromJsonAsync throws on a non-success status, and nothing is logged here.
-        return await _http.GetFromJsonAsync<List<ServicioEstacionHub>>(query, _json) ?? [];
+        // A non-success status throws through VerificarExitoHttp, and nothing is logged here.
+        var resp = await _http.GetAsync(query);
+        VerificarExitoHttp(resp);
+        return await resp.Content.ReadFromJsonAsync<List<ServicioEstacionHub>>(_json) ?? [];
     }
 
     public async Task<List<ServicioEstacionHub>> GuardarServiciosEstacionAsync(string estacionId,
@@ -177,7 +179,7 @@ public class ClienteCoordinador : IDisposable
         {
             string err = await resp.Content.ReadAsStringAsync();
             RegistroLogZalraRa.Error("Coordinador", $"PUT servicios → {(int)resp.StatusCode} {err}");
-            resp.EnsureSuccessStatusCode();
+            VerificarExitoHttp(resp);
         }
 
         return await resp.Content.ReadFromJsonAsync<List<ServicioEstacionHub>>(_json) ?? [];
@@ -186,17 +188,36 @@ public class ClienteCoordinador : IDisposable
     public void Dispose() => _http.Dispose();
 
     /// <summary>
-    /// Builds the same kind of HttpRequestException as EnsureSuccessStatusCode, keeping StatusCode
-    /// so callers can branch on it.
+    /// Builds the same kind of exception as EnsureSuccessStatusCode, keeping the status code
+    /// (ExcepcionHttpCoordinador) so callers can branch on it.
     /// </summary>
     private static void VerificarExitoHttp(HttpResponseMessage resp)
     {
         if (resp.IsSuccessStatusCode)
             return;
 
-        throw new HttpRequestException(
+        throw new ExcepcionHttpCoordinador(
             $"Response status code does not indicate success: {(int)resp.StatusCode} ({resp.ReasonPhrase}).",
             null,
             resp.StatusCode);
+    }
+}
+
+/// <summary>
+/// HttpRequestException carrying the HTTP status code: net48's HttpRequestException has neither the
+/// (message, inner, statusCode) constructor nor StatusCode.
+/// </summary>
+public sealed class ExcepcionHttpCoordinador(string mensaje, Exception? interna, System.Net.HttpStatusCode codigo)
+    : HttpRequestException(mensaje, interna)
+{
+    public System.Net.HttpStatusCode? StatusCode { get; } = codigo;
+}
+
+/// <summary>Gives every HttpRequestException the StatusCode that newer .NET declares (null unless an ExcepcionHttpCoordinador).</summary>
+public static class ExtensionesHttpRequestException
+{
+    extension(HttpRequestException ex)
+    {
+        public System.Net.HttpStatusCode? StatusCode => (ex as ExcepcionHttpCoordinador)?.StatusCode;
     }
 }

@@ -509,9 +509,9 @@ public sealed class GestorActualizaciones
                     $"Tamaño HTTP ({tamanoHttp}) difiere del manifiesto ({manifiesto.TamanoInstaladorBytes})");
             }
 
-            await using var stream = await response.Content.ReadAsStreamAsync(cancelacion)
+            using var stream = await response.Content.ReadAsStreamAsync(cancelacion)
                 .ConfigureAwait(false);
-            await using var archivo = File.Create(parcial);
+            using var archivo = File.Create(parcial);
             var buffer = new byte[81920];
             long recibidos = 0;
             var ultimoReporteUtc = DateTime.MinValue;

@@ -145,13 +145,13 @@ public static class GestorAutoreparacionElevada
         }
         else if (accion == AccionFirewallIcmp)
         {
-            GestorFirewallVpn.ResultadoReglaFirewall regla = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(aplicar: false);
+            GestorFirewallVpn.ResultadoReglaFirewall regla = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(permitirElevacionUac: false);
             exito = regla == GestorFirewallVpn.ResultadoReglaFirewall.Ok || regla == GestorFirewallVpn.ResultadoReglaFirewall.YaExistia;
             mensaje = $"Firewall ICMP: {regla}";
         }
         else if (accion == AccionInstalarWireGuard)
         {
-            ResultadoInstalacionWireGuard instalacion = await GestorInstalacionWireGuard.AsegurarInstaladoAsync(aplicar: false);
+            ResultadoInstalacionWireGuard instalacion = await GestorInstalacionWireGuard.AsegurarInstaladoAsync(permitirUac: false);
             exito = instalacion == ResultadoInstalacionWireGuard.YaInstalado || instalacion == ResultadoInstalacionWireGuard.Instalado;
             mensaje = $"WireGuard: {instalacion}";
         }
@@ -197,13 +197,13 @@ public static class GestorAutoreparacionElevada
         {
             if (accion == AccionFirewallIcmp)
             {
-                GestorFirewallVpn.ResultadoReglaFirewall regla = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(aplicar: true);
+                GestorFirewallVpn.ResultadoReglaFirewall regla = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(permitirElevacionUac: true);
                 exito = regla == GestorFirewallVpn.ResultadoReglaFirewall.Ok || regla == GestorFirewallVpn.ResultadoReglaFirewall.YaExistia;
                 mensaje = $"Firewall ICMP: {regla}";
             }
             else if (accion == AccionInstalarWireGuard)
             {
-                ResultadoInstalacionWireGuard instalacion = GestorInstalacionWireGuard.AsegurarInstaladoAsync(aplicar: true).GetAwaiter().GetResult();
+                ResultadoInstalacionWireGuard instalacion = GestorInstalacionWireGuard.AsegurarInstaladoAsync(permitirUac: true).GetAwaiter().GetResult();
                 exito = instalacion == ResultadoInstalacionWireGuard.YaInstalado || instalacion == ResultadoInstalacionWireGuard.Instalado;
                 mensaje = $"WireGuard: {instalacion}";
             }

@@ -101,7 +101,7 @@ public static class GestorAutoreparacionTunel
 
         if (GestorTunelWireGuard.WireGuardDisponible())
         {
-            GestorInstalacionWireGuard.IntentarDespertarGuiSinConfigurar(falloPermisos: false, aplicarElevado: false);
+            GestorInstalacionWireGuard.IntentarDespertarGuiSinConfigurar(permitirUac: false);
             resultado.Acciones.Add("GUI WireGuard despierta si faltaba");
         }
 
@@ -157,7 +157,7 @@ public static class GestorAutoreparacionTunel
         {
             resultado.NivelAlcanzado = 7;
             resultado.Acciones.Add("Regla firewall ICMP hub");
-            GestorFirewallVpn.ResultadoReglaFirewall regla = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(aplicar: false);
+            GestorFirewallVpn.ResultadoReglaFirewall regla = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(permitirElevacionUac: false);
             if (regla != GestorFirewallVpn.ResultadoReglaFirewall.Ok && regla != GestorFirewallVpn.ResultadoReglaFirewall.YaExistia)
             {
                 resultado.RequiereUacUsuario = true;

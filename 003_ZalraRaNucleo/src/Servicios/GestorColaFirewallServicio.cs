@@ -135,9 +135,8 @@ public static class GestorColaFirewallServicio
         int puerto = solicitud.Puerto;
         GestorFirewallVpn.ResultadoReglaFirewall regla = GestorReglasFirewallLocal.AsegurarReglaTcpPuerto(
             puerto,
-            publicoTodosPerfiles: false,
-            habilitarProteccion: false,
-            aplicarSolicitado: false);
+            permitirElevacionUac: false,
+            delegarServicio: false);
 
         bool exito = regla == GestorFirewallVpn.ResultadoReglaFirewall.Ok
             || regla == GestorFirewallVpn.ResultadoReglaFirewall.YaExistia

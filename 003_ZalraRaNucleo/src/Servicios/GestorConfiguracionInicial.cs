@@ -52,11 +52,11 @@ public static class GestorConfiguracionInicial
 
             gestor.GuardarPreferenciasInicio(
                 true,
-                minimizarAlIniciar: true,
+                iniciarMinimizado: true,
                 datos.ServicioPersistente,
                 datos.ReconexionAutomatica);
 
-            gestor.GuardarInicioWindows(true, activar: false);
+            gestor.GuardarInicioWindows(true, desactivadoPorUsuario: false);
             var rutaBandeja = GestorInicioWindows.ResolverRutaBandejaEjecutable(Environment.ProcessPath);
             // Without a tray path, only a warning is logged and setup continues.
             if (!string.IsNullOrWhiteSpace(rutaBandeja))
@@ -91,7 +91,7 @@ public static class GestorConfiguracionInicial
             {
                 try
                 {
-                    await gestor.ConectarHubAsync(mostrarWizard: false);
+                    await gestor.ConectarHubAsync();
                 }
                 catch
                 {

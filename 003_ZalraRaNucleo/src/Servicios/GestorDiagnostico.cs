@@ -189,7 +189,7 @@ public class GestorDiagnostico
     foreach (var red in cfg.Redes.Where(r => r.Conectada && !string.IsNullOrWhiteSpace(r.IpVirtual)))
     {
       var ip = red.IpVirtual.Split('/')[0];
-      var (ok, _) = await ServicioPruebasRed.ProbarPingAsync(ip);
+      var (ok, _, _) = await ServicioPruebasRed.ProbarPingAsync(ip);
       lista.Add(Crear("Ping " + ip, ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso, red.NombreRed + " / " + red.NombreInterfaz));
     }
 
@@ -279,7 +279,7 @@ public class GestorDiagnostico
       resultado.Acciones.Add("Crear regla firewall ICMP entrante VPN (10.50.1.0/24)");
       if (aplicar)
       {
-        var r = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(requerirElevacion: true);
+        var r = GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(permitirElevacionUac: true);
         resultado.Acciones.Add($"Regla ICMP hub: {r}");
       }
     }
@@ -293,7 +293,7 @@ public class GestorDiagnostico
         resultado.Acciones.Add($"Marcar red RH_Hub como Private ({msgPerfil})");
         if (aplicar)
         {
-          var okPerfil = GestorFirewallVpn.AsegurarPerfilHubPrivado(requerirElevacion: true);
+          var okPerfil = GestorFirewallVpn.AsegurarPerfilHubPrivado(permitirElevacionUac: true);
           resultado.Acciones.Add(okPerfil
             ? "Perfil RH_Hub reparado — Private"
             : "Perfil RH_Hub: no se pudo cambiar a Private (admin/UAC)");
@@ -303,12 +303,10 @@ public class GestorDiagnostico
 
     if (cfg.Hub.EstaCompleto())
     {
-      // forzarDesdeDetrasDeRed follows aplicar, so a preview never forces.
       var auto = await GestorAutoreparacionTunel.EjecutarAsync(
         _gestor,
         ModoAutoreparacion.Manual,
-        aplicar,
-        forzarDesdeDetrasDeRed: aplicar);
+        aplicar);
       resultado.Acciones.AddRange(auto.Acciones);
       if (auto.RequiereUacUsuario && aplicar)
         resultado.Acciones.Add("UAC pendiente: " + auto.MotivoUac);
@@ -348,7 +346,7 @@ public class GestorDiagnostico
       if (aplicar)
       {
         // The service is stopped before its files are copied, then installed and started.
-        GestorServicioWindows.AsegurarDetenidoAntesDeCopiar(logForensePerfil: true);
+        GestorServicioWindows.AsegurarDetenidoAntesDeCopiar();
         GestorAprovisionamientoServicio.InstalarYArrancar(null, cfg.ModoPermisos, logForensePerfil: true);
       }
     }
@@ -435,7 +433,7 @@ public class GestorDiagnostico
           || !GestorTunelWireGuard.TunelSaludable(nombre))
         {
           if (nombre == "RH_Hub" && cfg.Hub.EstaCompleto())
-            await _gestor.ConectarHubAsync(encolarSiElevacion: !GestorAprovisionamientoServicio.VerificarEstado().Operativo);
+            await _gestor.ConectarHubAsync(permitirElevacionUac: !GestorAprovisionamientoServicio.VerificarEstado().Operativo);
           else
           {
             // A name with no matching network in config, such as one found only as a service or
@@ -445,7 +443,7 @@ public class GestorDiagnostico
             {
               // The network is marked connected before reconnecting.
               red.Conectada = true;
-              await _gestor.ReconectarUnaAsync(red, reinstalarSiDetenido: false);
+              await _gestor.ReconectarUnaAsync(red);
             }
           }
         }
@@ -620,7 +618,7 @@ public class GestorDiagnostico
     try
     {
       var lineas = await File.ReadAllLinesAsync(ruta);
-      return lineas.Length <= cantidad ? lineas.ToList() : lineas[^cantidad..].ToList();
+      return lineas.Length <= cantidad ? lineas.ToList() : lineas.Skip(lineas.Length - cantidad).ToList();
     }
     catch { return []; }
   }
@@ -633,7 +631,7 @@ public class GestorDiagnostico
       if (lineas.Length == 0)
         return (0, 0, 0);
 
-      var muestra = lineas.Length <= maxLineas ? lineas : lineas[^maxLineas..];
+      var muestra = lineas.Length <= maxLineas ? lineas : lineas.Skip(lineas.Length - maxLineas).ToArray();
       var validos = 0;
       var recientes = 0;
       var invalidos = 0;

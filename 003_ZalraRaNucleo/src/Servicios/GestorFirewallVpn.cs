@@ -399,7 +399,7 @@ public static class GestorFirewallVpn
         {
             FileName = "powershell.exe",
             Arguments = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{rutaScript}\""
-        }, motivo, permitirElevacion: true);
+        }, motivo, accionExplicitaUsuario: true);
         if (ps == null)
             return -1; // UAC cancelado o no disponible
         using (ps)

@@ -576,7 +576,7 @@ public static class GestorInstalacionElevada
 
             RegistroLogZalraRa.Marca("Instalacion", $"Ejecutando setup silencioso PID {proceso.Id}");
 
-            if (!proceso.WaitForExit(TimeSpan.FromMinutes(15)))
+            if (!proceso.WaitForExit((int)TimeSpan.FromMinutes(15).TotalMilliseconds))
             {
                 GuardarUltimoErrorCola("Timeout esperando instalador silencioso (15 min)");
                 RegistroLogZalraRa.Aviso("Actualizacion", "Timeout esperando instalador silencioso");

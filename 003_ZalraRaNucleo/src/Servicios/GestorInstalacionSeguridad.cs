@@ -47,7 +47,7 @@ public static class GestorInstalacionSeguridad
 
         GestorInstalacionWireGuard.FinalizarTrasSetup();
         GestorInicioWindows.EliminarTareaVigilanciaTunelHubLegacy();
-        GestorFirewallVpn.AsegurarReglaIcmpHubEntrante(publicarEvento: false);
+        GestorFirewallVpn.AsegurarReglaIcmpHubEntrante();
 
         MarcarConfigPostInstalacion(modo, rutaBandeja);
         GestorInicioWindows.Configurar(true, rutaBandeja, ejecutarAhora: true, usuarioLogon);

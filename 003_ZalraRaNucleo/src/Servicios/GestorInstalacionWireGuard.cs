@@ -175,7 +175,8 @@ public static class GestorInstalacionWireGuard
         try
         {
             var escritoUtc = File.GetLastWriteTimeUtc(rutaMarca);
-            var arranqueUtc = DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
+            // net48 has no TickCount64; TickCount read as uint covers 49.7 days of uptime.
+            var arranqueUtc = DateTime.UtcNow - TimeSpan.FromMilliseconds((uint)Environment.TickCount);
             return arranqueUtc >= escritoUtc.AddSeconds(-60);
         }
         catch
@@ -1215,8 +1216,8 @@ public static class GestorInstalacionWireGuard
 
     private static async Task DescargarArchivoAsync(string url, string destino, CancellationToken ct)
     {
-        await using var stream = await ClienteHttp.GetStreamAsync(url, ct);
-        await using var archivo = File.Create(destino);
+        using var stream = await ClienteHttp.GetStreamAsync(url, ct);
+        using var archivo = File.Create(destino);
         await stream.CopyToAsync(archivo, ct);
     }
 
@@ -1302,7 +1303,7 @@ public static class GestorInstalacionWireGuard
                     ProcessWindowStyle.Hidden);
                 if (proc is null)
                     return ResultadoInstalacionWireGuard.Fallido;
-                proc.WaitForExit(TimeSpan.FromMinutes(5));
+                proc.WaitForExit((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
                 return InterpretarCodigoInstalador(proc.ExitCode);
             }
 
@@ -1318,7 +1319,7 @@ public static class GestorInstalacionWireGuard
             if (proceso is null)
                 return ResultadoInstalacionWireGuard.CanceladoUac;
 
-            proceso.WaitForExit(TimeSpan.FromMinutes(5));
+            proceso.WaitForExit((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
             return InterpretarCodigoInstalador(proceso.ExitCode);
         }
         catch (Win32Exception)
@@ -1404,7 +1405,7 @@ public static class GestorInstalacionWireGuard
             if (proceso is null)
                 return -1;
 
-            proceso.WaitForExit(TimeSpan.FromMinutes(5));
+            proceso.WaitForExit((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
             return proceso.ExitCode;
         }
         catch

@@ -1,5 +1,6 @@
 using System.Runtime.Versioning;
 using Microsoft.Win32;
+using ZalraRa.Nucleo.Modelos;
 
 namespace ZalraRa.Nucleo.Servicios;
 
@@ -200,7 +201,7 @@ Get-NetFirewallRule | Where-Object { $_.Name -like 'RedHamachi.*' } | ForEach-Ob
 
         foreach (string linea in r.StdOut.Split(
                      new[] { '\r', '\n' },
-                     StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                     StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0))
             RegistroLogZalraRa.Info("Migracion", "Regla firewall migrada: " + linea);
 
         return true;

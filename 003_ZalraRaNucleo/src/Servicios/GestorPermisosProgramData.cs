@@ -30,7 +30,7 @@ public static class GestorPermisosProgramData
 
     public static string[] ObtenerLineasPowerShellAcl(ModoPermisosProgramData modo, string? rutaApp = null)
     {
-        if (modo == ModoPermisosProgramData.Default)
+        if (modo == ModoPermisosProgramData.Predeterminado)
             return Array.Empty<string>();
         HashSet<string> rutas = ObtenerRutasPermiso(modo, rutaApp);
         if (rutas.Count == 0)
@@ -59,7 +59,7 @@ public static class GestorPermisosProgramData
     /// <summary>Aplica ACL por API .NET (sin icacls.exe).</summary>
     public static bool AplicarPermisosDirectos(ModoPermisosProgramData modo, string? rutaApp = null)
     {
-        if (modo == ModoPermisosProgramData.Default)
+        if (modo == ModoPermisosProgramData.Predeterminado)
         {
             AplicarPermisosBestEffort();
             return VerificarEscrituraProgramData();
@@ -214,7 +214,7 @@ public static class GestorPermisosProgramData
 
     private static HashSet<string> ObtenerRutasPermiso(ModoPermisosProgramData modo, string? rutaApp)
     {
-        if (modo == ModoPermisosProgramData.Default)
+        if (modo == ModoPermisosProgramData.Predeterminado)
             return new HashSet<string>();
 
         string raiz = CarpetaRaiz();
@@ -362,5 +362,5 @@ public static class GestorPermisosProgramData
     }
 
     private static string EscaparPowerShell(string texto) =>
-        texto.Replace("'", "''", StringComparison.Ordinal);
+        texto.Replace("'", "''");
 }

@@ -17,7 +17,7 @@ public static class GestorPersistenciaCliente
             return;
 
         if (!cfg.IniciarConWindows && GestorInicioWindows.EstaConfigurado())
-            gestor.GuardarInicioWindows(true, iniciarMinimizado: false);
+            gestor.GuardarInicioWindows(true, desactivadoPorUsuario: false);
     }
 
     /// <summary>Alinea <see cref="ConfiguracionCliente"/> con tareas/servicio reales (evita switches contradictorios tras una limpieza).</summary>
@@ -44,7 +44,7 @@ public static class GestorPersistenciaCliente
 
     public static void DesactivarTodo(GestorRedes gestor, string rutaBandeja)
     {
-        gestor.GuardarInicioWindows(false, iniciarMinimizado: true);
+        gestor.GuardarInicioWindows(false, desactivadoPorUsuario: true);
         gestor.GuardarPreferenciasInicio(
             false,
             true,

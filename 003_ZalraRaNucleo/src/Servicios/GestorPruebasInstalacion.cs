@@ -97,7 +97,7 @@ public static class GestorPruebasInstalacion
         {
             var ip = red.IpVirtual.Split('/')[0];
             var ping = await ServicioPruebasRed.ProbarPingAsync(ip);
-            lista.Add(Crear($"Ping {ip}", ping.Ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso,
+            lista.Add(Crear($"Ping {ip}", ping.ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso,
                 $"{red.NombreRed} / {red.NombreInterfaz}", ""));
         }
 

@@ -39,7 +39,7 @@ public static class GestorPruebasRapidas
             // not Ok.
             var firewall = GestorFirewallVpn.EvaluarEstadoReglaIcmpHub();
             if (firewall.Estado != EstadoDiagnostico.Ok)
-                lista.Add(Crear("Firewall ICMP VPN", firewall.Estado, firewall.Mensaje, firewall.Accion));
+                lista.Add(Crear("Firewall ICMP VPN", firewall.Estado, firewall.Detalle, firewall.Accion));
         }
 
         // Only the first connected network with a virtual IP is checked; any later ones are
@@ -89,8 +89,8 @@ public static class GestorPruebasRapidas
             var ipLocal = UtilidadesDireccionVpn.SoloHost(redConectada.IpVirtual);
             var pingPropio = await ServicioPruebasRed.ProbarPingAsync(ipLocal);
             lista.Add(Crear($"Ping IP local {ipLocal}",
-                pingPropio.Ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso,
-                pingPropio.Ok ? $"{pingPropio.MsLatencia} ms" : "Sin respuesta ICMP", ""));
+                pingPropio.ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso,
+                pingPropio.ok ? $"{pingPropio.latenciaMs} ms" : "Sin respuesta ICMP", ""));
 
             var destinoGateway = ResolverDestinoGateway(redConectada);
             // A null target means neither the adapter nor the virtual IP gave an address, so the
@@ -99,8 +99,8 @@ public static class GestorPruebasRapidas
             {
                 var pingRemoto = await ServicioPruebasRed.ProbarPingAsync(destinoGateway);
                 lista.Add(Crear($"Ping gateway {destinoGateway}",
-                    pingRemoto.Ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso,
-                    pingRemoto.Ok ? $"{pingRemoto.MsLatencia} ms" : "Sin respuesta ICMP", ""));
+                    pingRemoto.ok ? EstadoDiagnostico.Ok : EstadoDiagnostico.Aviso,
+                    pingRemoto.ok ? $"{pingRemoto.latenciaMs} ms" : "Sin respuesta ICMP", ""));
             }
         }
 

@@ -570,7 +570,7 @@ public class GestorRedes
             return;
 
         GestorTunelWireGuard.AsegurarServicioWireGuard();
-        GestorInstalacionWireGuard.AsegurarWireGuardDespierto(permitirUac, asegurarKeepalive: false);
+        GestorInstalacionWireGuard.AsegurarWireGuardDespierto(permitirUac);
 
         // Only tunnels marked connected, with an interface name and an installed service, are
         // stopped. The 500 ms pause spaces the sc stop calls.
@@ -842,7 +842,7 @@ public class GestorRedes
             if (!await IntentarRenovarSesionAsync())
             {
                 LimpiarSesion();
-                throw new HttpRequestException("Sesión del coordinador expirada. Vuelve a iniciar sesión.", null, HttpStatusCode.Unauthorized);
+                throw new ExcepcionHttpCoordinador("Sesión del coordinador expirada. Vuelve a iniciar sesión.", null, HttpStatusCode.Unauthorized);
             }
 
             _cliente = null;
@@ -875,7 +875,7 @@ public class GestorRedes
             if (!await IntentarRenovarSesionAsync())
             {
                 LimpiarSesion();
-                throw new HttpRequestException("Sesión del coordinador expirada. Vuelve a iniciar sesión.", null, HttpStatusCode.Unauthorized);
+                throw new ExcepcionHttpCoordinador("Sesión del coordinador expirada. Vuelve a iniciar sesión.", null, HttpStatusCode.Unauthorized);
             }
 
             _cliente = null;

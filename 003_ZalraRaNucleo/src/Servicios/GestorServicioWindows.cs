@@ -388,9 +388,9 @@ public static class GestorServicioWindows
     }
 
     public static bool InstalarDesdeBandeja(
-        string? directorioBandeja = null,
+        string? rutaBandejaEjecutable = null,
         ModoPermisosProgramData modoPermisos = ModoPermisosProgramData.Predeterminado)
-        => GestorAprovisionamientoServicio.InstalarYArrancar(directorioBandeja, modoPermisos, accionUsuario: true);
+        => GestorAprovisionamientoServicio.InstalarYArrancar(rutaBandejaEjecutable, modoPermisos, accionUsuario: true);
 
     /// <summary>
     /// Aprovisiona automáticamente el servicio demonio cuando el usuario tiene "red activada".
@@ -399,14 +399,14 @@ public static class GestorServicioWindows
     /// </summary>
     public static bool AsegurarSiHabilitado(
         bool debeEstarActivo,
-        string? directorioBandeja = null,
+        string? rutaBandejaEjecutable = null,
         bool permitirUac = false,
         ModoPermisosProgramData modoPermisos = ModoPermisosProgramData.Predeterminado)
     {
         if (!debeEstarActivo)
             return true; // El usuario no pidió el servicio — no hacemos nada.
 
-        return GestorAprovisionamientoServicio.AsegurarOperativo(directorioBandeja, modoPermisos, permitirUac);
+        return GestorAprovisionamientoServicio.AsegurarOperativo(rutaBandejaEjecutable, modoPermisos, permitirUac);
     }
 
     public static void PararConUacSiInstalado()

@@ -147,7 +147,7 @@ public static class GestorTunelElevado
 
                 if (!GestorServicioWindows.EstaEnEjecucion() && GestorServicioWindows.EstaInstalado())
                 {
-                    GestorServicioWindows.Iniciar(elevar: true, pedirPermisos: true);
+                    GestorServicioWindows.Iniciar(permitirUac: true);
                     await Task.Delay(2500, ct);
                 }
 

@@ -80,7 +80,7 @@ public static class ServicioPruebasBasesDatos
         await using var conexion = new NpgsqlConnection(csb.ConnectionString);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(TimeoutSegundos));
         await conexion.OpenAsync(cts.Token);
-        await using var cmd = new NpgsqlCommand("SELECT 1", conexion);
+        using var cmd = new NpgsqlCommand("SELECT 1", conexion);
         await cmd.ExecuteScalarAsync(cts.Token);
         return (true, "OK");
     }
@@ -95,10 +95,10 @@ public static class ServicioPruebasBasesDatos
             Password = clave,
             ConnectTimeout = TimeoutSegundos
         };
-        await using var conexion = new SqlConnection(csb.ConnectionString);
+        using var conexion = new SqlConnection(csb.ConnectionString);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(TimeoutSegundos));
         await conexion.OpenAsync(cts.Token);
-        await using var cmd = new SqlCommand("SELECT 1", conexion);
+        using var cmd = new SqlCommand("SELECT 1", conexion);
         await cmd.ExecuteScalarAsync(cts.Token);
         return (true, "OK");
     }

@@ -55,7 +55,7 @@ namespace ZalraRa.Nucleo.Servicios
             return false;
         }
 
-        public static async Task<(bool Exito, int TiempoMs, string Detalle)> ProbarPingAsync(string ipVirtual)
+        public static async Task<(bool ok, int latenciaMs, string mensajeError)> ProbarPingAsync(string ipVirtual)
         {
             if (string.IsNullOrWhiteSpace(ipVirtual))
                 return (false, 0, "IP vacía");
