@@ -569,7 +569,7 @@ public partial class FormPrincipal : Form
             EstadoBandeja.PeersEnLinea => "Red VPN activa — peers en línea",
             EstadoBandeja.TunelActivo => "Túnel VPN activo",
             EstadoBandeja.TunelDetenido => "Túnel detenido — reconectar",
-            EstadoBandeja.TunnelSanoInvisible => "Latidos sin VPN completa",
+            EstadoBandeja.LatidoSinTunel => "Latidos sin VPN completa",
             EstadoBandeja.Error => "Error de conexión",
             _ => "Sin conexión VPN"
         };
@@ -579,9 +579,9 @@ public partial class FormPrincipal : Form
 
     private void ActualizarBadgeConexion(EstadoBandeja estado)
     {
-        // TunnelSanoInvisible still counts as connected for the badge, even though the header
+        // LatidoSinTunel still counts as connected for the badge, even though the header
         // reports it as heartbeats without a full VPN.
-        var activo = estado is EstadoBandeja.TunelActivo or EstadoBandeja.Alcanzable or EstadoBandeja.PeersEnLinea or EstadoBandeja.TunnelSanoInvisible;
+        var activo = estado is EstadoBandeja.TunelActivo or EstadoBandeja.Alcanzable or EstadoBandeja.PeersEnLinea or EstadoBandeja.LatidoSinTunel;
         lblBadgeConexion.Text = activo ? "Conectado" : "Desconectado";
         lblBadgeConexion.BackColor = activo ? EstiloVisual.Ok : EstiloVisual.Error;
     }

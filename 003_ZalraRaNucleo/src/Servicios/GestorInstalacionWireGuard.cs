@@ -413,7 +413,7 @@ public static class GestorInstalacionWireGuard
             RegistroLogZalraRa.Aviso("WireGuard", "WireGuard no detectado tras setup");
     }
 
-    private static string ObtenerVersionWireGuardRegistro()
+    internal static string ObtenerVersionWireGuardRegistro()
     {
         // Clave de desinstalación oficial (wireguard.com/install/)
         string[] rutas =
@@ -1084,7 +1084,7 @@ public static class GestorInstalacionWireGuard
         return carpeta;
     }
 
-    private static async Task<string> ResolverInstaladorAsync(CancellationToken ct)
+    internal static async Task<string> ResolverInstaladorAsync(CancellationToken ct)
     {
         var msiLocal = RutaMsiLocal();
         if (EsMsiValido(msiLocal))
@@ -1278,7 +1278,7 @@ public static class GestorInstalacionWireGuard
         }
     }
 
-    private static ResultadoInstalacionWireGuard EjecutarInstalador(
+    internal static ResultadoInstalacionWireGuard EjecutarInstalador(
         string rutaInstalador,
         bool permitirUac,
         bool accionExplicitaUsuario = false)
