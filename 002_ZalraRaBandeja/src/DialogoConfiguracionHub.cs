@@ -75,7 +75,20 @@ public class DialogoConfiguracionHub : Form
     {
         // Only the private and client public keys are taken from the template; the IP field and
         // other fields are left as they were.
-        var plantilla = GestorHubWireGuard.GenerarPlantillaNueva(txtIp.Text.Trim());
+        ConfigHubWireGuard plantilla;
+        try
+        {
+            plantilla = GestorHubWireGuard.GenerarPlantillaNueva(txtIp.Text.Trim());
+        }
+        catch (Exception ex)
+        {
+            // Without wg.exe no public key can be derived; the message is shown instead of an
+            // unhandled exception.
+            lblEstado.ForeColor = Color.FromArgb(180, 50, 40);
+            lblEstado.Text = ex.Message;
+            RegistroLogZalraRa.Aviso("Hub", "Generar claves: " + ex.Message);
+            return;
+        }
         txtPrivada.Text = plantilla.ClavePrivada;
         txtPublicaCliente.Text = plantilla.ClavePublicaCliente;
         lblEstado.Text = "Modo manual: registre la pubkey en el VPS.";

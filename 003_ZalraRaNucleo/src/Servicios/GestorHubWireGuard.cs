@@ -134,8 +134,10 @@ public static bool EsInterfazZalraRa(string nombre)
             // [Peer] blocks, later values overwrite earlier ones.
             if (enInterface)
             {
+                // The <ACTIVAR-CON-CLAVE> placeholder of a partial conf is no key: it stays blank,
+                // so the station still needs activation.
                 if (clave.Equals("PrivateKey", StringComparison.OrdinalIgnoreCase))
-                    hub.ClavePrivada = valor;
+                    hub.ClavePrivada = valor.StartsWith("<") ? "" : valor;
                 else if (clave.Equals("Address", StringComparison.OrdinalIgnoreCase))
                     hub.IpCliente = valor.Split('/')[0].Trim();
                 else if (clave.Equals("ListenPort", StringComparison.OrdinalIgnoreCase) &&
