@@ -25,9 +25,16 @@ if ! dpkg -s $paquetes >/dev/null 2>&1; then
     apt-get install -y -qq $paquetes >/dev/null
 fi
 
-# --- VPS simulado: script, usuario, sudo, sshd ---
+# Los dominios de ejemplo del código (manifiesto de actualizaciones, descargas) apuntan a esta
+# máquina: así ninguna ejecución ni prueba consulta un DNS de fuera.
+for dominio in updates.example actualizaciones.example; do
+    grep -qE "^127\.0\.0\.1[[:space:]]+$dominio\$" /etc/hosts || echo "127.0.0.1 $dominio" >> /etc/hosts
+done
+
+# --- VPS simulado: script, usuario, sudo, sshd (lista de peers vacía en cada arranque) ---
 install -d -m 0755 /opt/ZalraRa/scripts /var/lib/zalrara-vps
 install -m 0755 stubs/vps/agregar-peer-vps.sh "$SCRIPT_VPS"
+: > /var/lib/zalrara-vps/peers.txt
 id "$USUARIO_VPS" >/dev/null 2>&1 || useradd -m -s /bin/bash "$USUARIO_VPS"
 echo "$USUARIO_VPS:$CLAVE_VPS" | chpasswd
 echo "$USUARIO_VPS ALL=(root) NOPASSWD: $SCRIPT_VPS" > /etc/sudoers.d/zalrara-vps
