@@ -23,6 +23,7 @@ public partial class FormPrincipal : Form
     private bool _restaurarVentanaTrasActualizacion;
     private bool _conexionEnCurso;
     private bool _cambiandoPestañaInternamente;
+    private bool _cargaIniciada;
     private ToolStripMenuItem? _itemCerrarSesion;
     private ToolStripMenuItem? _itemTerminarPrograma;
     private ToolStripMenuItem? _itemBuscarActualizaciones;
@@ -379,6 +380,9 @@ public partial class FormPrincipal : Form
     /// </summary>
     private async void FormPrincipal_Load(object? sender, EventArgs e)
     {
+        // Mono raises Load again when ShowInTaskbar recreates the handle; the startup runs once.
+        if (_cargaIniciada) return;
+        _cargaIniciada = true;
         if (_iniciarMinimizado)
             PrepararVentanaArranqueSilencioso();
         else
