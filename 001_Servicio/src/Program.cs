@@ -65,6 +65,19 @@ internal class Program
         builder.Services.AddHostedService<ServicioZalraRa>();
 
         var host = builder.Build();
+#if MONO
+        // Under Mono, SIGTERM (and SIGINT without a terminal) never reaches the host's console
+        // lifetime; both are turned into the same orderly stop that Ctrl+C gives.
+        new Thread(() =>
+        {
+            Mono.Unix.UnixSignal.WaitAny(new[]
+            {
+                new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM),
+                new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT),
+            });
+            host.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
+        }) { IsBackground = true }.Start();
+#endif
         host.Run();
     }
 }

@@ -9,7 +9,7 @@ using ZalraRa.Servicio;
 namespace ZalraRa.Pruebas;
 
 // ZalraRa.Servicio.exe: --finalizar-instalacion, --lanzar-bandeja, --aplicar-actualizacion-pendiente,
-// --configurar-inicial; bucle del servicio (colas firewall, reparación, túnel) y su validación; bandeja --reparar-silencioso.
+// --configurar-inicial; bucle del servicio (colas firewall, reparación, túnel), su parada y su validación; bandeja --reparar-silencioso.
 public class PruebasServicio
 {
     private static string Log() => File.ReadAllText(Entorno.Datos("logs.txt"));
@@ -129,6 +129,20 @@ public class PruebasServicio
         Assert.Equal("wireguard.exe no encontrado", tun.GetProperty("mensaje").GetString());
         Assert.False(File.Exists(Entorno.Datos("firewall-tcp.request")) || File.Exists(Entorno.Datos("repair.request"))
             || GestorTunelElevado.HaySolicitudPendiente() || File.Exists(Path.Combine(tuneles, "tunnel.lock")));
+        Assert.Contains("Señales de túnel limpiadas al detener servicio", Log());
+    }
+
+    [Fact]
+    public void ServicioSinArgumentosCorreSuBucleYParaConSigterm()
+    {
+        Entorno.Reiniciar();
+        using var p = Process.Start(new ProcessStartInfo("mono", $"\"{Entorno.ServicioExe}\"") { UseShellExecute = false })!;
+        var limite = DateTime.UtcNow.AddSeconds(60);
+        while (DateTime.UtcNow < limite && !(File.Exists(Entorno.Datos("logs.txt")) && Log().Contains("CicloVigilancia")))
+            Thread.Sleep(200);
+        Process.Start("kill", $"-TERM {p.Id}")!.WaitForExit();
+        Assert.True(p.WaitForExit(30000));
+        Assert.Equal(0, p.ExitCode);
         Assert.Contains("Señales de túnel limpiadas al detener servicio", Log());
     }
 
