@@ -67,15 +67,7 @@ public static class AyudaProcesoSilencioso
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden,
         };
-        try
-        {
-            return Process.Start(psi);
-        }
-        catch (Exception ex)
-        {
-            RegistroLogZalraRa.Aviso(Categoria, $"No se pudo iniciar {Path.GetFileName(archivo)}: {ex.Message}");
-            return null;
-        }
+        return IniciarSinEsperar(psi);
     }
 
     /// <summary>
@@ -97,15 +89,7 @@ public static class AyudaProcesoSilencioso
         };
         if (!string.IsNullOrWhiteSpace(directorio))
             psi.WorkingDirectory = directorio;
-        try
-        {
-            return Process.Start(psi);
-        }
-        catch (Exception ex)
-        {
-            RegistroLogZalraRa.Aviso(Categoria, $"No se pudo iniciar {Path.GetFileName(archivo)}: {ex.Message}");
-            return null;
-        }
+        return IniciarSinEsperar(psi);
     }
 
     /// <summary>
@@ -160,6 +144,20 @@ public static class AyudaProcesoSilencioso
             FileName = destino,
             UseShellExecute = true,
         });
+    }
+
+    /// <summary>Starts the process without waiting; a failed start is logged and gives null.</summary>
+    private static Process? IniciarSinEsperar(ProcessStartInfo psi)
+    {
+        try
+        {
+            return Process.Start(psi);
+        }
+        catch (Exception ex)
+        {
+            RegistroLogZalraRa.Aviso(Categoria, $"No se pudo iniciar {Path.GetFileName(psi.FileName)}: {ex.Message}");
+            return null;
+        }
     }
 
     private static ResultadoProcesoSilencioso EjecutarInterno(
