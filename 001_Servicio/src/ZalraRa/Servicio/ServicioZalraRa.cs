@@ -156,14 +156,14 @@ public class ServicioZalraRa : BackgroundService
                     try
                     {
                         using var ctsSol = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-                        // Caps the tunnel request at 130 s. The token only stops the awaited
-                        // Task.Run, so the loop moves on while the synchronous work may keep
-                        // running.
+                        // Caps the tunnel request at 130 s. WaitAsync stops the wait, not the work,
+                        // so the loop moves on while the synchronous work may keep running (its
+                        // tunnel.lock keeps a second run from starting).
                         ctsSol.CancelAfter(TimeSpan.FromSeconds(130));
                         // If shutdown is requested, the resulting OperationCanceledException is
                         // caught here and logged as a timeout, and the following Delay then ends
                         // the loop.
-                        await Task.Run(() => GestorTunelElevado.EjecutarSolicitudPendiente(), ctsSol.Token);
+                        await Task.Run(() => GestorTunelElevado.EjecutarSolicitudPendiente(), ctsSol.Token).WaitAsync(ctsSol.Token);
                         RegistroLogZalraRa.Info("Servicio", "Solicitud de túnel elevado ejecutada");
                     }
                     catch (OperationCanceledException)
