@@ -29,13 +29,14 @@ public static class AyudaNotificacionUi
     }
 
     /// <summary>
-    /// The parent argument is not passed to MessageBox, so the box has no owner window.
+    /// The box is modal to <paramref name="padre"/>.
     /// </summary>
     public static bool Confirmar(
         IWin32Window padre,
         string mensaje,
         MessageBoxIcon icono = MessageBoxIcon.Question) =>
         MessageBox.Show(
+            padre,
             mensaje,
             "ZalraRa",
             MessageBoxButtons.YesNo,

@@ -100,7 +100,15 @@ public partial class DialogoAltaEstacionHub : Form
         if (saveFile.ShowDialog(this) != DialogResult.OK)
             return;
 
-        File.WriteAllText(saveFile.FileName, _resultado.ConfCliente);
+        try
+        {
+            File.WriteAllText(saveFile.FileName, _resultado.ConfCliente);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show("No se pudo guardar:\n" + ex.Message, "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
         MessageBox.Show($"Guardado:\n{saveFile.FileName}", "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 

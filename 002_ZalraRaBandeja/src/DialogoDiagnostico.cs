@@ -124,6 +124,7 @@ public class DialogoDiagnostico : Form
         btnEjecutar.Enabled = false;
         btnArreglar.Enabled = false;
         lblResumen.Text = "Ejecutando todas las pruebas…";
+        lblResumen.ForeColor = EstiloVisual.Texto;
         lstResultados.Items.Clear();
         RegistroLogVentana.Info(VentanaLogUi.Diagnostico, "Inicio: todas las pruebas (con reinicio servicio)");
 
@@ -158,8 +159,7 @@ public class DialogoDiagnostico : Form
         catch (Exception ex)
         {
             lblResumen.Text = $"Error en pruebas: {ex.Message}";
-            // Nothing in this form sets the label color back after an error, so it stays as
-            // EstiloVisual.Error on later successful runs.
+            // The next run sets the label color back to EstiloVisual.Texto when it starts.
             lblResumen.ForeColor = EstiloVisual.Error;
             RegistroLogVentana.Excepcion(VentanaLogUi.Diagnostico, ex, "Todas las pruebas");
         }
@@ -195,6 +195,7 @@ public class DialogoDiagnostico : Form
 
         btnArreglar.Enabled = false;
         btnEjecutar.Enabled = false;
+        btnEjecutarTodasPruebas.Enabled = false;
         RegistroLogVentana.Info(VentanaLogUi.Diagnostico, "Inicio: Arreglar…");
 
         try
@@ -252,8 +253,7 @@ public class DialogoDiagnostico : Form
 
             RegistroLogVentana.Info(VentanaLogUi.Diagnostico, $"Fin arreglar: {lblResumen.Text}");
             // Reruns the standard check so the list shows the state after the repair. Its finally
-            // block re-enables every button, including btnEjecutarTodasPruebas, which this handler
-            // never disabled.
+            // block re-enables every button.
             await EjecutarDiagnosticoAsync();
         }
         catch (Exception ex)
@@ -266,6 +266,7 @@ public class DialogoDiagnostico : Form
         {
             btnArreglar.Enabled = true;
             btnEjecutar.Enabled = true;
+            btnEjecutarTodasPruebas.Enabled = true;
         }
     }
 
@@ -278,6 +279,7 @@ public class DialogoDiagnostico : Form
         btnEjecutarTodasPruebas.Enabled = false;
         btnArreglar.Enabled = false;
         lblResumen.Text = "Ejecutando diagnóstico…";
+        lblResumen.ForeColor = EstiloVisual.Texto;
         lstResultados.Items.Clear();
         RegistroLogVentana.Info(VentanaLogUi.Diagnostico, "Inicio: diagnóstico estándar");
 

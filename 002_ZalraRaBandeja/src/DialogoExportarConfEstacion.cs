@@ -71,9 +71,16 @@ public class DialogoExportarConfEstacion : Form
         if (dlg.ShowDialog(this) != DialogResult.OK)
             return;
         // Writes the whole client conf, not the two on-screen sections; an existing file is
-        // overwritten, and an IO failure here is not caught, so it propagates out of the click
-        // handler.
-        System.IO.File.WriteAllText(dlg.FileName, _datos.ConfCliente);
+        // overwritten, and a file that cannot be written is reported.
+        try
+        {
+            System.IO.File.WriteAllText(dlg.FileName, _datos.ConfCliente);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show("No se pudo guardar:\n" + ex.Message, "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
         MessageBox.Show("Guardado:\n" + dlg.FileName, "ZalraRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 

@@ -250,10 +250,11 @@ public partial class DialogoFirewallLocal : Form
             // in the footer instead of a dialog.
             var resultado = await Task.Run(accion);
             RegistroLogVentana.ResultadoFirewall(VentanaLogUi.FirewallLocal, descripcionAccion, resultado);
-            MostrarResultadoAccion(resultado, descripcionAccion);
             // The refresh also sets the UI busy and then not busy in its own finally, so the
-            // buttons may be enabled briefly before this method's finally runs.
+            // buttons may be enabled briefly before this method's finally runs. The result is
+            // shown after it, so the refresh summary does not overwrite it.
             await RefrescarGridAsync();
+            MostrarResultadoAccion(resultado, descripcionAccion);
         }
         catch (Exception ex)
         {

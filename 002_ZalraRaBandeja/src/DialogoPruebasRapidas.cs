@@ -96,6 +96,7 @@ namespace ZalraRa.Bandeja
             // the finally block always enables it again.
             btnEjecutar.Enabled = false;
             lblResumen.Text = "Ejecutando pruebas…";
+            lblResumen.ForeColor = EstiloVisual.Texto;
             lstResultados.Items.Clear();
             RegistroLogVentana.Info(VentanaLogUi.PruebasRapidas, "Inicio: pruebas rápidas");
 
@@ -127,8 +128,7 @@ namespace ZalraRa.Bandeja
             catch (Exception ex)
             {
                 lblResumen.Text = $"Error en pruebas: {ex.Message}";
-                // The red colour set on failure is never reset, so a later successful run still
-                // shows its summary in the error colour.
+                // The next run sets the colour back to EstiloVisual.Texto when it starts.
                 lblResumen.ForeColor = EstiloVisual.Error;
                 RegistroLogVentana.Excepcion(VentanaLogUi.PruebasRapidas, ex, "Pruebas rápidas");
             }

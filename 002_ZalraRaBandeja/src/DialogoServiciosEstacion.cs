@@ -526,11 +526,10 @@ public partial class DialogoServiciosEstacion : Form
 
     private void Grid_EditingControlShowing(object? sender, DataGridViewEditingControlShowingEventArgs e)
     {
-        // Hides the characters only while the password cell is being edited. The formatted display
+        // Hides the characters only while the password cell is being edited; the grid reuses the
+        // same text box for the other columns, so they turn masking off. The formatted display
         // is handled by Grid_CellFormatting.
-        if (dgvServicios.CurrentCell?.OwningColumn?.DataPropertyName != nameof(FilaServicio.Clave))
-            return;
         if (e.Control is TextBox tb)
-            tb.UseSystemPasswordChar = true;
+            tb.UseSystemPasswordChar = dgvServicios.CurrentCell?.OwningColumn?.DataPropertyName == nameof(FilaServicio.Clave);
     }
 }

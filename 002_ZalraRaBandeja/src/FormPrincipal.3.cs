@@ -471,8 +471,14 @@ public partial class FormPrincipal : Form
             ActualizarListaLocal();
             await IniciarMonitorSiAplicaAsync();
         }
-        catch
+        catch (HttpRequestException ex) when (EsErrorNoAutorizado(ex))
         {
+            NotificarSesionCoordinadorExpirada();
+        }
+        catch (Exception ex)
+        {
+            RegistroLogZalraRa.Excepcion("UI", ex, "Conectar hub automático");
+            MostrarMensajeEstado(ex.Message, TipoMensajeEstado.Error);
         }
         finally
         {

@@ -217,9 +217,13 @@ public partial class FormPrincipal : Form
     private void AppendLineaMarcaConsola(string categoria, string mensaje)
     {
         string linea = $"{DateTime.Now:HH:mm:ss} [{categoria}] ZalraRa: {mensaje}";
-        _lineasMarcaConsola.Add(linea);
-        while (_lineasMarcaConsola.Count > MaxLineasMarcaConsola)
-            _lineasMarcaConsola.RemoveAt(0);
+        // The list is locked: events add to it from any thread while the UI thread reads it.
+        lock (_lineasMarcaConsola)
+        {
+            _lineasMarcaConsola.Add(linea);
+            while (_lineasMarcaConsola.Count > MaxLineasMarcaConsola)
+                _lineasMarcaConsola.RemoveAt(0);
+        }
         // Log events can arrive from any thread, so the console text is only touched on the UI
         // thread.
         if (InvokeRequired)
@@ -235,11 +239,14 @@ public partial class FormPrincipal : Form
             return;
         System.Text.StringBuilder sb = new();
         sb.AppendLine("=== ZalraRa — arranque / actualizaciones / instalación ===");
-        if (_lineasMarcaConsola.Count == 0)
-            sb.AppendLine("(sin eventos aún)");
-        else
-            foreach (string l in _lineasMarcaConsola)
-                sb.AppendLine(l);
+        lock (_lineasMarcaConsola)
+        {
+            if (_lineasMarcaConsola.Count == 0)
+                sb.AppendLine("(sin eventos aún)");
+            else
+                foreach (string l in _lineasMarcaConsola)
+                    sb.AppendLine(l);
+        }
         sb.AppendLine();
         sb.AppendLine("=== Requisitos VPN (WireGuard / Wintun) ===");
         // The requirements block stays empty until the user runs the check, so a hint is shown
@@ -697,10 +704,11 @@ public partial class FormPrincipal : Form
     private void btnLogs_Click(object? sender, EventArgs e)
     {
         ContextMenuStrip menu = new();
-        // Focus goes back to the button after the menu closes; BeginInvoke lets the menu finish
-        // closing first.
+        // Focus goes back to the button after the menu closes, and the menu is disposed;
+        // BeginInvoke lets the menu finish closing (and run the clicked item) first.
         menu.Closed += (_, _) => BeginInvoke(() =>
         {
+            menu.Dispose();
             if (!IsDisposed)
                 ((Control)btnLogs).Focus();
         });
