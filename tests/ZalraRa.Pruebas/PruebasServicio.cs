@@ -56,12 +56,21 @@ public class PruebasServicio
         Assert.Equal(0, Entorno.Ejecutar(Entorno.ServicioExe, "--aplicar-actualizacion-pendiente").codigo);
         Assert.Empty(Directory.GetFiles(carpeta));
 
-        var instalador = Path.Combine(carpeta, "ZalraRa-Setup-9.9.9.exe");
-        File.WriteAllBytes(instalador, new byte[] { 1, 2, 3 });
-        File.WriteAllText(Path.Combine(carpeta, "pending.json"),
-            JsonSerializer.Serialize(new { rutaInstalador = instalador, solicitadoUtc = DateTime.UtcNow.ToString("O") }));
-        File.WriteAllText(Path.Combine(carpeta, "apply.request"), DateTime.UtcNow.ToString("O"));
+        void Encolar(string instalador)
+        {
+            File.WriteAllBytes(instalador, new byte[] { 1, 2, 3 });
+            File.WriteAllText(Path.Combine(carpeta, "pending.json"),
+                JsonSerializer.Serialize(new { rutaInstalador = instalador, solicitadoUtc = DateTime.UtcNow.ToString("O") }));
+            File.WriteAllText(Path.Combine(carpeta, "apply.request"), DateTime.UtcNow.ToString("O"));
+        }
 
+        // Un instalador fuera de Updates no se ejecuta: la cola se descarta sin intentarlo.
+        Encolar(Path.Combine(Path.GetTempPath(), "ZalraRa-Setup-9.9.9.exe"));
+        Assert.Equal(0, Entorno.Ejecutar(Entorno.ServicioExe, "--aplicar-actualizacion-pendiente").codigo);
+        Assert.False(GestorInstalacionElevada.HaySolicitudPendiente());
+        Assert.False(File.Exists(Path.Combine(carpeta, "last-error.txt")));
+
+        Encolar(Path.Combine(carpeta, "ZalraRa-Setup-9.9.9.exe"));
         Assert.Equal(0, Entorno.Ejecutar(Entorno.ServicioExe, "--aplicar-actualizacion-pendiente").codigo);
         Assert.Contains("No se pudo iniciar el instalador silencioso", File.ReadAllText(Path.Combine(carpeta, "last-error.txt")));
         Assert.True(GestorInstalacionElevada.HaySolicitudPendiente());
@@ -174,7 +183,17 @@ public class PruebasServicio
         Assert.False(GestorTunelElevado.EjecutarAccionLocal("RH_Hub", "/tmp/x\" /quiet.conf", AccionTunelElevado.Instalar, out var msgRuta));
         Assert.Equal("Ruta de .conf no válida", msgRuta);
 
+        // Una solicitud en disco con un .conf fuera de las carpetas de túneles se rechaza.
         var tuneles = GestorTunelElevado.CarpetaTunelesElevados();
+        File.WriteAllText(Path.Combine(tuneles, "tunnel.json"), JsonSerializer.Serialize(new
+        {
+            nombreInterfaz = "RH_Hub", rutaConf = "/tmp/RH_Hub.conf", accion = "install", solicitadoUtc = DateTime.UtcNow.ToString("O"),
+        }));
+        File.WriteAllText(Path.Combine(tuneles, "tunnel.request"), "x");
+        Assert.False(GestorTunelElevado.EjecutarSolicitudPendiente());
+        Assert.Equal("Ruta de .conf no válida", LeerJson(Path.Combine(tuneles, "tunnel.result")).GetProperty("mensaje").GetString());
+        Assert.False(GestorTunelElevado.HaySolicitudPendiente());
+
         var vieja = Path.Combine(tuneles, "tunnel.lock");
         var nueva = Path.Combine(tuneles, "tunnel.request");
         File.WriteAllText(vieja, "x");

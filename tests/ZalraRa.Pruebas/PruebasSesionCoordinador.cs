@@ -17,5 +17,14 @@ public class PruebasSesionCoordinador
 
         gestor.LimpiarSesion();
         Assert.True(string.IsNullOrEmpty(new AlmacenConfiguracion().Cargar().Token));
+
+        // Con un token caducado en memoria, un 401 adopta la sesión que otro proceso guardó después
+        // en vez de borrarla.
+        Entorno.Reiniciar(coord.Url, c => c.Token = "caducado");
+        var viejo = new GestorRedes();
+        await coord.GestorConSesionAsync();
+        var tokenNuevo = new AlmacenConfiguracion().Cargar().Token;
+        await viejo.ListarEstacionesHubAsync();
+        Assert.Equal(tokenNuevo, new AlmacenConfiguracion().Cargar().Token);
     }
 }

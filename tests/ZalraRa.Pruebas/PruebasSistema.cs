@@ -77,6 +77,11 @@ public class PruebasSistema
         Assert.Equal(EstadoServicioPersistente.NoInstalado, GestorServicioWindows.ConsultarEstado());
         Assert.False(GestorServicioWindows.AsegurarSiHabilitado(true, Entorno.BandejaExe, permitirUac: true, ModoPermisosProgramData.Usuarios));
         Assert.False(GestorServicioWindows.InstalarDesdeBandeja(Entorno.BandejaExe, ModoPermisosProgramData.Usuarios));
+
+        // En el lote elevado, binPath y DisplayName son un valor cada uno, en cualquier orden de opciones.
+        var linea = GestorElevacionUac.ConvertirArgumentoScAPowerShell(
+            "create ZalraRaServicio binPath= \"/opt/z/ZalraRa.Servicio.exe\" DisplayName= \"ZalraRa Red Virtual\" type= own start= auto");
+        Assert.Contains("-BinaryPathName '/opt/z/ZalraRa.Servicio.exe' -DisplayName 'ZalraRa Red Virtual' -StartupType", linea);
     }
 
     [Fact]

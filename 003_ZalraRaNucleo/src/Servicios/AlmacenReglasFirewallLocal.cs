@@ -10,8 +10,8 @@ namespace ZalraRa.Nucleo.Servicios;
 public static class AlmacenReglasFirewallLocal
 {
     /// <summary>
-    /// Each Cargar or Guardar takes this lock on its own. The read-change-write methods below take
-    /// it twice, not once around the whole sequence.
+    /// Each Cargar or Guardar takes this lock, and the read-change-write methods below hold it
+    /// around the whole sequence (the lock is reentrant), so no save overwrites another.
     /// </summary>
     private static readonly object Candado = new();
     private sealed class ArchivoReglasFirewall
@@ -56,49 +56,58 @@ public static class AlmacenReglasFirewallLocal
 
     public static void RegistrarCreada(ReglaFirewallLocalRegistro registro)
     {
-        var reglas = Cargar();
-        // Internal names are compared ignoring case, so "Regla_A" and "regla_a" are the same
-        // entry.
-        var existente = reglas.FirstOrDefault(r => string.Equals(r.NombreInterno, registro.NombreInterno, StringComparison.OrdinalIgnoreCase));
-        if (existente is not null)
+        lock (Candado)
         {
-            existente.NombreVisible = registro.NombreVisible;
-            existente.Protocolo = registro.Protocolo;
-            existente.Puerto = registro.Puerto;
-            existente.SubredRemota = registro.SubredRemota;
-            // Recreating a rule clears its removal mark. The first creation time is kept unless it
-            // was never set.
-            existente.Eliminada = false;
-            existente.EliminadaUtc = null;
-            if (existente.CreadaUtc == default)
-                existente.CreadaUtc = registro.CreadaUtc;
-        }
-        else
-            reglas.Add(registro);
+            var reglas = Cargar();
+            // Internal names are compared ignoring case, so "Regla_A" and "regla_a" are the same
+            // entry.
+            var existente = reglas.FirstOrDefault(r => string.Equals(r.NombreInterno, registro.NombreInterno, StringComparison.OrdinalIgnoreCase));
+            if (existente is not null)
+            {
+                existente.NombreVisible = registro.NombreVisible;
+                existente.Protocolo = registro.Protocolo;
+                existente.Puerto = registro.Puerto;
+                existente.SubredRemota = registro.SubredRemota;
+                // Recreating a rule clears its removal mark. The first creation time is kept unless it
+                // was never set.
+                existente.Eliminada = false;
+                existente.EliminadaUtc = null;
+                if (existente.CreadaUtc == default)
+                    existente.CreadaUtc = registro.CreadaUtc;
+            }
+            else
+                reglas.Add(registro);
 
-        Guardar(reglas);
+            Guardar(reglas);
+        }
     }
 
     public static void MarcarEliminada(string nombreInterno)
     {
-        var reglas = Cargar();
-        var r = reglas.FirstOrDefault(x => string.Equals(x.NombreInterno, nombreInterno, StringComparison.OrdinalIgnoreCase));
-        // An unknown name saves nothing.
-        if (r is null)
-            return;
-        r.Eliminada = true;
-        // The entry is kept and only flagged, so removed rules remain on record.
-        r.EliminadaUtc = DateTime.UtcNow;
-        Guardar(reglas);
+        lock (Candado)
+        {
+            var reglas = Cargar();
+            var r = reglas.FirstOrDefault(x => string.Equals(x.NombreInterno, nombreInterno, StringComparison.OrdinalIgnoreCase));
+            // An unknown name saves nothing.
+            if (r is null)
+                return;
+            r.Eliminada = true;
+            // The entry is kept and only flagged, so removed rules remain on record.
+            r.EliminadaUtc = DateTime.UtcNow;
+            Guardar(reglas);
+        }
     }
 
     public static void ImportarSiFalta(ReglaFirewallLocalRegistro registro)
     {
-        var reglas = Cargar();
-        // An existing entry, even one marked removed, is left untouched.
-        if (reglas.Any(r => string.Equals(r.NombreInterno, registro.NombreInterno, StringComparison.OrdinalIgnoreCase)))
-            return;
-        reglas.Add(registro);
-        Guardar(reglas);
+        lock (Candado)
+        {
+            var reglas = Cargar();
+            // An existing entry, even one marked removed, is left untouched.
+            if (reglas.Any(r => string.Equals(r.NombreInterno, registro.NombreInterno, StringComparison.OrdinalIgnoreCase)))
+                return;
+            reglas.Add(registro);
+            Guardar(reglas);
+        }
     }
 }

@@ -52,6 +52,7 @@ public static class GestorAutoreparacionElevada
         {
             // Sin servicio: reparar en este proceso.
             ResultadoAutoreparacionTunel resultado = await GestorAutoreparacionTunel.EjecutarAsync(gestor, ModoAutoreparacion.Automatico, aplicar: true, permitirUacUsuario: true);
+            try { File.Delete(RutaRequest); } catch { /* ignorar */ }
             EscribirResultado(resultado.Exito, string.Join("; ", resultado.Acciones));
             return resultado.Exito;
         }
@@ -61,7 +62,7 @@ public static class GestorAutoreparacionElevada
             return true;
         }
 
-        return await EsperarResultadoAsync();
+        return await EsperarResultadoAsync(tunelSanoBasta: true);
     }
 
     /// <summary>El cliente no elevado pide al servicio SYSTEM ejecutar una tarea UAC única.</summary>
@@ -97,7 +98,7 @@ public static class GestorAutoreparacionElevada
             return false;
         }
 
-        return await EsperarResultadoAsync();
+        return await EsperarResultadoAsync(tunelSanoBasta: accion == AccionInstalarTunel);
     }
 
     /// <summary>Lo invoca el servicio SYSTEM en su bucle.</summary>
@@ -336,7 +337,7 @@ public static class GestorAutoreparacionElevada
         File.WriteAllText(RutaResult, JsonSerializer.Serialize(result, OpcionesJson), System.Text.Encoding.UTF8);
     }
 
-    private static async Task<bool> EsperarResultadoAsync()
+    private static async Task<bool> EsperarResultadoAsync(bool tunelSanoBasta)
     {
         DateTime limite = DateTime.UtcNow + TimeoutEsperaResultado;
         while (DateTime.UtcNow < limite)
@@ -351,12 +352,12 @@ public static class GestorAutoreparacionElevada
                 }
                 catch
                 {
-                    return false;
+                    // Aún escribiéndose: se vuelve a leer en la siguiente vuelta.
                 }
             }
 
-            // Si el túnel ya está sano, no esperar al timeout.
-            if (GestorTunelWireGuard.TunelSaludable("RH_Hub", null))
+            // Si se pidió reparar el túnel y ya está sano, no esperar al timeout.
+            if (tunelSanoBasta && GestorTunelWireGuard.TunelSaludable("RH_Hub", null))
             {
                 return true;
             }

@@ -100,58 +100,50 @@ public static class GestorElevacionUac
 
         script.AppendLine("exit 0");
 
-        // Every batch gets a unique file name, so concurrent batches never share a script. The
-        // finally block deletes it even when elevation is refused.
-        var rutaTemp = Path.Combine(Path.GetTempPath(), $"rh-elev-{Guid.NewGuid():N}.ps1");
-        try
+        // The script travels inside the command line (-EncodedCommand), so no file is left for
+        // another process to rewrite while the UAC prompt waits.
+        var psi = new ProcessStartInfo
         {
-            File.WriteAllText(rutaTemp, script.ToString(), Encoding.UTF8);
-            var psi = new ProcessStartInfo
+            FileName = "powershell.exe",
+            Arguments = ArgumentosScriptCodificado(script.ToString()),
+        };
+        // A null result covers refusal, cooldown, debounce, and a UAC prompt already in
+        // progress. All of these return -1, the same as a timeout.
+        var proceso = IniciarProcesoElevado(psi, motivo, accionExplicitaUsuario);
+        if (proceso == null)
+        {
+            return -1;
+        }
+
+        using (proceso)
+        {
+            // 120000 ms is two minutes. On timeout the whole process tree is killed and -1 is
+            // returned.
+            if (!proceso.WaitForExit(120000))
             {
-                FileName = "powershell.exe",
-                Arguments = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{rutaTemp}\"",
-            };
-            // A null result covers refusal, cooldown, debounce, and a UAC prompt already in
-            // progress. All of these return -1, the same as a timeout.
-            var proceso = IniciarProcesoElevado(psi, motivo, accionExplicitaUsuario);
-            if (proceso == null)
-            {
+                try
+                {
+                    proceso.Kill(entireProcessTree: true);
+                }
+                catch
+                {
+                    // Ignorado
+                }
+
                 return -1;
             }
 
-            using (proceso)
-            {
-                // 120000 ms is two minutes. On timeout the whole process tree is killed and -1 is
-                // returned.
-                if (!proceso.WaitForExit(120000))
-                {
-                    try
-                    {
-                        proceso.Kill(entireProcessTree: true);
-                    }
-                    catch
-                    {
-                        // Ignorado
-                    }
-
-                    return -1;
-                }
-
-                return proceso.ExitCode;
-            }
-        }
-        finally
-        {
-            try
-            {
-                File.Delete(rutaTemp);
-            }
-            catch
-            {
-                // Ignorado
-            }
+            return proceso.ExitCode;
         }
     }
+
+    /// <summary>
+    /// Argumentos de powershell.exe con el script en -EncodedCommand (UTF-16 en Base64): no pasa
+    /// por un archivo temporal ni por el escapado de comillas de la línea de órdenes.
+    /// </summary>
+    public static string ArgumentosScriptCodificado(string script) =>
+        "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -EncodedCommand "
+        + Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
 
     public static Process? IniciarProcesoElevado(ProcessStartInfo psi, string motivo, bool accionExplicitaUsuario = false)
     {
@@ -302,26 +294,37 @@ public static class GestorElevacionUac
         var binIdx = resto.IndexOf("binPath=", StringComparison.OrdinalIgnoreCase);
         if (binIdx >= 0)
         {
-            binRaw = resto[(binIdx + "binPath=".Length)..].Trim().Trim('"');
-            var startIdx = binRaw.IndexOf(" start=", StringComparison.OrdinalIgnoreCase);
-            if (startIdx >= 0)
-            {
-                // The path is cut at " start=". The start= value itself is ignored, and
-                // StartupType is always Automatic.
-                binRaw = binRaw[..startIdx].Trim().Trim('"');
-            }
+            // The path is one sc value, whatever options follow it. The start= value is ignored,
+            // and StartupType is always Automatic.
+            binRaw = ValorOpcionSc(resto[(binIdx + "binPath=".Length)..]);
         }
 
         var displayName = "ZalraRa Red Virtual";
         var displayIdx = resto.IndexOf("DisplayName=", StringComparison.OrdinalIgnoreCase);
         if (displayIdx >= 0)
         {
-            // The display name takes everything after DisplayName= up to the end of the line.
-            displayName = resto[(displayIdx + "DisplayName=".Length)..].Trim().Trim('"');
+            displayName = ValorOpcionSc(resto[(displayIdx + "DisplayName=".Length)..]);
         }
 
         return
             $"New-Service -Name '{EscaparPs(nombre)}' -BinaryPathName '{EscaparPs(binRaw)}' -DisplayName '{EscaparPs(displayName)}' -StartupType Automatic -ErrorAction SilentlyContinue";
+    }
+
+    /// <summary>
+    /// The value that opens <paramref name="texto"/>, as sc.exe reads it: up to the closing quote
+    /// when it starts with one, else up to the next space.
+    /// </summary>
+    private static string ValorOpcionSc(string texto)
+    {
+        var valor = texto.TrimStart();
+        if (valor.StartsWith("\"", StringComparison.Ordinal))
+        {
+            var cierre = valor.IndexOf('"', 1);
+            return cierre < 0 ? valor.Trim('"') : valor[1..cierre];
+        }
+
+        var espacio = valor.IndexOf(' ');
+        return espacio < 0 ? valor : valor[..espacio];
     }
 
     private static string NormalizarLineaElevada(string linea)
@@ -341,6 +344,7 @@ public static class GestorElevacionUac
             || trim.StartsWith("Start-Service", StringComparison.OrdinalIgnoreCase)
             || trim.StartsWith("New-Service", StringComparison.OrdinalIgnoreCase)
             || trim.StartsWith("if (Get-Service", StringComparison.OrdinalIgnoreCase)
+            || trim.StartsWith("(Get-Service", StringComparison.OrdinalIgnoreCase)
             || trim.StartsWith("$", StringComparison.Ordinal))
         {
             return trim;

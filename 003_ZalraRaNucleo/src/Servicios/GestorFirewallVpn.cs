@@ -100,31 +100,11 @@ public static class GestorFirewallVpn
             return ResultadoReglaFirewall.RequiereAdmin;
         }
 
-        // The script goes to a file and runs with -File, so its quotes never pass through
-        // command-line escaping.
+        // The script goes in -EncodedCommand, so its quotes never pass through command-line
+        // escaping and no temp file is left for another process to rewrite.
         var script = ConstruirScriptReglaIcmpHubRespaldo();
-        var rutaScript = GuardarScriptTemporal(script);
-        ResultadoReglaFirewall resultado;
-        try
-        {
-            resultado = InterpretarCodigoRegla(
-                EjecutarScriptFirewallElevado(rutaScript, "regla firewall ICMP VPN"));
-        }
-        finally
-        {
-            // This runs even after a timeout kill. A delete failure leaves the temp file in place
-            // and does not change the result.
-            try
-            {
-                File.Delete(rutaScript);
-            }
-            catch
-            {
-                /* temp */
-            }
-        }
-
-        return resultado;
+        return InterpretarCodigoRegla(
+            EjecutarScriptFirewallElevado(script, "regla firewall ICMP VPN"));
     }
 
     /// <summary>Marca RH_Hub como Private (firewall Microsoft NLA permite ping/SMB solo en Private/Domain).</summary>
@@ -337,14 +317,6 @@ public static class GestorFirewallVpn
                "exit 0\r\n";
     }
 
-    private static string GuardarScriptTemporal(string script)
-    {
-        // A GUID per call keeps concurrent runs from sharing a file.
-        var ruta = Path.Combine(Path.GetTempPath(), $"rh-fw-{Guid.NewGuid():N}.ps1");
-        File.WriteAllText(ruta, script, System.Text.Encoding.UTF8);
-        return ruta;
-    }
-
     private static string ConstruirScriptMarcarHubPrivada()
     {
         const string alias = GestorHubWireGuard.NombreInterfaz;
@@ -393,12 +365,12 @@ public static class GestorFirewallVpn
         }
     }
 
-    private static int EjecutarScriptFirewallElevado(string rutaScript, string motivo)
+    private static int EjecutarScriptFirewallElevado(string script, string motivo)
     {
         var ps = GestorElevacionUac.IniciarProcesoElevado(new ProcessStartInfo
         {
             FileName = "powershell.exe",
-            Arguments = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{rutaScript}\""
+            Arguments = GestorElevacionUac.ArgumentosScriptCodificado(script)
         }, motivo, accionExplicitaUsuario: true);
         if (ps == null)
             return -1; // UAC cancelado o no disponible

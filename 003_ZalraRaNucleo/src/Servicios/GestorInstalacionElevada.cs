@@ -464,7 +464,10 @@ public static class GestorInstalacionElevada
                 return false;
             }
 
-            if (!File.Exists(solicitud.RutaInstalador))
+            // Solo se ejecuta un instalador de la carpeta Updates; otra ruta en la cola se descarta.
+            if (!File.Exists(solicitud.RutaInstalador)
+                || !string.Equals(Path.GetDirectoryName(Path.GetFullPath(solicitud.RutaInstalador)),
+                    Path.GetFullPath(CarpetaActualizaciones()), StringComparison.OrdinalIgnoreCase))
             {
                 LimpiarArchivosPendientes();
                 return false;
@@ -610,6 +613,10 @@ public static class GestorInstalacionElevada
             GuardarUltimoErrorCola("Error lanzando setup: " + ex.Message);
             RegistroLogZalraRa.Aviso("Actualizacion", "Error lanzando setup: " + ex.Message);
             return false;
+        }
+        finally
+        {
+            proceso?.Dispose();
         }
     }
 
@@ -945,8 +952,7 @@ public static class GestorInstalacionElevada
     private static bool RutaTareaCoincideEnSalida(string salida, string rutaScriptEsperada)
     {
         var esperado = Path.GetFullPath(rutaScriptEsperada);
-        return salida.Contains(esperado, StringComparison.OrdinalIgnoreCase)
-            || salida.Contains(Path.GetFileName(esperado), StringComparison.OrdinalIgnoreCase);
+        return salida.Contains(esperado, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool TareaMarcadaOcultaEnSalida(string salida)

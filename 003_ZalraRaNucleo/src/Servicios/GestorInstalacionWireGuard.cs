@@ -639,12 +639,15 @@ public static class GestorInstalacionWireGuard
         }
     }
 
-    /// <summary>Indica si hay algún proceso wireguard.exe en ejecución.</summary>
+    /// <summary>
+    /// Indica si la GUI de WireGuard está en ejecución: un wireguard.exe fuera de la sesión 0, donde
+    /// corre el servicio gestor (también wireguard.exe).
+    /// </summary>
     public static bool WireGuardGuiEnEjecucion()
     {
         try
         {
-            return Process.GetProcessesByName("wireguard").Length > 0;
+            return Process.GetProcessesByName("wireguard").Any(p => p.SessionId != 0);
         }
         catch
         {
@@ -1253,11 +1256,16 @@ public static class GestorInstalacionWireGuard
     {
         try
         {
+            // WinVerifyTrust checks that the signature covers the file's content; the certificate
+            // checks below only read the signer.
+            if (!FirmaAuthenticodeValida(ruta))
+                return false;
+
             // CreateFromSignedFile throws on a file with no Authenticode signature, so an unsigned
             // file falls through to the catch and returns false.
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(ruta));
-            // Three conditions must all hold: the signing certificate is not expired, its subject
-            // contains "WireGuard", and its chain builds.
+            // Three more conditions must all hold: the signing certificate is not expired, its
+            // subject contains "WireGuard", and its chain builds.
             if (cert.NotAfter.ToUniversalTime() < DateTime.UtcNow)
                 return false;
 
@@ -1276,6 +1284,69 @@ public static class GestorInstalacionWireGuard
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// WinVerifyTrust (WINTRUST_ACTION_GENERIC_VERIFY_V2, sin interfaz ni revocación): 0 si la
+    /// firma Authenticode del archivo es íntegra y de confianza.
+    /// </summary>
+    private static bool FirmaAuthenticodeValida(string ruta)
+    {
+        var archivo = new DatosArchivoWinTrust
+        {
+            cbStruct = Marshal.SizeOf<DatosArchivoWinTrust>(),
+            pcwszFilePath = Marshal.StringToHGlobalUni(ruta)
+        };
+        var pArchivo = Marshal.AllocHGlobal(archivo.cbStruct);
+        try
+        {
+            Marshal.StructureToPtr(archivo, pArchivo, false);
+            var datos = new DatosWinTrust
+            {
+                cbStruct = Marshal.SizeOf<DatosWinTrust>(),
+                dwUIChoice = 2, // WTD_UI_NONE
+                dwUnionChoice = 1, // WTD_CHOICE_FILE
+                pFile = pArchivo
+            };
+            return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref datos) == 0;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(pArchivo);
+            Marshal.FreeHGlobal(archivo.pcwszFilePath);
+        }
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid accion, ref DatosWinTrust datos);
+
+    /// <summary>WINTRUST_FILE_INFO.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct DatosArchivoWinTrust
+    {
+        public int cbStruct;
+        public IntPtr pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    /// <summary>WINTRUST_DATA.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct DatosWinTrust
+    {
+        public int cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public int dwUIChoice;
+        public int fdwRevocationChecks;
+        public int dwUnionChoice;
+        public IntPtr pFile;
+        public int dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public int dwProvFlags;
+        public int dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 
     internal static ResultadoInstalacionWireGuard EjecutarInstalador(
@@ -1416,14 +1487,13 @@ public static class GestorInstalacionWireGuard
 
     private static ResultadoInstalacionWireGuard InterpretarCodigoInstalador(int codigo)
     {
-        // Codes 1641, 10 and 3010 mean a restart is needed. Codes 0, 1638 and 5100 also map to
-        // ReinicioRequerido, and every other code maps to Fallido. Instalado is never produced
-        // here.
+        // Codes 1641, 10 and 3010 mean a restart is needed. Codes 0, 1638 and 5100 map to
+        // Instalado, and every other code maps to Fallido.
         if (CodigoRequiereReinicio(codigo))
             return ResultadoInstalacionWireGuard.ReinicioRequerido;
 
         var exito = codigo is 0 or 1638 or 3010 or 5100;
-        return exito ? ResultadoInstalacionWireGuard.ReinicioRequerido : ResultadoInstalacionWireGuard.Fallido;
+        return exito ? ResultadoInstalacionWireGuard.Instalado : ResultadoInstalacionWireGuard.Fallido;
     }
 
     private static bool CodigoRequiereReinicio(int codigo)

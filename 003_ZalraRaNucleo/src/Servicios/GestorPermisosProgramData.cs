@@ -300,16 +300,22 @@ public static class GestorPermisosProgramData
             AplicarReglaArchivo(archivo, sid, derechos, InheritanceFlags.None);
     }
 
+    /// <summary>
+    /// Corta la herencia; sin <paramref name="preservarExplicitas"/> también quita las reglas
+    /// explícitas de Usuarios y Todos que dejaron los modos Usuarios/Everyone.
+    /// </summary>
     private static void ProtegerHerenciaDirectorio(string ruta, bool preservarExplicitas)
     {
         var root = new DirectoryInfo(ruta);
         DirectorySecurity sec = root.GetAccessControl();
         sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: preservarExplicitas);
+        QuitarReglasUsuarios(sec, preservarExplicitas);
         root.SetAccessControl(sec);
         foreach (DirectoryInfo sub in root.EnumerateDirectories("*", SearchOption.AllDirectories))
         {
             DirectorySecurity subSec = sub.GetAccessControl();
             subSec.SetAccessRuleProtection(isProtected: true, preserveInheritance: preservarExplicitas);
+            QuitarReglasUsuarios(subSec, preservarExplicitas);
             sub.SetAccessControl(subSec);
         }
 
@@ -317,8 +323,17 @@ public static class GestorPermisosProgramData
         {
             FileSecurity fs = archivo.GetAccessControl();
             fs.SetAccessRuleProtection(isProtected: true, preserveInheritance: preservarExplicitas);
+            QuitarReglasUsuarios(fs, preservarExplicitas);
             archivo.SetAccessControl(fs);
         }
+    }
+
+    private static void QuitarReglasUsuarios(FileSystemSecurity seg, bool preservarExplicitas)
+    {
+        if (preservarExplicitas)
+            return;
+        seg.PurgeAccessRules(SidUsuarios);
+        seg.PurgeAccessRules(SidEveryone);
     }
 
     private static void AplicarReglaDirectorio(

@@ -824,7 +824,9 @@ public class GestorRedes
         try
         {
             // The first retry rebuilds the client from _config.Token. That token may have been
-            // adopted from another process or set by a login since the failed call.
+            // set by a login since the failed call, or is adopted here from another process that
+            // saved a newer one.
+            AdoptarSesionDeOtroProceso();
             _cliente = null;
             AsegurarCliente();
             try
@@ -860,6 +862,7 @@ public class GestorRedes
         await _mutexRenovacionToken.WaitAsync();
         try
         {
+            AdoptarSesionDeOtroProceso();
             _cliente = null;
             AsegurarCliente();
             try

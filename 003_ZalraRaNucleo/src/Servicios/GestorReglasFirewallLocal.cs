@@ -118,25 +118,16 @@ public static class GestorReglasFirewallLocal
             }
         }
 
-        // The temporary script is deleted in finally, whether the elevated run succeeds, fails or
-        // times out.
+        // The script goes in -EncodedCommand, with no temp file for another process to rewrite.
         if (permitirElevacionUac && GestorElevacionUac.PuedeSolicitarUac($"regla firewall TCP {puerto}"))
         {
             LogFw($"TCP {puerto}: solicitando UAC (script PowerShell)");
             var script = ConstruirScriptReglaTcpRespaldo(nombreInterno, nombreVisible, puerto);
-            var rutaScript = GuardarScriptTemporal(script);
-            try
-            {
-                var codigo = EjecutarScriptFirewallElevado(rutaScript, $"regla firewall TCP {puerto}");
-                LogFw($"TCP {puerto}: script UAC exitCode={codigo} existeWindows={AyudaFirewallCom.ReglaHabilitadaPorNombre(nombreInterno)}");
-                // Exit code 0 alone is not taken as success. InterpretarCodigoTcp reads the rule
-                // back from Windows before recording it.
-                return InterpretarCodigoTcp(codigo, nombreInterno, nombreVisible, puerto);
-            }
-            finally
-            {
-                try { File.Delete(rutaScript); } catch { /* ignorar */ }
-            }
+            var codigo = EjecutarScriptFirewallElevado(script, $"regla firewall TCP {puerto}");
+            LogFw($"TCP {puerto}: script UAC exitCode={codigo} existeWindows={AyudaFirewallCom.ReglaHabilitadaPorNombre(nombreInterno)}");
+            // Exit code 0 alone is not taken as success. InterpretarCodigoTcp reads the rule
+            // back from Windows before recording it.
+            return InterpretarCodigoTcp(codigo, nombreInterno, nombreVisible, puerto);
         }
 
         LogFw($"TCP {puerto}: sin vía disponible (admin/servicio/UAC bloqueado)");
@@ -178,32 +169,30 @@ public static class GestorReglasFirewallLocal
 
         if (permitirElevacionUac && GestorElevacionUac.PuedeSolicitarUac("eliminar regla firewall"))
         {
-            // SilentlyContinue lets the script exit 0 even if the rule disappears before the
-            // elevated run. The name sits inside single quotes, hence EscaparComillasPs.
+            // SilentlyContinue lets the script exit 0 if the rule disappears before the elevated
+            // run; a rule still present by name or display name (as COM names it) exits 1. The
+            // name sits inside single quotes, hence EscaparComillasPs.
+            var nombrePs = EscaparComillasPs(nombreInterno);
             var script = $@"$ErrorActionPreference = 'Stop'
-Remove-NetFirewallRule -Name '{EscaparComillasPs(nombreInterno)}' -ErrorAction SilentlyContinue
+Remove-NetFirewallRule -Name '{nombrePs}' -ErrorAction SilentlyContinue
+Remove-NetFirewallRule -DisplayName '{nombrePs}' -ErrorAction SilentlyContinue
+if (Get-NetFirewallRule -Name '{nombrePs}' -ErrorAction SilentlyContinue) {{ exit 1 }}
+if (Get-NetFirewallRule -DisplayName '{nombrePs}' -ErrorAction SilentlyContinue) {{ exit 1 }}
 exit 0
 ";
-            var rutaScript = GuardarScriptTemporal(script);
-            try
+            var codigo = EjecutarScriptFirewallElevado(script, "eliminar regla firewall");
+            if (codigo == 0)
             {
-                var codigo = EjecutarScriptFirewallElevado(rutaScript, "eliminar regla firewall");
-                if (codigo == 0)
-                {
-                    AlmacenReglasFirewallLocal.MarcarEliminada(nombreInterno);
-                    RegistroLogZalraRa.Marca("Firewall", "Regla eliminada vía UAC: " + nombreInterno);
-                    return GestorFirewallVpn.ResultadoReglaFirewall.Ok;
-                }
+                AlmacenReglasFirewallLocal.MarcarEliminada(nombreInterno);
+                RegistroLogZalraRa.Marca("Firewall", "Regla eliminada vía UAC: " + nombreInterno);
+                return GestorFirewallVpn.ResultadoReglaFirewall.Ok;
+            }
 
-                // -1 comes from EjecutarScriptFirewallElevado when no elevated process started or
-                // it timed out.
-                if (codigo == -1)
-                    return GestorFirewallVpn.ResultadoReglaFirewall.RequiereAdmin;
-            }
-            finally
-            {
-                try { File.Delete(rutaScript); } catch { /* ignorar */ }
-            }
+            // -1 comes from EjecutarScriptFirewallElevado when no elevated process started or
+            // it timed out; any other code is a script that ran and failed.
+            return codigo == -1
+                ? GestorFirewallVpn.ResultadoReglaFirewall.RequiereAdmin
+                : GestorFirewallVpn.ResultadoReglaFirewall.Error;
         }
 
         return GestorFirewallVpn.ResultadoReglaFirewall.RequiereAdmin;
@@ -467,12 +456,12 @@ exit 0
     /// Returns -1 when no elevated process is started. It also returns -1 when the script runs
     /// longer than 120 s (120_000 ms), after the whole process tree is killed.
     /// </summary>
-    private static int EjecutarScriptFirewallElevado(string rutaScript, string motivo)
+    private static int EjecutarScriptFirewallElevado(string script, string motivo)
     {
         var processInfo = new System.Diagnostics.ProcessStartInfo
         {
             FileName = "powershell.exe",
-            Arguments = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{rutaScript}\""
+            Arguments = GestorElevacionUac.ArgumentosScriptCodificado(script)
         };
 
         var proceso = GestorElevacionUac.IniciarProcesoElevado(processInfo, motivo);
@@ -489,13 +478,5 @@ exit 0
 
             return proceso.ExitCode;
         }
-    }
-
-    private static string GuardarScriptTemporal(string script)
-    {
-        // A new GUID per script keeps concurrent calls from writing to the same file.
-        var ruta = Path.Combine(Path.GetTempPath(), $"rh-fw-{Guid.NewGuid():N}.ps1");
-        File.WriteAllText(ruta, script, System.Text.Encoding.UTF8);
-        return ruta;
     }
 }

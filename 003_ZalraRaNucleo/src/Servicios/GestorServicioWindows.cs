@@ -190,6 +190,10 @@ public static class GestorServicioWindows
             {
                 /* intentar copiar igualmente */
             }
+            finally
+            {
+                p.Dispose();
+            }
         }
     }
 

@@ -27,7 +27,8 @@ public static class GestorServiciosScm
 
     /// <summary>
     /// Keyed by service name with the default case-sensitive comparer. The incluirBinPath flag is
-    /// not part of the key, so a hit carries whatever BinPath the earlier query stored.
+    /// not part of the key; a query that asks for the BinPath skips an installed entry stored
+    /// without one.
     /// </summary>
     private static readonly ConcurrentDictionary<string, (EstadoServicioSc Estado, DateTime Vence)>
         Cache = new();
@@ -43,7 +44,8 @@ public static class GestorServiciosScm
             return new EstadoServicioSc { EstadoTexto = "MISSING" };
 
         // Expiry is kept in UTC, so local clock or zone changes do not stretch it.
-        if (Cache.TryGetValue(nombreServicio, out var hit) && DateTime.UtcNow < hit.Vence)
+        if (Cache.TryGetValue(nombreServicio, out var hit) && DateTime.UtcNow < hit.Vence
+            && (!incluirBinPath || !hit.Estado.Instalado || hit.Estado.BinPath != null))
             return hit.Estado;
 
         var estado = ConsultarSinCache(nombreServicio, incluirBinPath);

@@ -234,6 +234,17 @@ public static class GestorTunelElevado
                 return false;
             }
 
+            // El .conf de una solicitud en disco solo se acepta dentro de las carpetas de túneles
+            // del programa (Tunnels o tuneles).
+            if (!string.IsNullOrWhiteSpace(sol.RutaConf)
+                && !new[] { CarpetaTunelesElevados(), AlmacenConfiguracion.CarpetaTuneles() }.Any(carpeta => string.Equals(
+                    Path.GetDirectoryName(Path.GetFullPath(sol.RutaConf)), Path.GetFullPath(carpeta), StringComparison.OrdinalIgnoreCase)))
+            {
+                EscribirResultado(false, "Ruta de .conf no válida");
+                LimpiarSolicitud();
+                return false;
+            }
+
             AccionTunelElevado accion = ParsearAccion(sol.Accion);
             bool ok = EjecutarAccionLocal(sol.NombreInterfaz, sol.RutaConf, accion, out string msg);
             EscribirResultado(ok, msg);

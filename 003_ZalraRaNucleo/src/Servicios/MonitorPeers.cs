@@ -154,6 +154,7 @@ public class MonitorPeers : IAsyncDisposable
             PeersActualizados?.Invoke(_peers.AsReadOnly());
 
             await ProbarServiciosPeerInternoAsync(peer);
+            ActualizarEstadoBandeja();
             PeersActualizados?.Invoke(_peers.AsReadOnly());
         }
         finally
@@ -176,19 +177,21 @@ public class MonitorPeers : IAsyncDisposable
 
     private async Task CargarPeersAsync()
     {
-        // Load into a new list first. If a 401 propagates, _peers is left untouched. Any other
-        // load failure yields an empty list, which clears _peers.
+        // Load into a new list first. If a 401 propagates or the load fails, _peers is left
+        // untouched.
         var peers = new List<PeerMonitoreo>();
-        await CargarPeersHubAsync(peers);
+        if (!await CargarPeersHubAsync(peers))
+            return;
 
         _peers.Clear();
         _peers.AddRange(peers);
     }
 
-    private async Task CargarPeersHubAsync(List<PeerMonitoreo> nuevos)
+    /// <summary>False when listing the stations failed with anything but a 401.</summary>
+    private async Task<bool> CargarPeersHubAsync(List<PeerMonitoreo> nuevos)
     {
         if (string.IsNullOrWhiteSpace(_gestor.Configuracion.Token))
-            return;
+            return true;
 
         List<EstacionHub> estaciones;
         try
@@ -197,13 +200,13 @@ public class MonitorPeers : IAsyncDisposable
         }
         catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
         {
-            // Only 401 propagates to callers. Every other failure returns with no stations. In the
-            // periodic loop even the 401 is swallowed.
+            // Only 401 propagates to callers. Every other failure returns false. In the periodic
+            // loop even the 401 is swallowed.
             throw;
         }
         catch
         {
-            return;
+            return false;
         }
 
         // With no configured client IP, no station is marked as this workstation's own.
@@ -250,6 +253,8 @@ public class MonitorPeers : IAsyncDisposable
                 Servicios = MapearServicios(e.Servicios)
             });
         }
+
+        return true;
     }
 
     private static List<PruebaServicioMonitoreo> MapearServicios(List<ServicioEstacionHub> servicios)
