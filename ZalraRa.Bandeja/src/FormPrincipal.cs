@@ -164,8 +164,8 @@ public partial class FormPrincipal : Form
         // When a restart with elevation starts, this instance must exit so two tray apps do not
         // run at once.
         AyudaAdministradorWindows.ReinicioElevadoIniciado += SalirParaReinicioElevado;
-        ((Control)txtUrlVps).Text = ObtenerUrlCoordinadorEnUi(_gestor.Configuracion.UrlCoordinador);
-        ((Control)txtUsuario).Text = string.IsNullOrWhiteSpace(_gestor.Configuracion.UsuarioCoordinador) ? "usuario@correo.example" : _gestor.Configuracion.UsuarioCoordinador;
+        txtUrlVps.Text = ObtenerUrlCoordinadorEnUi(_gestor.Configuracion.UrlCoordinador);
+        txtUsuario.Text = string.IsNullOrWhiteSpace(_gestor.Configuracion.UsuarioCoordinador) ? "usuario@correo.example" : _gestor.Configuracion.UsuarioCoordinador;
         iconoBandeja.Icon = AyudaIconoBandeja.ObtenerIconoNeutro();
         iconoBandeja.ContextMenuStrip = CrearMenuBandeja();
         // SystemEvents are static, so these handlers keep the form alive until they are removed in
@@ -235,7 +235,7 @@ public partial class FormPrincipal : Form
     private void RefrescarConsolaSistema()
     {
         // Log events can still arrive while the form is closing, after the text box is gone.
-        if (((Control)txtConsolaEstadoRequisitos).IsDisposed)
+        if (txtConsolaEstadoRequisitos.IsDisposed)
             return;
         System.Text.StringBuilder sb = new();
         sb.AppendLine("=== ZalraRa — arranque / actualizaciones / instalación ===");
@@ -252,7 +252,7 @@ public partial class FormPrincipal : Form
         // The requirements block stays empty until the user runs the check, so a hint is shown
         // instead.
         sb.AppendLine(string.IsNullOrWhiteSpace(_bloqueRequisitosConsola) ? "Pulse «Comprobar estado» para revisar requisitos." : _bloqueRequisitosConsola);
-        ((Control)txtConsolaEstadoRequisitos).Text = sb.ToString().TrimEnd();
+        txtConsolaEstadoRequisitos.Text = sb.ToString().TrimEnd();
     }
 
     /// <summary>
@@ -621,7 +621,7 @@ public partial class FormPrincipal : Form
     {
         if (!VerificarAdminParaEquipos())
             return;
-        ((Control)btnRefrescarEquipos).Enabled = false;
+        btnRefrescarEquipos.Enabled = false;
         try
         {
             await RefrescarPeersAsync(false);
@@ -710,7 +710,7 @@ public partial class FormPrincipal : Form
         {
             menu.Dispose();
             if (!IsDisposed)
-                ((Control)btnLogs).Focus();
+                btnLogs.Focus();
         });
         foreach (EntradaLogZalraRa entrada in CatalogoLogsZalraRa.Listar())
         {
