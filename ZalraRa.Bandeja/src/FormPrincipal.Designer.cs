@@ -155,7 +155,7 @@ public partial class FormPrincipal
         this.pnlGridEquipos.Controls.Add(this.dgvRedes);
         this.pnlGridEquipos.Controls.Add(this.lblEquipos);
         this.pnlGridEquipos.Dock = System.Windows.Forms.DockStyle.Fill;
-        this.pnlGridEquipos.Location = new System.Drawing.Point(8, 8+152+1);
+        this.pnlGridEquipos.Location = new System.Drawing.Point(8, 161);
         this.pnlGridEquipos.Name = "pnlGridEquipos";
         this.pnlGridEquipos.Size = new System.Drawing.Size(1197, 412);
         this.pnlGridEquipos.TabIndex = 5;
@@ -344,7 +344,7 @@ public partial class FormPrincipal
         this.flpTituloEquipos.Controls.Add(this.btnRefrescarEquipos);
         this.flpTituloEquipos.Controls.Add(this.lblSeccionEquipos);
         this.flpTituloEquipos.Dock = System.Windows.Forms.DockStyle.Top;
-        this.flpTituloEquipos.Location = new System.Drawing.Point(8, 8+78);
+        this.flpTituloEquipos.Location = new System.Drawing.Point(8, 86);
         this.flpTituloEquipos.Margin = new System.Windows.Forms.Padding(0);
         this.flpTituloEquipos.Name = "flpTituloEquipos";
         this.flpTituloEquipos.Size = new System.Drawing.Size(1197, 34);
@@ -374,7 +374,7 @@ public partial class FormPrincipal
 
         this.grpCredencialesVps.Controls.Add(this.tlpCoordinador);
         this.grpCredencialesVps.Dock = System.Windows.Forms.DockStyle.Top;
-        this.grpCredencialesVps.Location = new System.Drawing.Point(8, 8+24);
+        this.grpCredencialesVps.Location = new System.Drawing.Point(8, 32);
         this.grpCredencialesVps.Name = "grpCredencialesVps";
         this.grpCredencialesVps.Padding = new System.Windows.Forms.Padding(12, 8, 12, 8);
         this.grpCredencialesVps.Size = new System.Drawing.Size(1197, 54);
@@ -391,7 +391,7 @@ public partial class FormPrincipal
         this.tlpCoordinador.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 20F));
         this.tlpCoordinador.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 20F));
         this.tlpCoordinador.Controls.Add(this.flowLayoutPanel4, 0, 0);
-        this.tlpCoordinador.Location = new System.Drawing.Point(12, 3+8);
+        this.tlpCoordinador.Location = new System.Drawing.Point(12, 11);
         this.tlpCoordinador.Name = "tlpCoordinador";
         this.tlpCoordinador.Padding = new System.Windows.Forms.Padding(0, 4, 0, 0);
         this.tlpCoordinador.RowCount = 1;
@@ -403,7 +403,7 @@ public partial class FormPrincipal
         this.flowLayoutPanel4.Controls.Add(this.flowLayoutPanel2);
         this.flowLayoutPanel4.Controls.Add(this.flowLayoutPanel1);
         this.flowLayoutPanel4.Controls.Add(this.flpBotonesCoordinador);
-        this.flowLayoutPanel4.Location = new System.Drawing.Point(3, 3+4);
+        this.flowLayoutPanel4.Location = new System.Drawing.Point(3, 7);
         this.flowLayoutPanel4.Name = "flowLayoutPanel4";
         this.flowLayoutPanel4.Size = new System.Drawing.Size(1160, 38);
         this.flowLayoutPanel4.TabIndex = 7;
@@ -419,13 +419,13 @@ public partial class FormPrincipal
 
         this.lblCoordinador.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblCoordinador.AutoSize = true;
-        this.lblCoordinador.Location = new System.Drawing.Point(3, 3+4);
+        this.lblCoordinador.Location = new System.Drawing.Point(3, 7);
         this.lblCoordinador.Name = "lblCoordinador";
         this.lblCoordinador.Size = new System.Drawing.Size(108, 15);
         this.lblCoordinador.TabIndex = 0;
         this.lblCoordinador.Text = "Coordinador (VPS):";
 
-        this.txtUrlVps.Location = new System.Drawing.Point(6+114, 3);
+        this.txtUrlVps.Location = new System.Drawing.Point(120, 3);
         this.txtUrlVps.Margin = new System.Windows.Forms.Padding(6, 3, 3, 3);
         this.txtUrlVps.Name = "txtUrlVps";
         this.txtUrlVps.Size = new System.Drawing.Size(180, 23);
@@ -433,7 +433,7 @@ public partial class FormPrincipal
 
         this.flowLayoutPanel2.Controls.Add(this.lblUsuario);
         this.flowLayoutPanel2.Controls.Add(this.txtUsuario);
-        this.flowLayoutPanel2.Location = new System.Drawing.Point(3+304+6, 3);
+        this.flowLayoutPanel2.Location = new System.Drawing.Point(313, 3);
         this.flowLayoutPanel2.Name = "flowLayoutPanel2";
         this.flowLayoutPanel2.Size = new System.Drawing.Size(250, 34);
         this.flowLayoutPanel2.TabIndex = 3;
@@ -441,7 +441,7 @@ public partial class FormPrincipal
 
         this.lblUsuario.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblUsuario.AutoSize = true;
-        this.lblUsuario.Location = new System.Drawing.Point(3, 3+4);
+        this.lblUsuario.Location = new System.Drawing.Point(3, 7);
         this.lblUsuario.Name = "lblUsuario";
         this.lblUsuario.Size = new System.Drawing.Size(39, 15);
         this.lblUsuario.TabIndex = 2;
@@ -465,13 +465,13 @@ public partial class FormPrincipal
 
         this.lblClave.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblClave.AutoSize = true;
-        this.lblClave.Location = new System.Drawing.Point(3, 3+4);
+        this.lblClave.Location = new System.Drawing.Point(3, 7);
         this.lblClave.Name = "lblClave";
         this.lblClave.Size = new System.Drawing.Size(74, 15);
         this.lblClave.TabIndex = 4;
         this.lblClave.Text = "Código OTP:";
 
-        this.txtClave.Location = new System.Drawing.Point(3+83, 3);
+        this.txtClave.Location = new System.Drawing.Point(86, 3);
         this.txtClave.Margin = new System.Windows.Forms.Padding(6, 3, 3, 3);
         this.txtClave.MaxLength = 8;
         this.txtClave.Name = "txtClave";
@@ -482,7 +482,7 @@ public partial class FormPrincipal
         this.flpBotonesCoordinador.Controls.Add(this.btnEnviarOtp);
         this.flpBotonesCoordinador.Controls.Add(this.btnProbarConexion);
         this.flpBotonesCoordinador.Controls.Add(this.btnIniciarSesion);
-        this.flpBotonesCoordinador.Location = new System.Drawing.Point(569+206, 3);
+        this.flpBotonesCoordinador.Location = new System.Drawing.Point(775, 3);
         this.flpBotonesCoordinador.Name = "flpBotonesCoordinador";
         this.flpBotonesCoordinador.Size = new System.Drawing.Size(371, 34);
         this.flpBotonesCoordinador.TabIndex = 6;
@@ -499,7 +499,7 @@ public partial class FormPrincipal
         this.btnEnviarOtp.Click += new System.EventHandler(this.btnEnviarOtp_Click);
 
         this.btnProbarConexion.AutoSize = true;
-        this.btnProbarConexion.Location = new System.Drawing.Point(3+116, 3);
+        this.btnProbarConexion.Location = new System.Drawing.Point(119, 3);
         this.btnProbarConexion.MinimumSize = new System.Drawing.Size(120, 28);
         this.btnProbarConexion.Name = "btnProbarConexion";
         this.btnProbarConexion.Size = new System.Drawing.Size(120, 28);
@@ -574,7 +574,7 @@ public partial class FormPrincipal
 
         this.lblEtiquetaHub.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblEtiquetaHub.AutoSize = true;
-        this.lblEtiquetaHub.Location = new System.Drawing.Point(3, 8+13);
+        this.lblEtiquetaHub.Location = new System.Drawing.Point(3, 21);
         this.lblEtiquetaHub.Margin = new System.Windows.Forms.Padding(3, 8, 12, 0);
         this.lblEtiquetaHub.Name = "lblEtiquetaHub";
         this.lblEtiquetaHub.Size = new System.Drawing.Size(129, 15);
@@ -582,7 +582,7 @@ public partial class FormPrincipal
         this.lblEtiquetaHub.Text = "Hub VPS (10.50.1.0/24):";
 
         this.btnConectarRed.AutoSize = true;
-        this.btnConectarRed.Location = new System.Drawing.Point(3+144, 2+8);
+        this.btnConectarRed.Location = new System.Drawing.Point(147, 10);
         this.btnConectarRed.Margin = new System.Windows.Forms.Padding(3, 2, 3, 3);
         this.btnConectarRed.MinimumSize = new System.Drawing.Size(110, 28);
         this.btnConectarRed.Name = "btnConectarRed";
@@ -593,7 +593,7 @@ public partial class FormPrincipal
         this.btnConectarRed.Click += new System.EventHandler(this.btnConectarRed_Click);
 
         this.btnDesconectarRed.AutoSize = true;
-        this.btnDesconectarRed.Location = new System.Drawing.Point(263, 2+8);
+        this.btnDesconectarRed.Location = new System.Drawing.Point(263, 10);
         this.btnDesconectarRed.Margin = new System.Windows.Forms.Padding(3, 2, 3, 3);
         this.btnDesconectarRed.MinimumSize = new System.Drawing.Size(110, 28);
         this.btnDesconectarRed.Name = "btnDesconectarRed";
@@ -604,7 +604,7 @@ public partial class FormPrincipal
         this.btnDesconectarRed.Click += new System.EventHandler(this.btnDesconectarRed_Click);
 
         this.btnReinstalarVpn.AutoSize = true;
-        this.btnReinstalarVpn.Location = new System.Drawing.Point(379, 2+8);
+        this.btnReinstalarVpn.Location = new System.Drawing.Point(379, 10);
         this.btnReinstalarVpn.Margin = new System.Windows.Forms.Padding(3, 2, 3, 3);
         this.btnReinstalarVpn.MinimumSize = new System.Drawing.Size(120, 28);
         this.btnReinstalarVpn.Name = "btnReinstalarVpn";
@@ -635,7 +635,7 @@ public partial class FormPrincipal
         this.lblBadgeConexion.BackColor = System.Drawing.Color.FromArgb(190, 50, 50);
         this.lblBadgeConexion.Font = new System.Drawing.Font("Segoe UI", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point);
         this.lblBadgeConexion.ForeColor = System.Drawing.Color.White;
-        this.lblBadgeConexion.Location = new System.Drawing.Point(12, 10 + 2);
+        this.lblBadgeConexion.Location = new System.Drawing.Point(12, 12);
         this.lblBadgeConexion.Name = "lblBadgeConexion";
         this.lblBadgeConexion.Padding = new System.Windows.Forms.Padding(8, 3, 8, 3);
         this.lblBadgeConexion.Size = new System.Drawing.Size(96, 19);
@@ -711,7 +711,7 @@ public partial class FormPrincipal
         this.flpBotonesRequisitosVpn.Location = new System.Drawing.Point(12, 371);
         this.flpBotonesRequisitosVpn.Name = "flpBotonesRequisitosVpn";
         this.flpBotonesRequisitosVpn.Padding = new System.Windows.Forms.Padding(0, 6, 0, 0);
-        this.flpBotonesRequisitosVpn.Size = new System.Drawing.Size(1173, MaxLineasMarcaConsola);
+        this.flpBotonesRequisitosVpn.Size = new System.Drawing.Size(1173, 40);
         this.flpBotonesRequisitosVpn.TabIndex = 4;
 
         this.btnComprobarEstadoRequisitos.AutoSize = true;
@@ -725,7 +725,7 @@ public partial class FormPrincipal
         this.btnComprobarEstadoRequisitos.Click += new System.EventHandler(this.btnComprobarEstadoRequisitos_Click);
 
         this.btnReinstalarWireGuard.AutoSize = true;
-        this.btnReinstalarWireGuard.Location = new System.Drawing.Point(3+169, 9);
+        this.btnReinstalarWireGuard.Location = new System.Drawing.Point(172, 9);
         this.btnReinstalarWireGuard.Margin = new System.Windows.Forms.Padding(6, 3, 3, 3);
         this.btnReinstalarWireGuard.MinimumSize = new System.Drawing.Size(260, 28);
         this.btnReinstalarWireGuard.Name = "btnReinstalarWireGuard";
@@ -736,7 +736,7 @@ public partial class FormPrincipal
         this.btnReinstalarWireGuard.Click += new System.EventHandler(this.btnReinstalarWireGuard_Click);
 
         this.btnDiagnostico.AutoSize = true;
-        this.btnDiagnostico.Location = new System.Drawing.Point(3+435, 9);
+        this.btnDiagnostico.Location = new System.Drawing.Point(438, 9);
         this.btnDiagnostico.MinimumSize = new System.Drawing.Size(130, 28);
         this.btnDiagnostico.Name = "btnDiagnostico";
         this.btnDiagnostico.Size = new System.Drawing.Size(130, 28);
@@ -791,13 +791,13 @@ public partial class FormPrincipal
         this.grpSeguridad.Text = "Seguridad (instalación)";
 
         this.lblAyudaSeguridad.AutoSize = true;
-        this.lblAyudaSeguridad.Location = new System.Drawing.Point(12, 8+48);
+        this.lblAyudaSeguridad.Location = new System.Drawing.Point(12, 56);
         this.lblAyudaSeguridad.Name = "lblAyudaSeguridad";
         this.lblAyudaSeguridad.Size = new System.Drawing.Size(665, 15);
         this.lblAyudaSeguridad.TabIndex = 3;
         this.lblAyudaSeguridad.Text = "El instalador aplica permisos Usuarios por defecto. «Todos» solo en equipos controlados. Use «Reparar» si falló tras actualizar.";
 
-        this.btnAplicarPermisos.Location = new System.Drawing.Point(420, 8+15);
+        this.btnAplicarPermisos.Location = new System.Drawing.Point(420, 23);
         this.btnAplicarPermisos.Name = "btnAplicarPermisos";
         this.btnAplicarPermisos.Size = new System.Drawing.Size(155, 28);
         this.btnAplicarPermisos.TabIndex = 2;
@@ -805,7 +805,7 @@ public partial class FormPrincipal
         this.btnAplicarPermisos.UseVisualStyleBackColor = true;
         this.btnAplicarPermisos.Click += new System.EventHandler(this.btnAplicarPermisos_Click);
 
-        this.btnRepararInicioWindows.Location = new System.Drawing.Point(590, 8+15);
+        this.btnRepararInicioWindows.Location = new System.Drawing.Point(590, 23);
         this.btnRepararInicioWindows.Name = "btnRepararInicioWindows";
         this.btnRepararInicioWindows.Size = new System.Drawing.Size(195, 28);
         this.btnRepararInicioWindows.TabIndex = 4;
@@ -819,14 +819,14 @@ public partial class FormPrincipal
             "Predeterminado",
             "Usuarios (modificar)",
             "Todos (control total)"});
-        this.cboModoPermisos.Location = new System.Drawing.Point(130, 8+16);
+        this.cboModoPermisos.Location = new System.Drawing.Point(130, 24);
         this.cboModoPermisos.Name = "cboModoPermisos";
         this.cboModoPermisos.Size = new System.Drawing.Size(280, 23);
         this.cboModoPermisos.TabIndex = 1;
         this.cboModoPermisos.SelectedIndexChanged += new System.EventHandler(this.cboModoPermisos_SelectedIndexChanged);
 
         this.lblModoPermisos.AutoSize = true;
-        this.lblModoPermisos.Location = new System.Drawing.Point(12, 8+20);
+        this.lblModoPermisos.Location = new System.Drawing.Point(12, 28);
         this.lblModoPermisos.Name = "lblModoPermisos";
         this.lblModoPermisos.Size = new System.Drawing.Size(100, 15);
         this.lblModoPermisos.TabIndex = 0;
@@ -834,7 +834,7 @@ public partial class FormPrincipal
 
         this.chkServicioPersistente.AutoSize = true;
         this.chkServicioPersistente.Dock = System.Windows.Forms.DockStyle.Top;
-        this.chkServicioPersistente.Location = new System.Drawing.Point(8, 8+27);
+        this.chkServicioPersistente.Location = new System.Drawing.Point(8, 35);
         this.chkServicioPersistente.Name = "chkServicioPersistente";
         this.chkServicioPersistente.Padding = new System.Windows.Forms.Padding(4, 4, 0, 0);
         this.chkServicioPersistente.Size = new System.Drawing.Size(1197, 23);
@@ -845,7 +845,7 @@ public partial class FormPrincipal
 
         this.chkActualizarWireGuard.AutoSize = true;
         this.chkActualizarWireGuard.Dock = System.Windows.Forms.DockStyle.Top;
-        this.chkActualizarWireGuard.Location = new System.Drawing.Point(8, 8+27+23);
+        this.chkActualizarWireGuard.Location = new System.Drawing.Point(8, 58);
         this.chkActualizarWireGuard.Name = "chkActualizarWireGuard";
         this.chkActualizarWireGuard.Padding = new System.Windows.Forms.Padding(4, 4, 0, 0);
         this.chkActualizarWireGuard.Size = new System.Drawing.Size(1197, 23);
