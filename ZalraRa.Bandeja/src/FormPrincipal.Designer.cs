@@ -38,14 +38,14 @@ public partial class FormPrincipal
         this.lblSeccionEquipos = new System.Windows.Forms.Label();
         this.grpCredencialesVps = new System.Windows.Forms.GroupBox();
         this.tlpCoordinador = new System.Windows.Forms.TableLayoutPanel();
-        this.flowLayoutPanel4 = new System.Windows.Forms.FlowLayoutPanel();
-        this.flowLayoutPanel3 = new System.Windows.Forms.FlowLayoutPanel();
+        this.flpFilaCoordinador = new System.Windows.Forms.FlowLayoutPanel();
+        this.flpUrlVps = new System.Windows.Forms.FlowLayoutPanel();
         this.lblCoordinador = new System.Windows.Forms.Label();
         this.txtUrlVps = new System.Windows.Forms.TextBox();
-        this.flowLayoutPanel2 = new System.Windows.Forms.FlowLayoutPanel();
+        this.flpUsuario = new System.Windows.Forms.FlowLayoutPanel();
         this.lblUsuario = new System.Windows.Forms.Label();
         this.txtUsuario = new System.Windows.Forms.TextBox();
-        this.flowLayoutPanel1 = new System.Windows.Forms.FlowLayoutPanel();
+        this.flpClave = new System.Windows.Forms.FlowLayoutPanel();
         this.lblClave = new System.Windows.Forms.Label();
         this.txtClave = new System.Windows.Forms.TextBox();
         this.flpBotonesCoordinador = new System.Windows.Forms.FlowLayoutPanel();
@@ -99,10 +99,10 @@ public partial class FormPrincipal
         this.flpTituloEquipos.SuspendLayout();
         this.grpCredencialesVps.SuspendLayout();
         this.tlpCoordinador.SuspendLayout();
-        this.flowLayoutPanel4.SuspendLayout();
-        this.flowLayoutPanel3.SuspendLayout();
-        this.flowLayoutPanel2.SuspendLayout();
-        this.flowLayoutPanel1.SuspendLayout();
+        this.flpFilaCoordinador.SuspendLayout();
+        this.flpUrlVps.SuspendLayout();
+        this.flpUsuario.SuspendLayout();
+        this.flpClave.SuspendLayout();
         this.flpBotonesCoordinador.SuspendLayout();
         this.tabInicio.SuspendLayout();
         this.flpConexion.SuspendLayout();
@@ -390,7 +390,7 @@ public partial class FormPrincipal
         this.tlpCoordinador.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 20F));
         this.tlpCoordinador.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 20F));
         this.tlpCoordinador.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 20F));
-        this.tlpCoordinador.Controls.Add(this.flowLayoutPanel4, 0, 0);
+        this.tlpCoordinador.Controls.Add(this.flpFilaCoordinador, 0, 0);
         this.tlpCoordinador.Location = new System.Drawing.Point(12, 11);
         this.tlpCoordinador.Name = "tlpCoordinador";
         this.tlpCoordinador.Padding = new System.Windows.Forms.Padding(0, 4, 0, 0);
@@ -399,23 +399,23 @@ public partial class FormPrincipal
         this.tlpCoordinador.Size = new System.Drawing.Size(1170, 44);
         this.tlpCoordinador.TabIndex = 0;
 
-        this.flowLayoutPanel4.Controls.Add(this.flowLayoutPanel3);
-        this.flowLayoutPanel4.Controls.Add(this.flowLayoutPanel2);
-        this.flowLayoutPanel4.Controls.Add(this.flowLayoutPanel1);
-        this.flowLayoutPanel4.Controls.Add(this.flpBotonesCoordinador);
-        this.flowLayoutPanel4.Location = new System.Drawing.Point(3, 7);
-        this.flowLayoutPanel4.Name = "flowLayoutPanel4";
-        this.flowLayoutPanel4.Size = new System.Drawing.Size(1160, 38);
-        this.flowLayoutPanel4.TabIndex = 7;
-        this.flowLayoutPanel4.WrapContents = false;
+        this.flpFilaCoordinador.Controls.Add(this.flpUrlVps);
+        this.flpFilaCoordinador.Controls.Add(this.flpUsuario);
+        this.flpFilaCoordinador.Controls.Add(this.flpClave);
+        this.flpFilaCoordinador.Controls.Add(this.flpBotonesCoordinador);
+        this.flpFilaCoordinador.Location = new System.Drawing.Point(3, 7);
+        this.flpFilaCoordinador.Name = "flpFilaCoordinador";
+        this.flpFilaCoordinador.Size = new System.Drawing.Size(1160, 38);
+        this.flpFilaCoordinador.TabIndex = 7;
+        this.flpFilaCoordinador.WrapContents = false;
 
-        this.flowLayoutPanel3.Controls.Add(this.lblCoordinador);
-        this.flowLayoutPanel3.Controls.Add(this.txtUrlVps);
-        this.flowLayoutPanel3.Location = new System.Drawing.Point(3, 3);
-        this.flowLayoutPanel3.Name = "flowLayoutPanel3";
-        this.flowLayoutPanel3.Size = new System.Drawing.Size(304, 34);
-        this.flowLayoutPanel3.TabIndex = 3;
-        this.flowLayoutPanel3.WrapContents = false;
+        this.flpUrlVps.Controls.Add(this.lblCoordinador);
+        this.flpUrlVps.Controls.Add(this.txtUrlVps);
+        this.flpUrlVps.Location = new System.Drawing.Point(3, 3);
+        this.flpUrlVps.Name = "flpUrlVps";
+        this.flpUrlVps.Size = new System.Drawing.Size(304, 34);
+        this.flpUrlVps.TabIndex = 3;
+        this.flpUrlVps.WrapContents = false;
 
         this.lblCoordinador.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblCoordinador.AutoSize = true;
@@ -431,13 +431,13 @@ public partial class FormPrincipal
         this.txtUrlVps.Size = new System.Drawing.Size(180, 23);
         this.txtUrlVps.TabIndex = 1;
 
-        this.flowLayoutPanel2.Controls.Add(this.lblUsuario);
-        this.flowLayoutPanel2.Controls.Add(this.txtUsuario);
-        this.flowLayoutPanel2.Location = new System.Drawing.Point(313, 3);
-        this.flowLayoutPanel2.Name = "flowLayoutPanel2";
-        this.flowLayoutPanel2.Size = new System.Drawing.Size(250, 34);
-        this.flowLayoutPanel2.TabIndex = 3;
-        this.flowLayoutPanel2.WrapContents = false;
+        this.flpUsuario.Controls.Add(this.lblUsuario);
+        this.flpUsuario.Controls.Add(this.txtUsuario);
+        this.flpUsuario.Location = new System.Drawing.Point(313, 3);
+        this.flpUsuario.Name = "flpUsuario";
+        this.flpUsuario.Size = new System.Drawing.Size(250, 34);
+        this.flpUsuario.TabIndex = 3;
+        this.flpUsuario.WrapContents = false;
 
         this.lblUsuario.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblUsuario.AutoSize = true;
@@ -455,13 +455,13 @@ public partial class FormPrincipal
         this.txtUsuario.TabIndex = 3;
         this.txtUsuario.Text = "admin@correo.example";
 
-        this.flowLayoutPanel1.Controls.Add(this.lblClave);
-        this.flowLayoutPanel1.Controls.Add(this.txtClave);
-        this.flowLayoutPanel1.Location = new System.Drawing.Point(569, 3);
-        this.flowLayoutPanel1.Name = "flowLayoutPanel1";
-        this.flowLayoutPanel1.Size = new System.Drawing.Size(200, 34);
-        this.flowLayoutPanel1.TabIndex = 2;
-        this.flowLayoutPanel1.WrapContents = false;
+        this.flpClave.Controls.Add(this.lblClave);
+        this.flpClave.Controls.Add(this.txtClave);
+        this.flpClave.Location = new System.Drawing.Point(569, 3);
+        this.flpClave.Name = "flpClave";
+        this.flpClave.Size = new System.Drawing.Size(200, 34);
+        this.flpClave.TabIndex = 2;
+        this.flpClave.WrapContents = false;
 
         this.lblClave.Anchor = System.Windows.Forms.AnchorStyles.Left;
         this.lblClave.AutoSize = true;
@@ -924,14 +924,14 @@ public partial class FormPrincipal
         this.flpTituloEquipos.PerformLayout();
         this.grpCredencialesVps.ResumeLayout(false);
         this.tlpCoordinador.ResumeLayout(false);
-        this.flowLayoutPanel4.ResumeLayout(false);
-        this.flowLayoutPanel4.PerformLayout();
-        this.flowLayoutPanel3.ResumeLayout(false);
-        this.flowLayoutPanel3.PerformLayout();
-        this.flowLayoutPanel2.ResumeLayout(false);
-        this.flowLayoutPanel2.PerformLayout();
-        this.flowLayoutPanel1.ResumeLayout(false);
-        this.flowLayoutPanel1.PerformLayout();
+        this.flpFilaCoordinador.ResumeLayout(false);
+        this.flpFilaCoordinador.PerformLayout();
+        this.flpUrlVps.ResumeLayout(false);
+        this.flpUrlVps.PerformLayout();
+        this.flpUsuario.ResumeLayout(false);
+        this.flpUsuario.PerformLayout();
+        this.flpClave.ResumeLayout(false);
+        this.flpClave.PerformLayout();
         this.flpBotonesCoordinador.ResumeLayout(false);
         this.flpBotonesCoordinador.PerformLayout();
         this.tabInicio.ResumeLayout(false);

@@ -131,10 +131,10 @@ public partial class FormPrincipal : Form
     private System.Windows.Forms.Timer timerVigilancia;
     private System.Windows.Forms.Timer timerActualizaciones;
     private System.Windows.Forms.Timer timerServicio;
-    private FlowLayoutPanel flowLayoutPanel2;
-    private FlowLayoutPanel flowLayoutPanel1;
-    private FlowLayoutPanel flowLayoutPanel3;
-    private FlowLayoutPanel flowLayoutPanel4;
+    private FlowLayoutPanel flpUsuario;
+    private FlowLayoutPanel flpClave;
+    private FlowLayoutPanel flpUrlVps;
+    private FlowLayoutPanel flpFilaCoordinador;
 
     public FormPrincipal(bool iniciarMinimizado = false, bool omitirActualizacionesSilenciosas = false)
     {
