@@ -577,7 +577,7 @@ public partial class FormPrincipal : Form
         lblModoAdmin.Text = _sesionAdmin.TextoEstado();
         tabCoordinador.Enabled = desbloqueado;
         AplicarSeccionEquiposEnUi();
-        AplicarBloqueoPestanasPorSesionCoordinador();
+        AplicarBloqueoPestanasPorSesionAdmin();
 
         // Locking wipes the peer grid so IPs and peers are not left visible.
         if (!desbloqueado)
@@ -587,7 +587,7 @@ public partial class FormPrincipal : Form
 
         ActualizarIndicadoresEstado();
         ActualizarEstadoWireGuardEnUi();
-        ActualizarMenuSesionYSalida();
+        ActualizarMenuSesionEInicioWindows();
         ActualizarCredencialesCoordinadorEnUi();
         ActualizarUiSesionCoordinador();
     }
@@ -611,7 +611,7 @@ public partial class FormPrincipal : Form
         _gestor.LimpiarSesion();
         ActualizarCredencialesCoordinadorEnUi();
         ActualizarUiSesionCoordinador();
-        AplicarBloqueoPestanasPorSesionCoordinador();
+        AplicarBloqueoPestanasPorSesionAdmin();
         MostrarMensajeEstado(
             "Sesión expirada. Vuelve a iniciar sesión en la pestaña Equipos.",
             TipoMensajeEstado.Aviso,
@@ -633,11 +633,11 @@ public partial class FormPrincipal : Form
             TipoMensajeEstado.Info);
     }
 
-    private void AplicarBloqueoPestanasPorSesionCoordinador()
+    private void AplicarBloqueoPestanasPorSesionAdmin()
     {
-        var coordinadorActivo = _sesionAdmin.EstaActiva;
-        tabInicio.Enabled = coordinadorActivo;
-        tabSistema.Enabled = coordinadorActivo;
+        var adminActivo = _sesionAdmin.EstaActiva;
+        tabInicio.Enabled = adminActivo;
+        tabSistema.Enabled = adminActivo;
         AplicarSeccionEquiposEnUi();
     }
 
@@ -860,7 +860,7 @@ public partial class FormPrincipal : Form
         txtClave.Text = "";
         ActualizarCredencialesCoordinadorEnUi();
         ActualizarUiSesionCoordinador();
-        AplicarBloqueoPestanasPorSesionCoordinador();
+        AplicarBloqueoPestanasPorSesionAdmin();
         AplicarSeccionEquiposEnUi();
         ActualizarIndicadoresEstado();
         MostrarMensajeEstado("Sesión del coordinador cerrada.", TipoMensajeEstado.Info);

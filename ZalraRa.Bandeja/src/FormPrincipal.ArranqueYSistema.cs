@@ -115,12 +115,12 @@ public partial class FormPrincipal
         RegistroLogZalraRa.Arranque("Bandeja UI");
         RegistroLogZalraRa.Marca("Sistema", "Log en " + RegistroLogZalraRa.RutaArchivoLog());
         GestorInicioWindows.ConfirmarBandejaArrancada();
-        EstadoPostActualizacion? estadoPostUpdate =
+        EstadoPostActualizacion? estadoPostActualizacion =
             GestorInstalacionElevada.IntentarConsumirEstadoPostActualizacion();
         // A missing post-update state means a normal start, so both restore flags default to
         // false.
-        _restaurarAdminTrasActualizacion = estadoPostUpdate?.RestaurarAdminLocal ?? false;
-        _restaurarVentanaTrasActualizacion = estadoPostUpdate?.MostrarVentana ?? false;
+        _restaurarAdminTrasActualizacion = estadoPostActualizacion?.RestaurarAdminLocal ?? false;
+        _restaurarVentanaTrasActualizacion = estadoPostActualizacion?.MostrarVentana ?? false;
         // Default launch-at-login is ensured first and then overwritten with what the system
         // actually has, so the UI reflects the registry and service rather than stale saved
         // values.
@@ -486,10 +486,10 @@ public partial class FormPrincipal
         var ejecutable = Application.ExecutablePath;
         // Launch-at-login shows as checked if configuration asks for it or if the registry already
         // points to this executable.
-        var tareaApuntaBandeja = !string.IsNullOrWhiteSpace(ejecutable)
+        var registroApuntaBandeja = !string.IsNullOrWhiteSpace(ejecutable)
             && GestorInicioWindows.RegistroApuntaARuta(ejecutable, cfg.IniciarMinimizado);
 
-        chkIniciarConWindows.Checked = cfg.DebeIniciarConWindows() || tareaApuntaBandeja;
+        chkIniciarConWindows.Checked = cfg.DebeIniciarConWindows() || registroApuntaBandeja;
         chkServicioPersistente.Checked = cfg.ServicioPersistente || GestorServicioWindows.EstaInstalado();
         chkActualizarWireGuard.Checked = cfg.ActualizarWireGuardAutomatico;
         cboModoPermisos.SelectedIndex = IndiceComboModoPermisos(cfg.ModoPermisos);

@@ -32,7 +32,7 @@ public partial class FormPrincipal : Form
                 MostrarMensajeEstado("Sesión del coordinador iniciada.", TipoMensajeEstado.Ok, globo: true);
                 ActualizarCredencialesCoordinadorEnUi();
                 ActualizarUiSesionCoordinador();
-                AplicarBloqueoPestanasPorSesionCoordinador();
+                AplicarBloqueoPestanasPorSesionAdmin();
                 AplicarSeccionEquiposEnUi();
                 ActualizarIndicadoresEstado();
                 await IniciarMonitorSiAplicaAsync();
@@ -210,7 +210,7 @@ public partial class FormPrincipal : Form
         }
 
         // No is the default button so an accidental Enter does not wipe the tunnel configuration.
-        var r = MessageBox.Show(
+        var confirmar = MessageBox.Show(
             "Esta acción hará lo siguiente:\n\n" +
             "• Detener la reconexión automática\n" +
             "• Desinstalar el túnel WireGuard (RH_Hub)\n" +
@@ -224,7 +224,7 @@ public partial class FormPrincipal : Form
             MessageBoxIcon.Warning,
             MessageBoxDefaultButton.Button2);
 
-        if (r != DialogResult.Yes)
+        if (confirmar != DialogResult.Yes)
             return;
 
         try
@@ -491,11 +491,11 @@ public partial class FormPrincipal : Form
             var ipTunel = string.IsNullOrWhiteSpace(tunel.IpVirtual)
                 ? _gestor.Configuracion.Hub.IpCliente
                 : tunel.IpVirtual;
-            var tuneloSano = tunel.Conectada &&
+            var tunelSano = tunel.Conectada &&
                              GestorTunelWireGuard.TunelSaludable("RH_Hub", ipTunel);
             // Marked connected but unhealthy reads as "reconectando", as opposed to "desconectada"
             // when not marked connected.
-            var estado = tuneloSano ? "conectada" : tunel.Conectada ? "reconectando" : "desconectada";
+            var estado = tunelSano ? "conectada" : tunel.Conectada ? "reconectando" : "desconectada";
             return $"RH_Hub · {ipTunel} — {estado}";
         }
 

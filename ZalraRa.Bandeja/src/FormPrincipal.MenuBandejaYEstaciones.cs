@@ -16,8 +16,8 @@ public partial class FormPrincipal : Form
     {
         var menu = new ContextMenuStrip();
 
-        _itemAbrirBandeja = new ToolStripMenuItem("Abrir panel de control…", null, (_, _) => AbrirVentanaComoAdmin());
-        menu.Items.Add(_itemAbrirBandeja);
+        _itemAbrirPanel = new ToolStripMenuItem("Abrir panel de control…", null, (_, _) => AbrirVentanaComoAdmin());
+        menu.Items.Add(_itemAbrirPanel);
 
         _itemVerEquipos = new ToolStripMenuItem("Ver equipos en red", null, (_, _) => AbrirVentanaEnPestaña(tabCoordinador));
         menu.Items.Add(_itemVerEquipos);
@@ -372,7 +372,7 @@ public partial class FormPrincipal : Form
         Activate();
     }
 
-    private void ActualizarMenuSesionYSalida()
+    private void ActualizarMenuSesionEInicioWindows()
     {
         ActualizarVisibilidadSesionEnMenu();
         ActualizarMenuInicioWindowsEnBandeja();

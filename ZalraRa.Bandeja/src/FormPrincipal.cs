@@ -27,7 +27,7 @@ public partial class FormPrincipal : Form
     private ToolStripMenuItem? _itemCerrarSesion;
     private ToolStripMenuItem? _itemTerminarPrograma;
     private ToolStripMenuItem? _itemBuscarActualizaciones;
-    private ToolStripMenuItem? _itemAbrirBandeja;
+    private ToolStripMenuItem? _itemAbrirPanel;
     private ToolStripMenuItem? _itemVerEquipos;
     private ToolStripMenuItem? _itemServicioEstado;
     private ToolStripMenuItem? _itemServicioArrancar;
