@@ -43,8 +43,8 @@ public static class AyudaIconoBandeja
         // The cache is shared and may be reached from more than one thread.
         lock (_bloqueo)
         {
-            if (_cacheBandeja.TryGetValue(clave, out var en_cache))
-                return en_cache!;
+            if (_cacheBandeja.TryGetValue(clave, out var enCache))
+                return enCache!;
 
             var nombre = $"bandeja-{fondo}-{insignia}.ico";
             // Cached icons are shared across calls, so callers must not dispose them.
@@ -151,11 +151,11 @@ public static class AyudaIconoBandeja
     private static string TextoTooltipRed(EstadoBandeja estado, IReadOnlyList<PeerMonitoreo> peers)
     {
         // The local peer is excluded from every count.
-        var locales = peers.Where(p => !p.EsPropio).ToList();
-        var reales = locales.Count(p => p.EnLineaReal);
+        var remotos = peers.Where(p => !p.EsPropio).ToList();
+        var reales = remotos.Count(p => p.EnLineaReal);
         // Counts peers reachable through the coordinator heartbeat but not over the tunnel.
-        var soloLatido = locales.Count(p => p.EnLineaCoordinador && !p.EnLineaReal);
-        var okServicio = locales.Count(p => p.AlgunaServicioOk);
+        var soloLatido = remotos.Count(p => p.EnLineaCoordinador && !p.EnLineaReal);
+        var okServicio = remotos.Count(p => p.AlgunaServicioOk);
 
         return estado switch
         {

@@ -66,10 +66,10 @@ public class DialogoDiagnostico : Form
         // The button row is taken as a nested panel with the same name, or else as the first
         // FlowLayoutPanel inside the footer.
         var piePanel = Controls.Find("panelPieDialogo", true).FirstOrDefault() as Panel;
-        var actions = piePanel?.Controls.Find("panelPieDialogo", false).FirstOrDefault()
+        var fila = piePanel?.Controls.Find("panelPieDialogo", false).FirstOrDefault()
             ?? piePanel?.Controls.OfType<FlowLayoutPanel>().FirstOrDefault();
 
-        if (actions is FlowLayoutPanel acciones)
+        if (fila is FlowLayoutPanel acciones)
         {
             AyudaLogVentanaUi.AgregarBotonVerLogEnFilaBotones(acciones, VentanaLogUi.Diagnostico);
             return;

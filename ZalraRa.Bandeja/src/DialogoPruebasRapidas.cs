@@ -139,7 +139,7 @@ namespace ZalraRa.Bandeja
         }
 
         /// <summary>
-        /// Any state other than Ok or Advertencia is shown as "Error".
+        /// Any state other than Ok or Aviso is shown as "Error".
         /// </summary>
         private static string TextoEstado(EstadoDiagnostico estado) =>
             estado switch

@@ -11,9 +11,9 @@ public partial class PanelEncabezado : UserControl
         Dock = DockStyle.Top;
         // Equal minimum and maximum heights lock the header at 64 pixels whatever the docking or
         // layout asks for.
-        Height = 64;
-        MinimumSize = new Size(0, 64);
-        MaximumSize = new Size(0, 64);
+        Height = EstiloVisual.AlturaEncabezado;
+        MinimumSize = new Size(0, EstiloVisual.AlturaEncabezado);
+        MaximumSize = new Size(0, EstiloVisual.AlturaEncabezado);
         BackColor = EstiloVisual.Primario;
         lblTitulo.ForeColor = EstiloVisual.TextoClaro;
         lblTitulo.Font = EstiloVisual.FuenteTitulo;
