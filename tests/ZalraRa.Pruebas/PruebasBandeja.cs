@@ -6,7 +6,7 @@ using ZalraRa.Nucleo.Servicios;
 
 namespace ZalraRa.Pruebas;
 
-// La bandeja (T2): ventana principal con sus pestañas, arranque del exe y cada diálogo que abre.
+// La bandeja: ventana principal con sus pestañas, arranque del exe y cada diálogo que abre.
 public class PruebasBandeja
 {
     [Fact]
