@@ -6,7 +6,7 @@ namespace ZalraRa.Nucleo.Servicios;
 
 /// <summary>
 /// Reglas de Windows Firewall vía COM (<c>HNetCfg.FwPolicy2</c>), con la interop de
-/// GestorReglasFirewallZalraRa.cs. Sin token elevado o sin COM, cada miembro devuelve su valor de
+/// InterfacesFirewallCom.cs. Sin token elevado o sin COM, cada miembro devuelve su valor de
 /// fallo (sin regla / false / lista vacía) y los llamadores pasan al servicio o al script UAC.
 /// </summary>
 public static class AyudaFirewallCom
