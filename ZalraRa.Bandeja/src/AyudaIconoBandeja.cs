@@ -155,7 +155,7 @@ public static class AyudaIconoBandeja
         var reales = locales.Count(p => p.EnLineaReal);
         // Counts peers reachable through the coordinator heartbeat but not over the tunnel.
         var soloLatido = locales.Count(p => p.EnLineaCoordinador && !p.EnLineaReal);
-        var okServicio = locales.Count(p => p.AlgunaServicioOk);
+        var okServicio = locales.Count(p => p.AlgunServicioOk);
 
         return estado switch
         {

@@ -78,7 +78,7 @@ public static class EstiloVisual
         // working service is green even when its ping fails.
         if (peer.EsPropio)
             return Color.FromArgb(25, 70, 150); // azul — este equipo
-        if (peer.AlgunaServicioOk)
+        if (peer.AlgunServicioOk)
             return Ok; // verde
         if (peer.Ping == EstadoPrueba.Ok)
             return Color.FromArgb(35, 120, 65); // verde agua — solo responde el ping por LAN

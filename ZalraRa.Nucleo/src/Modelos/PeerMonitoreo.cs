@@ -62,7 +62,7 @@ public class PeerMonitoreo
     /// <summary>
     /// False when Servicios is empty.
     /// </summary>
-    public bool AlgunaServicioOk => Servicios.Any(s => s.Estado == EstadoPrueba.Ok);
+    public bool AlgunServicioOk => Servicios.Any(s => s.Estado == EstadoPrueba.Ok);
 }
 
 /// <summary>

@@ -47,7 +47,7 @@ public class AlmacenConfiguracion
     /// </summary>
     public static void PrepararAlmacenamiento()
     {
-        AsegurirPermisosCarpetaDatos();
+        AsegurarPermisosCarpetaDatos();
         MigrarDesdeAppDataSiNecesario();
         GestorRespaldoConfiguracion.RestaurarSiNecesario();
     }
@@ -125,7 +125,7 @@ public class AlmacenConfiguracion
         File.Delete(origen);
     }
 
-    private static void AsegurirPermisosCarpetaDatos()
+    private static void AsegurarPermisosCarpetaDatos()
     {
         GestorPermisosProgramData.AplicarPermisosBestEffort();
         GestorPermisosProgramData.RepararEscrituraConfigJson();

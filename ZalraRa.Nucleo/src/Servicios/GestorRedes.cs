@@ -656,7 +656,7 @@ public class GestorRedes
         {
             // If RH_Hub is down but another WireGuard tunnel is running, the hub is still recorded
             // as connected.
-            if (GestorTunelWireGuard.HayAlguntunelWireGuardActivo())
+            if (GestorTunelWireGuard.HayAlgunTunelWireGuardActivo())
             {
                 entrada.Conectada = true;
                 PersistirConfig();

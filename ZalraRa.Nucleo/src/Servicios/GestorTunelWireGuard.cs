@@ -529,7 +529,7 @@ public class GestorTunelWireGuard
                         && !string.IsNullOrWhiteSpace(r.NombreInterfaz)
                         && TunelSaludable(r.NombreInterfaz, r.IpVirtual)) == true;
 
-    public static bool HayAlguntunelWireGuardActivo() =>
+    public static bool HayAlgunTunelWireGuardActivo() =>
         GestorServiciosScm.ListarConPrefijo(PrefijoServicioTunel).Any(TunelEnEjecucion);
 
     /// <summary>Estado de WireGuardManager y del servicio del túnel, en varias líneas.</summary>

@@ -429,7 +429,7 @@ public class MonitorPeers : IAsyncDisposable
         if (!remotos.Any(p => p.EnLineaReal))
             return EstadoBandeja.TunelActivo;
 
-        if (remotos.Any(p => p.AlgunaServicioOk))
+        if (remotos.Any(p => p.AlgunServicioOk))
             return EstadoBandeja.Alcanzable;
 
         return EstadoBandeja.PeersEnLinea;
