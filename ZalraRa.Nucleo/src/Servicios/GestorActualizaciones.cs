@@ -212,10 +212,10 @@ public sealed class GestorActualizaciones
             {
                 LimpiarRegistroFallos();
                 if (GestorInstalacionElevada.IntentarLimpiarColaRedundante(
-                        local, manifiesto.Version.Trim(), out var msgRed))
+                        local, manifiesto.Version.Trim(), out var msgColaRedundante))
                 {
                     RegistroLogZalraRa.Marca("Actualizacion",
-                        msgRed ?? "Cola redundante limpiada");
+                        msgColaRedundante ?? "Cola redundante limpiada");
                 }
 
                 RegistroLogZalraRa.Marca("Actualizacion",

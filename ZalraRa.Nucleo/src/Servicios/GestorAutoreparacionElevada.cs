@@ -270,7 +270,7 @@ public static class GestorAutoreparacionElevada
 
     private static void RegistrarTareaReparador(string rutaBandeja)
     {
-        string escrita = System.Security.SecurityElement.Escape(rutaBandeja);
+        string comando = System.Security.SecurityElement.Escape(rutaBandeja);
         string args = System.Security.SecurityElement.Escape(ArgumentoRepararSilencioso);
         string xml = $@"<?xml version=""1.0"" encoding=""UTF-16""?>
 <Task version=""1.2"" xmlns=""http://schemas.microsoft.com/windows/2004/02/mit/task"">
@@ -287,7 +287,7 @@ public static class GestorAutoreparacionElevada
   </Settings>
   <Actions Context=""Author"">
     <Exec>
-      <Command>{escrita}</Command>
+      <Command>{comando}</Command>
       <Arguments>{args}</Arguments>
     </Exec>
   </Actions>

@@ -41,10 +41,10 @@ public class GestorDiagnostico
 
     // This item only tells whether a token string is present. Whether the session really works
     // shows up in the hub inventory item below.
-    var haveToken = !string.IsNullOrWhiteSpace(cfg.Token);
+    var hayToken = !string.IsNullOrWhiteSpace(cfg.Token);
     try
     {
-      if (haveToken)
+      if (hayToken)
         lista.Add(Crear("Login API", EstadoDiagnostico.Ok, "Token válido para " + cfg.UsuarioCoordinador));
       else
         lista.Add(Crear("Login API", EstadoDiagnostico.Aviso, "Sin token de sesión", "Inicie sesión con email + OTP en Equipos"));
@@ -56,12 +56,12 @@ public class GestorDiagnostico
 
     // The inventory call is the live session test. It is skipped without a token, so a missing
     // token gives one Aviso rather than an extra Error.
-    if (haveToken)
+    if (hayToken)
     {
       try
       {
-        var h = await _gestor.ListarEstacionesHubAsync();
-        lista.Add(Crear("Inventario hub", EstadoDiagnostico.Ok, $"{h.Count} estación(es) en el coordinador"));
+        var estaciones = await _gestor.ListarEstacionesHubAsync();
+        lista.Add(Crear("Inventario hub", EstadoDiagnostico.Ok, $"{estaciones.Count} estación(es) en el coordinador"));
       }
       catch (Exception ex)
       {
@@ -179,10 +179,10 @@ public class GestorDiagnostico
       lista.Add(Crear("Cola túnel elevado", EstadoDiagnostico.Ok, "Sin bloqueo activo"));
 
     var perms = GestorPermisosProgramData.ConsultarEstado(cfg.ModoPermisos);
-    var permState = perms.EscrituraOk ? EstadoDiagnostico.Ok : EstadoDiagnostico.Error;
+    var estadoPermisos = perms.EscrituraOk ? EstadoDiagnostico.Ok : EstadoDiagnostico.Error;
     if (perms.EscrituraOk && !perms.EscrituraTunelesOk)
-      permState = EstadoDiagnostico.Ok;
-    lista.Add(Crear("Permisos ProgramData", permState,
+      estadoPermisos = EstadoDiagnostico.Ok;
+    lista.Add(Crear("Permisos ProgramData", estadoPermisos,
       perms.Detalle + " — " + perms.Carpeta,
       perms.EscrituraOk ? "" : "Seguridad → Aplicar permisos (admin)"));
 
@@ -566,15 +566,15 @@ public class GestorDiagnostico
       detalle = "Operación de túnel en curso (tunnel.request)";
       return true;
     }
-    foreach (var lock_ in new[] { "tunnel-op.lock", "tunnel.lock" })
+    foreach (var nombreBloqueo in new[] { "tunnel-op.lock", "tunnel.lock" })
     {
-      var path = Path.Combine(carpeta, lock_);
+      var path = Path.Combine(carpeta, nombreBloqueo);
       if (!File.Exists(path)) continue;
       var edad = DateTime.UtcNow - File.GetLastWriteTimeUtc(path);
       // For example, 12.4 minutes old prints "Bloqueo antiguo (12 min)".
       detalle = edad.TotalMinutes > 5
-        ? $"Bloqueo antiguo ({(int)edad.TotalMinutes} min): {lock_}"
-        : $"Operación en curso: {lock_}";
+        ? $"Bloqueo antiguo ({(int)edad.TotalMinutes} min): {nombreBloqueo}"
+        : $"Operación en curso: {nombreBloqueo}";
       return true;
     }
     var gui = GestorInstalacionWireGuard.RutaBloqueoGuiLaunchPublica();

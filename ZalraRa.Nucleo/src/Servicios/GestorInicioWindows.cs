@@ -135,7 +135,7 @@ public static class GestorInicioWindows
         string? usuarioLogon = null,
         bool ejecutarAhora = false)
     {
-        bool min = false;
+        bool iniciarMinimizado = false;
         try
         {
             using var run = AbrirRun(usuarioLogon, escritura: true);
@@ -158,8 +158,8 @@ public static class GestorInicioWindows
                 return false;
             }
 
-            min = minimizado ?? PreferenciaMinimizadoGuardada();
-            var comando = "\"" + Path.GetFullPath(rutaBandeja) + "\"" + (min ? " " + ArgumentoMinimizado : "");
+            iniciarMinimizado = minimizado ?? PreferenciaMinimizadoGuardada();
+            var comando = "\"" + Path.GetFullPath(rutaBandeja) + "\"" + (iniciarMinimizado ? " " + ArgumentoMinimizado : "");
             run.SetValue(NombreValorRun, comando, RegistryValueKind.String);
             RegistroLogZalraRa.Info("InicioWindows", $"Run {NombreValorRun} = {comando} ({usuarioLogon ?? "usuario actual"})");
         }
@@ -170,7 +170,7 @@ public static class GestorInicioWindows
         }
 
         if (ejecutarAhora)
-            IniciarBandejaEnSesionUsuario(rutaBandeja, min, usuarioLogon);
+            IniciarBandejaEnSesionUsuario(rutaBandeja, iniciarMinimizado, usuarioLogon);
         return true;
     }
 

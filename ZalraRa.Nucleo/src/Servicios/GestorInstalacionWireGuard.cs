@@ -289,7 +289,7 @@ public static class GestorInstalacionWireGuard
         bool permitirUac,
         CancellationToken ct = default)
     {
-        using var _m = RegistroLogZalraRa.IniciarOperacion("WireGuard", "InstalacionManual",
+        using var operacion = RegistroLogZalraRa.IniciarOperacion("WireGuard", "InstalacionManual",
             $"permitirUac={permitirUac}");
         ConfirmarReinicioWireGuardSiAplica();
 
@@ -328,7 +328,7 @@ public static class GestorInstalacionWireGuard
         bool permitirUac,
         CancellationToken ct = default)
     {
-        using var _m = RegistroLogZalraRa.IniciarOperacion("WireGuard", "AsegurarInstalado",
+        using var operacion = RegistroLogZalraRa.IniciarOperacion("WireGuard", "AsegurarInstalado",
             $"permitirUac={permitirUac}");
         ConfirmarReinicioWireGuardSiAplica();
 

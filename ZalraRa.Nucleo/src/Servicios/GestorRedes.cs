@@ -482,11 +482,11 @@ public class GestorRedes
 
         // The state is read before the conf is rewritten, because only a running tunnel needs a
         // restart.
-        var estabaUp = GestorTunelWireGuard.TunelEnEjecucion(nombre);
+        var estabaActivo = GestorTunelWireGuard.TunelEnEjecucion(nombre);
         RegistroLogZalraRa.Marca("Hub", "Migrando Address hub a /32 (config legada /24 u otra máscara)");
         GestorHubWireGuard.GuardarConfEnDisco(_config.Hub);
 
-        if (!estabaUp)
+        if (!estabaActivo)
         {
             RegistroLogZalraRa.Marca("Hub", "Conf hub actualizada en disco (túnel inactivo)");
             return;

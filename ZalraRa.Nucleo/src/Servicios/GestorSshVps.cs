@@ -20,10 +20,10 @@ public static class GestorSshVps
         if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(usuario) || string.IsNullOrWhiteSpace(clave))
             return (false, "Credenciales SSH incompletas.");
 
-        var slash = ipVpn.Contains('/') ? ipVpn : ipVpn + "/32";
+        var ipConMascara = ipVpn.Contains('/') ? ipVpn : ipVpn + "/32";
         // Every argument is single-quoted, so spaces and shell metacharacters reach the script as
         // literal text.
-        var remoto = $"sudo /opt/ZalraRa/scripts/agregar-peer-vps.sh {EscaparShell(nombre)} {EscaparShell(slash)} {EscaparShell(clavePublica)}";
+        var remoto = $"sudo /opt/ZalraRa/scripts/agregar-peer-vps.sh {EscaparShell(nombre)} {EscaparShell(ipConMascara)} {EscaparShell(clavePublica)}";
         return EjecutarComando(host, usuario, clave, remoto);
     }
 

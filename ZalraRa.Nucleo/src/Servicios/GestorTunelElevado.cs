@@ -316,9 +316,9 @@ public static class GestorTunelElevado
 
             case AccionTunelElevado.Desinstalar:
                 {
-                    int du = EjecutarWireGuard(exe, $"/uninstalltunnelservice \"{nombreInterfaz}\"");
-                    mensaje = $"uninstall código {du}";
-                    return du == 0;
+                    int codigoDesinstalar = EjecutarWireGuard(exe, $"/uninstalltunnelservice \"{nombreInterfaz}\"");
+                    mensaje = $"uninstall código {codigoDesinstalar}";
+                    return codigoDesinstalar == 0;
                 }
 
             case AccionTunelElevado.Parar:
@@ -361,10 +361,10 @@ public static class GestorTunelElevado
                     Thread.Sleep(500);
                 }
 
-                int install = EjecutarWireGuard(exe, $"/installtunnelservice \"{rutaConf}\"");
-                if (install != 0)
+                int codigoInstalar = EjecutarWireGuard(exe, $"/installtunnelservice \"{rutaConf}\"");
+                if (codigoInstalar != 0)
                 {
-                    mensaje = $"installtunnelservice código {install}";
+                    mensaje = $"installtunnelservice código {codigoInstalar}";
                     return false;
                 }
 

@@ -227,7 +227,7 @@ public class MonitorPeers : IAsyncDisposable
 
             var nombreMostrado = UtilidadesNombrePeer.ComponerNombreEnRed(e.Nombre, aliasCoord);
 
-            var (ipN, mascara, gateway) = UtilidadesDireccionVpn.Resolver(
+            var (ipAsignada, mascara, gateway) = UtilidadesDireccionVpn.Resolver(
                 e.IpVpn,
                 cidrCliente,
                 esPropio,
@@ -242,7 +242,7 @@ public class MonitorPeers : IAsyncDisposable
                 NombreHost = e.Nombre,
                 Alias = aliasCoord,
                 IpVirtual = e.IpVpn,
-                IpAsignada = ipN,
+                IpAsignada = ipAsignada,
                 MascaraAsignada = mascara,
                 GatewayAsignado = gateway,
                 EsPropio = esPropio,
