@@ -243,8 +243,7 @@ public static class GestorAutoreparacionTunel
 
         if (uacOk)
         {
-            string nombre = "RH_Hub";
-            resultado.Exito = GestorTunelWireGuard.TunelSaludable(nombre, gestor.Configuracion.Hub.IpCliente);
+            resultado.Exito = GestorTunelWireGuard.TunelSaludable("RH_Hub", gestor.Configuracion.Hub.IpCliente);
             if (resultado.Exito)
             {
                 ReiniciarFallosReconexion();

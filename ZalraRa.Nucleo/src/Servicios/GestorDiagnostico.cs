@@ -101,9 +101,8 @@ public class GestorDiagnostico
 
       var mgr = GestorTunelWireGuard.ConsultarWireGuardManager();
       // Ok only while running. Installed but not running is Aviso, and not installed is Error.
-      var okOperativo = mgr.Corriendo;
       lista.Add(Crear("WireGuardManager",
-        okOperativo ? EstadoDiagnostico.Ok : mgr.Instalado ? EstadoDiagnostico.Aviso : EstadoDiagnostico.Error,
+        mgr.Corriendo ? EstadoDiagnostico.Ok : mgr.Instalado ? EstadoDiagnostico.Aviso : EstadoDiagnostico.Error,
         mgr.ResumenInstalacionEjecucion(),
         mgr.Corriendo ? "" : "Arranque automático al conectar túnel"));
 
@@ -239,8 +238,7 @@ public class GestorDiagnostico
     else
       lista.Add(Crear("Log fallback", EstadoDiagnostico.Ok, "Sin fallos de escritura de log"));
 
-    var origen = "Diagnostico";
-    RegistroLogZalraRa.Info(origen, $"Ejecutado — {lista.Count} ítems, errores={lista.Count(i => i.Estado == EstadoDiagnostico.Error)}");
+    RegistroLogZalraRa.Info("Diagnostico", $"Ejecutado — {lista.Count} ítems, errores={lista.Count(i => i.Estado == EstadoDiagnostico.Error)}");
     return lista;
   }
 

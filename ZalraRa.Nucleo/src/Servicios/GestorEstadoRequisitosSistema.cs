@@ -51,11 +51,10 @@ public static class GestorEstadoRequisitosSistema
         }
         else
         {
-            string msg = $"wintun.sys no encontrado en {rutaWintun}";
             items.Add(Crear(
                 "Controlador Wintun (wintun.sys)",
                 EstadoDiagnostico.Error,
-                msg,
+                $"wintun.sys no encontrado en {rutaWintun}",
                 "Use MSI oficial (script reparar o wireguard.com/install); NO copie wintun.sys ni use sc create"));
         }
 

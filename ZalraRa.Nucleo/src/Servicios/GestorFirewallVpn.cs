@@ -212,8 +212,7 @@ public static class GestorFirewallVpn
     {
         if (ReglaIcmpHubPresente())
         {
-            var av = DetectarFirewallTercerosPosible();
-            if (av)
+            if (DetectarFirewallTercerosPosible())
                 return (EstadoDiagnostico.Aviso, "Regla Windows presente; firewall de terceros detectado",
                     AccionFirewallAntivirus);
 

@@ -630,7 +630,6 @@ public class GestorRedes
         // the caller allows it.
         await AsegurarWireGuardOperativoAsync(permitirElevacionUac && !_config.SeguridadInstalacionCompleta);
         GestorInstalacionWireGuard.AsegurarWireGuardDespierto(permitirElevacionUac, permitirElevacionUac);
-        var uacTunel = permitirElevacionUac;
 
         var entrada = AsegurarEntradaHub();
         entrada.IpVirtual = _config.Hub.IpCliente.Trim();
@@ -651,7 +650,7 @@ public class GestorRedes
         // Other WireGuard tunnels are taken down first, before the hub is connected.
         await _tuneles.DesconectarTunelesAjenosAsync();
         var hubConfig = GestorHubWireGuard.ConstruirConfigWireGuard(_config.Hub);
-        await _tuneles.ConectarAsync(entrada, hubConfig, uacTunel);
+        await _tuneles.ConectarAsync(entrada, hubConfig, permitirElevacionUac);
         if (!GestorTunelWireGuard.TunelEnEjecucion("RH_Hub"))
         {
             // If RH_Hub is down but another WireGuard tunnel is running, the hub is still recorded
