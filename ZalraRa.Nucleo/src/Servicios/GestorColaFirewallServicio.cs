@@ -167,8 +167,8 @@ public static class GestorColaFirewallServicio
             /* comprobar COM abajo */
         }
 
-        string nombreInterno = puerto == 3306
-            ? "ZalraRa.TCP.3306.Inbound.VPN"
+        string nombreInterno = puerto == GestorReglasFirewallLocal.PuertoMySqlPorDefecto
+            ? GestorReglasFirewallLocal.NombreReglaMySql3306
             : GestorReglasFirewallLocal.ConstruirNombreInternoTcp(puerto);
 
         if (AyudaFirewallCom.ReglaHabilitadaPorNombre(nombreInterno))

@@ -416,7 +416,7 @@ public static class GestorInstalacionElevada
         {
             var resultado = AyudaProcesoSilencioso.Ejecutar(
                 "schtasks.exe",
-                "/Run /TN \"ZalraRaActualizador\"",
+                $"/Run /TN \"{NombreTareaActualizador}\"",
                 TimeSpan.FromSeconds(8));
             if (resultado.CodigoSalida != 0)
             {
@@ -543,7 +543,7 @@ public static class GestorInstalacionElevada
         try
         {
             File.WriteAllText(tempXml, xml, Encoding.Unicode);
-            EjecutarSchtasks("/Delete /TN \"ZalraRaActualizador\" /F");
+            EjecutarSchtasks($"/Delete /TN \"{NombreTareaActualizador}\" /F");
             EjecutarSchtasks($"/Create /TN \"{NombreTareaActualizador}\" /XML \"{tempXml}\" /F");
         }
         finally
@@ -561,7 +561,7 @@ public static class GestorInstalacionElevada
 
     public static void EliminarTareaActualizador()
     {
-        EjecutarSchtasks("/Delete /TN \"ZalraRaActualizador\" /F");
+        EjecutarSchtasks($"/Delete /TN \"{NombreTareaActualizador}\" /F");
     }
 
     private static bool LanzarSetupSinElevacion(string rutaInstalador)

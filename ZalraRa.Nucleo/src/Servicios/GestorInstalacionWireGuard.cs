@@ -1205,7 +1205,7 @@ public static class GestorInstalacionWireGuard
     {
         var baseUrl = UrlBaseSolleno.TrimEnd('/') + "/";
         yield return baseUrl + NombreMsiWireGuard;
-        yield return baseUrl + "prerequisite.php?f=wireguard-amd64-1.1.msi";
+        yield return baseUrl + "prerequisite.php?f=" + NombreMsiWireGuard;
         yield return UrlMsiWireGuard;
     }
 
@@ -1213,7 +1213,7 @@ public static class GestorInstalacionWireGuard
     {
         var baseUrl = UrlBaseSolleno.TrimEnd('/') + "/";
         yield return baseUrl + NombreInstalador;
-        yield return baseUrl + "prerequisite.php?f=wireguard-installer.exe";
+        yield return baseUrl + "prerequisite.php?f=" + NombreInstalador;
         yield return UrlOficialWireGuard;
     }
 

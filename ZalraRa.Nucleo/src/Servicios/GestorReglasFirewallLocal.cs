@@ -231,8 +231,8 @@ exit 0
         {
             AlmacenReglasFirewallLocal.ImportarSiFalta(new ReglaFirewallLocalRegistro
             {
-                NombreInterno = "ZalraRa.ICMP.Inbound.VPN",
-                NombreVisible = "ZalraRa ICMP entrante VPN",
+                NombreInterno = GestorFirewallVpn.NombreReglaIcmpHub,
+                NombreVisible = GestorFirewallVpn.DisplayNameReglaIcmpHub,
                 Protocolo = ProtocoloReglaFirewallLocal.Icmp,
                 SubredRemota = "10.50.1.0/24",
                 CreadaUtc = DateTime.UtcNow
@@ -243,7 +243,7 @@ exit 0
         // names.
         foreach (var regla in AyudaFirewallCom.ListarReglasPorPrefijo(PrefijoNombreRegla))
         {
-            if (string.Equals(regla.Nombre, "ZalraRa.ICMP.Inbound.VPN", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(regla.Nombre, GestorFirewallVpn.NombreReglaIcmpHub, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             // A rule without a single parseable local port is recorded as ICMP.
@@ -344,8 +344,8 @@ exit 0
     {
         AlmacenReglasFirewallLocal.RegistrarCreada(new ReglaFirewallLocalRegistro
         {
-            NombreInterno = "ZalraRa.ICMP.Inbound.VPN",
-            NombreVisible = "ZalraRa ICMP entrante VPN",
+            NombreInterno = GestorFirewallVpn.NombreReglaIcmpHub,
+            NombreVisible = GestorFirewallVpn.DisplayNameReglaIcmpHub,
             Protocolo = ProtocoloReglaFirewallLocal.Icmp,
             SubredRemota = "10.50.1.0/24",
             CreadaUtc = DateTime.UtcNow

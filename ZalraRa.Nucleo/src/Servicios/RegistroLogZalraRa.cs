@@ -346,7 +346,7 @@ public static class RegistroLogZalraRa
             // Written directly instead of through Escribir, so this line has no forensic copy and
             // no operation prefix.
             var linea =
-                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [INFO] [Sistema] {"ZalraRa"}: " +
+                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [INFO] [Sistema] {MarcaApp.Nombre}: " +
                 $"Logs purgados ({purgados} archivos, retención {DiasRetencionLogs} días)";
             try
             {
