@@ -36,11 +36,11 @@ public sealed class EstadoTunelInstallService
     public string Describir()
     {
         var conf = ConfExiste ? $"conf OK ({RutaConf})" : "sin .conf";
-        var ex = "";
+        var codigoWin32 = "";
         // Only the Win32 exit code is appended; ServiceExitCode never appears. Example:
         // "installtunnelservice: instalado, STOPPED; sin .conf; <code>".
         if (!string.IsNullOrWhiteSpace(Servicio.Win32ExitCode))
-            ex = "; " + Servicio.Win32ExitCode;
-        return $"installtunnelservice: {Servicio.ResumenInstalacionEjecucion()}; {conf}{ex}";
+            codigoWin32 = "; " + Servicio.Win32ExitCode;
+        return $"installtunnelservice: {Servicio.ResumenInstalacionEjecucion()}; {conf}{codigoWin32}";
     }
 }
