@@ -60,8 +60,8 @@ namespace ZalraRa.Nucleo.Modelos
         /// <summary>Clave pública del cliente (derivada de la privada); se usa al registrar la PC en el VPS.</summary>
         public string ClavePublicaCliente { get; set; } = "";
         public string ClavePublicaHub { get; set; } = "";
-        public string EndpointHub { get; set; } = "203.0.113.10:51820";
-        public string AllowedIPs { get; set; } = "10.50.1.0/24";
+        public string EndpointHub { get; set; } = MarcaApp.EndpointHubPorDefecto;
+        public string AllowedIPs { get; set; } = MarcaApp.SubredHubPorDefecto;
         public int PersistentKeepalive { get; set; } = 25;
         public int PuertoEscucha { get; set; }
         public string EstacionIdActivacion { get; set; } = "";
@@ -88,7 +88,7 @@ namespace ZalraRa.Nucleo.Modelos
 
     public class ConfiguracionCliente
     {
-        public string UrlCoordinador { get; set; } = "http://203.0.113.10:8080";
+        public string UrlCoordinador { get; set; } = MarcaApp.UrlCoordinadorPorDefecto;
         public string Token { get; set; } = "";
         public string UsuarioCoordinador { get; set; } = "usuario@correo.example";
         public string AliasEquipo { get; set; } = "";

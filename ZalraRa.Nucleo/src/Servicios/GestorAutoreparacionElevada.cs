@@ -357,7 +357,7 @@ public static class GestorAutoreparacionElevada
             }
 
             // Si se pidió reparar el túnel y ya está sano, no esperar al timeout.
-            if (tunelSanoBasta && GestorTunelWireGuard.TunelSaludable("RH_Hub", null))
+            if (tunelSanoBasta && GestorTunelWireGuard.TunelSaludable(GestorHubWireGuard.NombreInterfaz, null))
             {
                 return true;
             }

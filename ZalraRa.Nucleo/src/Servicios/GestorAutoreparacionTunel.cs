@@ -59,14 +59,14 @@ public static class GestorAutoreparacionTunel
             return resultado;
         }
 
-        ConexionRedGuardada? hubRed = cfg.Redes.FirstOrDefault(r => r.RedId == "hub-vps" && r.Conectada);
+        ConexionRedGuardada? hubRed = cfg.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub && r.Conectada);
         if (hubRed is null)
         {
             resultado.Acciones.Add("Hub no marcado conectado; sin autoreparación");
             return resultado;
         }
 
-        string nombreTunel = "RH_Hub";
+        string nombreTunel = GestorHubWireGuard.NombreInterfaz;
 
         hubRed.NombreInterfaz = nombreTunel;
         string ipEsperada = cfg.Hub.IpCliente;
@@ -243,7 +243,7 @@ public static class GestorAutoreparacionTunel
 
         if (uacOk)
         {
-            resultado.Exito = GestorTunelWireGuard.TunelSaludable("RH_Hub", gestor.Configuracion.Hub.IpCliente);
+            resultado.Exito = GestorTunelWireGuard.TunelSaludable(GestorHubWireGuard.NombreInterfaz, gestor.Configuracion.Hub.IpCliente);
             if (resultado.Exito)
             {
                 ReiniciarFallosReconexion();

@@ -283,7 +283,7 @@ public class GestorDiagnostico
     }
 
     // The profile is checked only while the hub is configured and RH_Hub is running.
-    if (cfg.Hub.EstaCompleto() && GestorTunelWireGuard.TunelEnEjecucion("RH_Hub"))
+    if (cfg.Hub.EstaCompleto() && GestorTunelWireGuard.TunelEnEjecucion(GestorHubWireGuard.NombreInterfaz))
     {
       var (estadoPerfil, msgPerfil, _) = GestorFirewallVpn.EvaluarEstadoPerfilConexionHub();
       if (estadoPerfil != EstadoDiagnostico.Ok)
@@ -312,7 +312,7 @@ public class GestorDiagnostico
 
     // The hub-vps network is left out of this loop. The hub goes through the self-repair step
     // above.
-    foreach (var red in cfg.Redes.Where(r => r.Conectada && !string.IsNullOrWhiteSpace(r.NombreInterfaz) && r.RedId != "hub-vps"))
+    foreach (var red in cfg.Redes.Where(r => r.Conectada && !string.IsNullOrWhiteSpace(r.NombreInterfaz) && r.RedId != GestorHubWireGuard.RedIdHub))
     {
       var confPath = Path.Combine(AlmacenConfiguracion.CarpetaTuneles(), $"{red.NombreInterfaz}.conf");
       // The resolved path is replaced when a .conf exists in the tunnels folder, because it is
@@ -430,7 +430,7 @@ public class GestorDiagnostico
         if (GestorTunelWireGuard.ObtenerEstadoTunelTexto(nombre) != "RUNNING"
           || !GestorTunelWireGuard.TunelSaludable(nombre))
         {
-          if (nombre == "RH_Hub" && cfg.Hub.EstaCompleto())
+          if (nombre == GestorHubWireGuard.NombreInterfaz && cfg.Hub.EstaCompleto())
             await _gestor.ConectarHubAsync(permitirElevacionUac: !GestorAprovisionamientoServicio.VerificarEstado().Operativo);
           else
           {

@@ -77,12 +77,12 @@ public static class GestorExportacionConfHub
     {
         ConfigHubWireGuard hub = gestor.Configuracion.Hub;
         // The fixed endpoint and range apply only when the hub fields are blank.
-        string endpoint = string.IsNullOrWhiteSpace(hub.EndpointHub) ? "203.0.113.10:51820" : hub.EndpointHub.Trim();
+        string endpoint = string.IsNullOrWhiteSpace(hub.EndpointHub) ? MarcaApp.EndpointHubPorDefecto : hub.EndpointHub.Trim();
         string pub = hub.ClavePublicaHub.Trim();
-        string allowed = string.IsNullOrWhiteSpace(hub.AllowedIPs) ? "10.50.1.0/24" : hub.AllowedIPs.Trim();
+        string allowed = string.IsNullOrWhiteSpace(hub.AllowedIPs) ? MarcaApp.SubredHubPorDefecto : hub.AllowedIPs.Trim();
         string ipHost = peer.IpVirtual.Contains('/')
-            ? peer.IpVirtual.Split('/')[0].Trim() + "/32"
-            : peer.IpVirtual.Trim() + "/32";
+            ? peer.IpVirtual.Split('/')[0].Trim() + MarcaApp.SufijoMascaraInterfazClienteHub
+            : peer.IpVirtual.Trim() + MarcaApp.SufijoMascaraInterfazClienteHub;
 
         // The private key stays a placeholder. TieneClavePrivada is false, and the activation key
         // is needed on the target PC.

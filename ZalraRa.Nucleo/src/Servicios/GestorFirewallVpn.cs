@@ -128,7 +128,7 @@ public static class GestorFirewallVpn
     public static async Task<bool> AsegurarPerfilHubPrivadoAsync(bool permitirElevacionUac = false)
     {
         // With the tunnel down there is no profile to fix, so this counts as success.
-        if (!GestorTunelWireGuard.TunelEnEjecucion("RH_Hub"))
+        if (!GestorTunelWireGuard.TunelEnEjecucion(GestorHubWireGuard.NombreInterfaz))
             return true;
 
         var categoria = ObtenerCategoriaPerfilHub();
@@ -229,7 +229,7 @@ public static class GestorFirewallVpn
         var ok = AyudaFirewallCom.AsegurarReglaIcmpEntrante(
             NombreReglaIcmpHub,
             DisplayNameReglaIcmpHub,
-            "10.50.1.0/24",
+            MarcaApp.SubredHubPorDefecto,
             null);
 
         // A true return is not enough. An enabled rule must also be found by name before this
@@ -281,7 +281,7 @@ public static class GestorFirewallVpn
     private static string ConstruirScriptReglaIcmpHubRespaldo()
     {
         const string alias = GestorHubWireGuard.NombreInterfaz;
-        const string remoteAddr = "10.50.1.0/24";
+        const string remoteAddr = MarcaApp.SubredHubPorDefecto;
 
         // With 'Stop', any cmdlet failure ends the script with a nonzero exit code, which becomes
         // Error. An existing rule is only re-enabled, and its display name is set to the Name.

@@ -44,7 +44,7 @@ public static bool EsInterfazZalraRa(string nombre)
                 {
                     ClavePublica = hub.ClavePublicaHub.Trim(),
                     AllowedIps = string.IsNullOrWhiteSpace(hub.AllowedIPs)
-                        ? "10.50.1.0/24"
+                        ? MarcaApp.SubredHubPorDefecto
                         : hub.AllowedIPs.Trim(),
                     Endpoint = hub.EndpointHub.Trim(),
                     PersistentKeepalive = hub.PersistentKeepalive
@@ -64,8 +64,8 @@ public static bool EsInterfazZalraRa(string nombre)
             IpCliente = ipCliente?.Trim() ?? "",
             ClavePrivada = priv,
             ClavePublicaCliente = pub,
-            EndpointHub = "203.0.113.10:51820",
-            AllowedIPs = "10.50.1.0/24"
+            EndpointHub = MarcaApp.EndpointHubPorDefecto,
+            AllowedIPs = MarcaApp.SubredHubPorDefecto
         };
     }
 
@@ -239,6 +239,6 @@ public static bool EsInterfazZalraRa(string nombre)
         var sinMascara = texto.Contains('/') ? texto.Split('/')[0].Trim() : texto;
         if (string.IsNullOrWhiteSpace(sinMascara))
             return "";
-        return $"{sinMascara}/32";
+        return $"{sinMascara}{MarcaApp.SufijoMascaraInterfazClienteHub}";
     }
 }

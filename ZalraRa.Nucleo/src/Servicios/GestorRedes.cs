@@ -54,7 +54,7 @@ public class GestorRedes
     private static void AplicarValoresCoordinadorPorDefecto(ConfiguracionCliente config)
     {
         if (string.IsNullOrWhiteSpace(config.UrlCoordinador))
-            config.UrlCoordinador = "http://203.0.113.10:8080";
+            config.UrlCoordinador = MarcaApp.UrlCoordinadorPorDefecto;
 
         if (string.IsNullOrWhiteSpace(config.UsuarioCoordinador))
             config.UsuarioCoordinador = "admin@coordinador.example";
@@ -334,11 +334,11 @@ public class GestorRedes
     public async Task DesconectarRedAsync(string redId)
     {
         // Any id other than the hub, compared ignoring case, is ignored.
-        if (!string.Equals(redId, "hub-vps", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(redId, GestorHubWireGuard.RedIdHub, StringComparison.OrdinalIgnoreCase))
             return;
 
         using var oper = RegistroLogZalraRa.IniciarOperacion("Conexion", "DesconectarRed", "redId=" + redId);
-        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == "hub-vps");
+        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub);
         if (conexion == null)
             return;
 
@@ -415,7 +415,7 @@ public class GestorRedes
         if (!EsElegibleReconexion(red))
             return;
 
-        if (red.RedId != "hub-vps" || !_config.Hub.EstaCompleto())
+        if (red.RedId != GestorHubWireGuard.RedIdHub || !_config.Hub.EstaCompleto())
             return;
 
         try
@@ -423,7 +423,7 @@ public class GestorRedes
             // No UAC here: reconnection runs in the background and must not prompt.
             await AsegurarWireGuardOperativoAsync(false);
             GestorServicioWindows.ArrancarSiInstalado();
-            red.NombreInterfaz = "RH_Hub";
+            red.NombreInterfaz = GestorHubWireGuard.NombreInterfaz;
 
             if (!omitirSegundoArrancar
                 && GestorTunelWireGuard.ServicioTunelInstalado(red.NombreInterfaz)
@@ -463,7 +463,7 @@ public class GestorRedes
         {
             // Errors are logged and not rethrown, so one failed reconnection does not stop the
             // caller.
-            RegistroLogZalraRa.Excepcion("Reconexion", ex, "Hub " + (red.NombreInterfaz ?? "RH_Hub"));
+            RegistroLogZalraRa.Excepcion("Reconexion", ex, "Hub " + (red.NombreInterfaz ?? GestorHubWireGuard.NombreInterfaz));
         }
     }
 
@@ -476,7 +476,7 @@ public class GestorRedes
         if (!_config.Hub.EstaCompleto())
             return;
 
-        const string nombre = "RH_Hub";
+        const string nombre = GestorHubWireGuard.NombreInterfaz;
         if (!GestorTunelWireGuard.InterfazRequiereMigracionMascaraAddress(nombre))
             return;
 
@@ -540,7 +540,7 @@ public class GestorRedes
         // The migration runs first, so the reconnection below uses the rewritten conf.
         await MigrarMascaraAddressHubSiObsoletaAsync(permitirElevacionUac: false);
 
-        var hub = _config.Redes.FirstOrDefault(r => r.RedId == "hub-vps" && EsElegibleReconexion(r));
+        var hub = _config.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub && EsElegibleReconexion(r));
         if (hub == null)
             return;
 
@@ -611,7 +611,7 @@ public class GestorRedes
         // ReconectarElegiblesAsync picks this entry up as eligible.
         var entrada = AsegurarEntradaHub();
         entrada.Conectada = true;
-        entrada.NombreInterfaz = "RH_Hub";
+        entrada.NombreInterfaz = GestorHubWireGuard.NombreInterfaz;
         entrada.IpVirtual = _config.Hub.IpCliente.Trim();
         PersistirConfig();
     }
@@ -634,7 +634,7 @@ public class GestorRedes
         var entrada = AsegurarEntradaHub();
         entrada.IpVirtual = _config.Hub.IpCliente.Trim();
         entrada.ClavePrivada = _config.Hub.ClavePrivada;
-        entrada.NombreInterfaz = "RH_Hub";
+        entrada.NombreInterfaz = GestorHubWireGuard.NombreInterfaz;
 
         // An already healthy tunnel is kept as it is. It is only marked connected, and the network
         // settings are reapplied.
@@ -651,7 +651,7 @@ public class GestorRedes
         await _tuneles.DesconectarTunelesAjenosAsync();
         var hubConfig = GestorHubWireGuard.ConstruirConfigWireGuard(_config.Hub);
         await _tuneles.ConectarAsync(entrada, hubConfig, permitirElevacionUac);
-        if (!GestorTunelWireGuard.TunelEnEjecucion("RH_Hub"))
+        if (!GestorTunelWireGuard.TunelEnEjecucion(GestorHubWireGuard.NombreInterfaz))
         {
             // If RH_Hub is down but another WireGuard tunnel is running, the hub is still recorded
             // as connected.
@@ -706,16 +706,16 @@ public class GestorRedes
         }
     }
 
-    public async Task DesconectarHubAsync() => await DesconectarRedAsync("hub-vps");
+    public async Task DesconectarHubAsync() => await DesconectarRedAsync(GestorHubWireGuard.RedIdHub);
 
     /// <summary>Detiene el servicio de Windows del hub (conexión sin eliminar .conf).</summary>
     public async Task PararHubAsync()
     {
         using var oper = RegistroLogZalraRa.IniciarOperacion("Conexion", "PararHub", "solo stop");
-        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == "hub-vps");
+        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub);
         // With no saved entry, the default interface name is stopped anyway. The entry and the
         // .conf are kept, unlike in VaciarHubParaNuevaConfigAsync.
-        var nombre = string.IsNullOrWhiteSpace(conexion?.NombreInterfaz) ? "RH_Hub" : conexion!.NombreInterfaz;
+        var nombre = string.IsNullOrWhiteSpace(conexion?.NombreInterfaz) ? GestorHubWireGuard.NombreInterfaz : conexion!.NombreInterfaz;
         RegistroLogZalraRa.Info("Conexion", "Parar hub tunel=" + nombre);
         await _tuneles.PararTunelAsync(nombre);
         if (conexion != null)
@@ -727,8 +727,8 @@ public class GestorRedes
     public async Task VaciarHubParaNuevaConfigAsync(bool permitirUac = true)
     {
         using var oper = RegistroLogZalraRa.IniciarOperacion("Conexion", "VaciarHub", "reset config");
-            const string nombre = "RH_Hub";
-        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == "hub-vps");
+            const string nombre = GestorHubWireGuard.NombreInterfaz;
+        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub);
         if (conexion != null)
             conexion.Conectada = false;
         // "Disconnected" is saved before the tunnel is touched. If stopping or deleting throws,
@@ -747,7 +747,7 @@ public class GestorRedes
     private void LimpiarConfigHub()
     {
         _config.Hub = new ConfigHubWireGuard();
-        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == "hub-vps");
+        var conexion = _config.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub);
         if (conexion != null)
             _config.Redes.Remove(conexion);
         PersistirConfig();
@@ -755,19 +755,19 @@ public class GestorRedes
 
     private ConexionRedGuardada AsegurarEntradaHub()
     {
-        var existente = _config.Redes.FirstOrDefault(r => r.RedId == "hub-vps");
+        var existente = _config.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub);
         // An existing entry is always forced back to the hub interface name.
         if (existente != null)
         {
-            existente.NombreInterfaz = "RH_Hub";
+            existente.NombreInterfaz = GestorHubWireGuard.NombreInterfaz;
             return existente;
         }
 
         var nueva = new ConexionRedGuardada
         {
-            RedId = "hub-vps",
+            RedId = GestorHubWireGuard.RedIdHub,
             NombreRed = "Hub VPS",
-            NombreInterfaz = "RH_Hub",
+            NombreInterfaz = GestorHubWireGuard.NombreInterfaz,
             IpVirtual = _config.Hub.IpCliente,
             ClavePrivada = _config.Hub.ClavePrivada
         };

@@ -234,7 +234,7 @@ exit 0
                 NombreInterno = GestorFirewallVpn.NombreReglaIcmpHub,
                 NombreVisible = GestorFirewallVpn.DisplayNameReglaIcmpHub,
                 Protocolo = ProtocoloReglaFirewallLocal.Icmp,
-                SubredRemota = "10.50.1.0/24",
+                SubredRemota = MarcaApp.SubredHubPorDefecto,
                 CreadaUtc = DateTime.UtcNow
             });
         }
@@ -254,7 +254,7 @@ exit 0
                 NombreVisible = regla.NombreVisible,
                 Protocolo = puerto.HasValue ? ProtocoloReglaFirewallLocal.Tcp : ProtocoloReglaFirewallLocal.Icmp,
                 Puerto = puerto,
-                SubredRemota = string.IsNullOrWhiteSpace(regla.SubredRemota) ? "10.50.1.0/24" : regla.SubredRemota,
+                SubredRemota = string.IsNullOrWhiteSpace(regla.SubredRemota) ? MarcaApp.SubredHubPorDefecto : regla.SubredRemota,
                 CreadaUtc = DateTime.UtcNow
             });
         }
@@ -347,7 +347,7 @@ exit 0
             NombreInterno = GestorFirewallVpn.NombreReglaIcmpHub,
             NombreVisible = GestorFirewallVpn.DisplayNameReglaIcmpHub,
             Protocolo = ProtocoloReglaFirewallLocal.Icmp,
-            SubredRemota = "10.50.1.0/24",
+            SubredRemota = MarcaApp.SubredHubPorDefecto,
             CreadaUtc = DateTime.UtcNow
         });
     }
@@ -360,7 +360,7 @@ exit 0
             NombreVisible = nombreVisible,
             Protocolo = ProtocoloReglaFirewallLocal.Tcp,
             Puerto = puerto,
-            SubredRemota = "10.50.1.0/24",
+            SubredRemota = MarcaApp.SubredHubPorDefecto,
             CreadaUtc = DateTime.UtcNow
         });
     }
@@ -374,7 +374,7 @@ exit 0
             nombreInterno,
             nombreVisible,
             puerto,
-            "10.50.1.0/24",
+            MarcaApp.SubredHubPorDefecto,
             null,
             NombresVisiblesAnterioresTcp(puerto));
 
@@ -423,7 +423,7 @@ exit 0
 
     private static string ConstruirScriptReglaTcpRespaldo(string nombreInterno, string nombreVisible, int puerto)
     {
-        const string subnet = "10.50.1.0/24";
+        const string subnet = MarcaApp.SubredHubPorDefecto;
         // If the rule exists, it is only enabled and its display name is reset to the internal
         // name. Otherwise it is created for inbound TCP on the port, limited to the VPN subnet, on
         // every profile. Both paths exit 0, so success must be checked against Windows afterwards.

@@ -52,14 +52,14 @@ public class GestorVigilanciaRed
         if (!cfg.Hub.EstaCompleto())
             return;
 
-        var hubRed = cfg.Redes.FirstOrDefault(r => r.RedId == "hub-vps" && r.Conectada);
+        var hubRed = cfg.Redes.FirstOrDefault(r => r.RedId == GestorHubWireGuard.RedIdHub && r.Conectada);
         if (hubRed == null)
             return;
 
         // Fills the default into the stored network entry itself, so later cycles and
         // ReconectarUnaAsync see the same name.
         if (string.IsNullOrEmpty(hubRed.NombreInterfaz))
-            hubRed.NombreInterfaz = "RH_Hub";
+            hubRed.NombreInterfaz = GestorHubWireGuard.NombreInterfaz;
 
         var ipEsperada = cfg.Hub.IpCliente;
 

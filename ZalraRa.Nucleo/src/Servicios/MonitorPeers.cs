@@ -211,8 +211,8 @@ public class MonitorPeers : IAsyncDisposable
 
         // With no configured client IP, no station is marked as this workstation's own.
         var ipLocal = _gestor.Configuracion.Hub.IpCliente?.Trim() ?? "";
-        var nombreInterfaz = "RH_Hub";
-        var cidrCliente = "10.50.1.0/24";
+        var nombreInterfaz = GestorHubWireGuard.NombreInterfaz;
+        var cidrCliente = MarcaApp.SubredHubPorDefecto;
 
         foreach (var e in estaciones)
         {
@@ -236,7 +236,7 @@ public class MonitorPeers : IAsyncDisposable
             nuevos.Add(new PeerMonitoreo
             {
                 Id = e.Id,
-                RedId = "hub-vps",
+                RedId = GestorHubWireGuard.RedIdHub,
                 NombreRed = "Hub VPS",
                 Nombre = nombreMostrado,
                 NombreHost = e.Nombre,
