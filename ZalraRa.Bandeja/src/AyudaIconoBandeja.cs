@@ -155,7 +155,7 @@ public static class AyudaIconoBandeja
         var reales = remotos.Count(p => p.EnLineaReal);
         // Counts peers reachable through the coordinator heartbeat but not over the tunnel.
         var soloLatido = remotos.Count(p => p.EnLineaCoordinador && !p.EnLineaReal);
-        var okServicio = remotos.Count(p => p.AlgunaServicioOk);
+        var okServicio = remotos.Count(p => p.AlgunServicioOk);
 
         return estado switch
         {

@@ -60,8 +60,8 @@ namespace ZalraRa.Nucleo.Modelos
         /// <summary>Clave pública del cliente (derivada de la privada); se usa al registrar la PC en el VPS.</summary>
         public string ClavePublicaCliente { get; set; } = "";
         public string ClavePublicaHub { get; set; } = "";
-        public string EndpointHub { get; set; } = "203.0.113.10:51820";
-        public string AllowedIPs { get; set; } = "10.50.1.0/24";
+        public string EndpointHub { get; set; } = MarcaApp.EndpointHubPorDefecto;
+        public string AllowedIPs { get; set; } = MarcaApp.SubredHubPorDefecto;
         public int PersistentKeepalive { get; set; } = 25;
         public int PuertoEscucha { get; set; }
         public string EstacionIdActivacion { get; set; } = "";
@@ -88,7 +88,7 @@ namespace ZalraRa.Nucleo.Modelos
 
     public class ConfiguracionCliente
     {
-        public string UrlCoordinador { get; set; } = "http://203.0.113.10:8080";
+        public string UrlCoordinador { get; set; } = MarcaApp.UrlCoordinadorPorDefecto;
         public string Token { get; set; } = "";
         public string UsuarioCoordinador { get; set; } = "usuario@correo.example";
         public string AliasEquipo { get; set; } = "";
@@ -109,8 +109,8 @@ namespace ZalraRa.Nucleo.Modelos
         public bool ServicioPersistente { get; set; } = true;
         public bool ReconexionAutomatica { get; set; } = true;
         /// <summary>
-        /// Hash PBKDF2 del código de administrador (formato <c>iter$saltBase64$hashBase64</c>).
-        /// Vacío: se usa el código por defecto <see cref="ConstantesZalraRa.CLAVE_ADMIN_CLIENTE"/> hasta establecer uno personal.
+        /// Hash SHA-256 en Base64 del código de administrador (<see cref="Servicios.GestorClaveAdmin.CalcularHash"/>).
+        /// Vacío: vale la clave de migración de <see cref="Servicios.GestorClaveAdmin.Validar"/> hasta establecer uno personal.
         /// </summary>
         [JsonPropertyName("hashClaveAdmin")]
         public string HashClaveAdmin { get; set; } = "";

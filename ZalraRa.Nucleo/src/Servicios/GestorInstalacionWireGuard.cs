@@ -289,7 +289,7 @@ public static class GestorInstalacionWireGuard
         bool permitirUac,
         CancellationToken ct = default)
     {
-        using var _m = RegistroLogZalraRa.IniciarOperacion("WireGuard", "InstalacionManual",
+        using var operacion = RegistroLogZalraRa.IniciarOperacion("WireGuard", "InstalacionManual",
             $"permitirUac={permitirUac}");
         ConfirmarReinicioWireGuardSiAplica();
 
@@ -328,7 +328,7 @@ public static class GestorInstalacionWireGuard
         bool permitirUac,
         CancellationToken ct = default)
     {
-        using var _m = RegistroLogZalraRa.IniciarOperacion("WireGuard", "AsegurarInstalado",
+        using var operacion = RegistroLogZalraRa.IniciarOperacion("WireGuard", "AsegurarInstalado",
             $"permitirUac={permitirUac}");
         ConfirmarReinicioWireGuardSiAplica();
 
@@ -1205,7 +1205,7 @@ public static class GestorInstalacionWireGuard
     {
         var baseUrl = UrlBaseSolleno.TrimEnd('/') + "/";
         yield return baseUrl + NombreMsiWireGuard;
-        yield return baseUrl + "prerequisite.php?f=wireguard-amd64-1.1.msi";
+        yield return baseUrl + "prerequisite.php?f=" + NombreMsiWireGuard;
         yield return UrlMsiWireGuard;
     }
 
@@ -1213,7 +1213,7 @@ public static class GestorInstalacionWireGuard
     {
         var baseUrl = UrlBaseSolleno.TrimEnd('/') + "/";
         yield return baseUrl + NombreInstalador;
-        yield return baseUrl + "prerequisite.php?f=wireguard-installer.exe";
+        yield return baseUrl + "prerequisite.php?f=" + NombreInstalador;
         yield return UrlOficialWireGuard;
     }
 

@@ -211,8 +211,8 @@ public class MonitorPeers : IAsyncDisposable
 
         // With no configured client IP, no station is marked as this workstation's own.
         var ipLocal = _gestor.Configuracion.Hub.IpCliente?.Trim() ?? "";
-        var nombreInterfaz = "RH_Hub";
-        var cidrCliente = "10.50.1.0/24";
+        var nombreInterfaz = GestorHubWireGuard.NombreInterfaz;
+        var cidrCliente = MarcaApp.SubredHubPorDefecto;
 
         foreach (var e in estaciones)
         {
@@ -227,7 +227,7 @@ public class MonitorPeers : IAsyncDisposable
 
             var nombreMostrado = UtilidadesNombrePeer.ComponerNombreEnRed(e.Nombre, aliasCoord);
 
-            var (ipN, mascara, gateway) = UtilidadesDireccionVpn.Resolver(
+            var (ipAsignada, mascara, gateway) = UtilidadesDireccionVpn.Resolver(
                 e.IpVpn,
                 cidrCliente,
                 esPropio,
@@ -236,13 +236,13 @@ public class MonitorPeers : IAsyncDisposable
             nuevos.Add(new PeerMonitoreo
             {
                 Id = e.Id,
-                RedId = "hub-vps",
+                RedId = GestorHubWireGuard.RedIdHub,
                 NombreRed = "Hub VPS",
                 Nombre = nombreMostrado,
                 NombreHost = e.Nombre,
                 Alias = aliasCoord,
                 IpVirtual = e.IpVpn,
-                IpAsignada = ipN,
+                IpAsignada = ipAsignada,
                 MascaraAsignada = mascara,
                 GatewayAsignado = gateway,
                 EsPropio = esPropio,
@@ -429,7 +429,7 @@ public class MonitorPeers : IAsyncDisposable
         if (!remotos.Any(p => p.EnLineaReal))
             return EstadoBandeja.TunelActivo;
 
-        if (remotos.Any(p => p.AlgunaServicioOk))
+        if (remotos.Any(p => p.AlgunServicioOk))
             return EstadoBandeja.Alcanzable;
 
         return EstadoBandeja.PeersEnLinea;
